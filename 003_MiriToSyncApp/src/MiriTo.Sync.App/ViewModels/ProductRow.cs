@@ -1,0 +1,33 @@
+using System;
+using CommunityToolkit.Mvvm.ComponentModel;
+using MiriTo.Sync.Core.Model;
+
+namespace MiriTo.Sync.App.ViewModels;
+
+/// <summary>Produkt z katalogu nacteny ze serveru <b>jen pro cteni</b> (read-only).
+/// Flat radek pro obsah DataGridu; kategorie a znacku dopocitavaji predane funkce.</summary>
+public sealed class ProductRow : ObservableObject
+{
+    private readonly Func<StoreItem, string> _cats, _brands;
+    public StoreItem Item { get; }
+
+    public ProductRow(StoreItem item, string code, Func<StoreItem, string> cats, Func<StoreItem, string> brands)
+    { Item = item; Code = code; _cats = cats; _brands = brands; }
+
+    public long Id => Item.Id;
+    public string Name => Item.Name;
+    public string Sku => Item.Sku;
+    public string Type => Item.Type;
+    public string Status => Item.Status;
+    public string Price => Item.RegularPrice;
+    public string Sale => Item.SalePrice;
+    public string Stock => Item.ManageStock ? (Item.StockQuantity?.ToString() ?? "") : Item.StockStatus;
+    public string Categories => _cats(Item);
+    public string Brand => _brands(Item);
+    /// <summary>Kod radku predany pri vytvoreni.</summary>
+    public string Code { get; }
+    public bool IsVariation => Item.Type == "variation";
+
+    /// <summary>Zvedne PropertyChanged pro vsechny sloupce (<c>""</c>).</summary>
+    public void Changed() => OnPropertyChanged(string.Empty);
+}

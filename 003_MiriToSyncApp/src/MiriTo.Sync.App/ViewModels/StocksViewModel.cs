@@ -1,0 +1,159 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using MiriTo.Sync.App.Services;
+using MiriTo.Sync.Core;
+using MiriTo.Sync.Core.Model;
+using MiriTo.Sync.Core.Planning;
+
+namespace MiriTo.Sync.App.ViewModels;
+
+public sealed class ChangeRow : ObservableObject
+{
+    public PlannedChange C { get; }
+    public ChangeRow(PlannedChange c) { C = c; }
+    public bool Selected { get => C.Selected; set { C.Selected = value; OnPropertyChanged(nameof(Selected)); } }
+    public string Code => C.Row.Code;
+    public string Sku => C.Item.Sku;
+    public string Barcode => C.Row.Barcode ?? "";
+    public string Name => C.Item.Name;
+    public string Category => C.Row.Category ?? "";
+    // «not tracked» yerelleştirilmiş metne çevrilir
+    static string Tracked(string v) => v == "not tracked" ? Loc.I["Review.NotTracked"] : v;
+    public string Stock => C.ChangesStock ? Tracked(C.StockBefore) + " → " + Tracked(C.StockAfter) : Tracked(C.StockBefore);
+    public string Price => C.Set.ContainsKey("regular_price") ? C.PriceBefore + " → " + C.PriceAfter : C.PriceBefore;
+    // Promosyon fiyatı: tabloda piyasadaki (eskisi) → yazılacak (yenisi). Eski hali yoksa → "—".
+    public string Sale {
+        get
+        {
+            if (!C.Set.TryGetValue("sale_price", out var sv)) return C.Item.SalePrice.Length > 0 ? C.Item.SalePrice : "";
+            var before = C.Item.SalePrice.Length > 0 ? C.Item.SalePrice : "—";
+            var after = sv is string s && s.Length > 0 ? s : "—";
+            return before + " → " + after;
+        }
+    }
+    // Piyasadaki fiyata göre değişim oranı
+    public string Change
+    {
+        get
+        {
+            var before = Norm.ParsePrice(C.Item.RegularPrice);
+            decimal? after = C.Set.TryGetValue("regular_price", out var v) ? Norm.ParsePrice((string?)v) : null;
+            if (before is not > 0 || after is null) return "";
+            return ((after.Value - before.Value) / before.Value * 100).ToString("+0.0;-0.0;0") + "%";
+        }
+    }
+    public string Rule => C.RuleName;
+    public string By => MatchLabel(C.MatchedBy) + (C.LinkCode != null ? " " + Loc.I["Match.NewLink"] : "");
+    public static string MatchLabel(string by) => by switch
+    {
+        "Stored link" => Loc.I["Match.Stored"],
+        "Supplier code = SKU" => Loc.I["Match.SupplierSku"],
+        "Code = SKU" => Loc.I["Match.CodeSku"],
+        "Barcode" => Loc.I["Match.Barcode"],
+        "Manual link" => Loc.I["Match.Manual"],
+        _ => by,
+    };
+    public string Holds => string.Join(" ", C.Holds.Select(h => h.Reason switch
+    {
+        HoldReason.ZeroPrice => Loc.I["Hold.ZeroPrice"],
+        HoldReason.PriceJump => Loc.F("Hold.PriceJump", Change, C.PriceBefore, C.PriceAfter),
+        HoldReason.NegativeStock => Loc.F("Hold.NegativeStock", C.Row.Stock?.ToString("0.##") ?? ""),
+        HoldReason.Duplicate => Loc.I["Hold.Duplicate"],
+        HoldReason.SaleJump => Loc.F("Hold.SaleJump", Percent(C.SaleBefore, C.SaleAfter), C.SaleBefore, C.SaleAfter),
+        HoldReason.SaleNotLower => Loc.F("Hold.SaleNotLower", C.SaleAfter, C.PriceAfter),
+        HoldReason.BadStock => Loc.F("Hold.BadStock", C.Row.Stock?.ToString("0.##") ?? ""),
+        _ => h.Text,
+    }));
+    static string Percent(string before, string after)
+    {
+        return Norm.ParsePrice(before) is > 0 and var b && Norm.ParsePrice(after) is { } a ? ((a - b) / b * 100).ToString("+0.0;-0.0;0") + "%" : "";
+    }
+    public bool IsHeld => C.IsHeld;
+    public bool HasStock => C.ChangesStock;
+    public bool HasPrice => C.ChangesPrice;
+}
+
+public sealed class FileRow : ObservableObject
+{
+    bool _ticked;
+    public FileRow(Core.Model.SourceRow r, string? note = null) { Row = r; Note = note ?? ""; WebCategory = ""; _categoryTip = ""; _draftPrice = ""; _variantText = ""; CanCreate = true; _photos = ""; _photosTip = ""; }
+    public Core.Model.SourceRow Row { get; }
+    public bool Ticked { get => _ticked; set => SetProperty(ref _ticked, value); }
+    public string Code => Row.Code;
+    public string Description => Row.Description ?? "";
+    public string SupplierCode => Row.SupplierCode ?? "";
+    public string Barcode => Row.Barcode ?? "";
+    public string Category => Row.Category ?? "";
+    public string Stock => Row.Stock?.ToString("0.##") ?? "";
+    public string Price => Row.Prices[0]?.ToString("0.000") ?? "";
+    public string Note { get; set; }
+    public string WebCategory { get; set; }
+    string _categoryTip;
+    public string CategoryTip { get => _categoryTip; set => SetProperty(ref _categoryTip, value); }
+    // Açıkken seçim değişiklikleri Edited'ı tetiklemiyor
+    internal bool Quiet { get; set; }
+    internal Action<FileRow, string>? Edited { get; set; }
+    public IReadOnlyList<CategoryOption>? Options { get; set; }
+    CategoryOption? _categoryChoice;
+    // Boşaltılamaz — null değer yok sayılır
+    public CategoryOption? CategoryChoice { get => _categoryChoice; set { if (value is not null && SetProperty(ref _categoryChoice, value) && !Quiet) Edited?.Invoke(this, "cat"); } }
+    string _draftPrice;
+    public string DraftPrice { get => _draftPrice; set { if (SetProperty(ref _draftPrice, value ?? "") && !Quiet) Edited?.Invoke(this, "price"); } }
+    string _variantText;
+    public string VariantText { get => _variantText; set => SetProperty(ref _variantText, value); }
+    public IReadOnlyList<CategoryOption>? BrandOptions { get; set; }
+    CategoryOption? _brandChoice;
+    public CategoryOption? BrandChoice { get => _brandChoice; set { if (value is not null && SetProperty(ref _brandChoice, value) && !Quiet) Edited?.Invoke(this, "brand"); } }
+    bool _brandByHand;
+    public bool BrandByHand { get => _brandByHand; set => SetProperty(ref _brandByHand, value); }
+    // Fiyat/kategori el değişikliği bayrakları
+    bool _priceByHand, _categoryByHand;
+    public bool PriceByHand { get => _priceByHand; set => SetProperty(ref _priceByHand, value); }
+    public bool CategoryByHand { get => _categoryByHand; set => SetProperty(ref _categoryByHand, value); }
+    public bool CanCreate { get; set; }
+    string _photos;
+    public string Photos { get => _photos; set => SetProperty(ref _photos, value); }
+    string _photosTip;
+    public string PhotosTip { get => _photosTip; set => SetProperty(ref _photosTip, value); }
+}
+
+/// <summary>Görsel ekle sayfasındaki bir satır</summary>
+public sealed class ImageRow(ImageFill f, string hint = "") : ObservableObject
+{
+    string _hint = hint;
+    public ImageFill F { get; } = f;
+    // Fotoğrafı hiç bulunmayanlar seçilemiyor — onlara bir şey yapılamıyor
+    public bool HasPictures => F.Sources.Count > 0;
+    public bool Selected { get => F.Selected; set { F.Selected = value && HasPictures; OnPropertyChanged(nameof(Selected)); } }
+    public string Code => F.Code;
+    public string Sku => F.Item.Sku;
+    public string Name => F.Item.Name;
+    public string Kind => F.Item.Type switch { "variation" => Loc.I["Images.KindVariant"], "variable" => Loc.I["Images.KindVariable"], _ => Loc.I["Images.KindProduct"] };
+    public string Found => HasPictures ? Loc.F("Images.FoundCount", F.Sources.Count) + "  ·  " + string.Join(", ", F.Sources.Take(3).Select(s => s.Name)) : _hint;
+    public string Tip => HasPictures ? string.Join("\n", F.Sources.Select(s => s.Location)) : _hint;
+}
+
+public sealed class WebRow(StoreItem i, string? note = null)
+{
+    public StoreItem Item { get; } = i;
+    public long Id => Item.Id;
+    public string Sku => Item.Sku;
+    public string Name => Item.Name;
+    public string Type => Item.Type;
+    public string Price => Item.RegularPrice;
+    public string Stock => Item.ManageStock ? Item.StockQuantity?.ToString() ?? "" : Item.StockStatus;
+    public string Status => Item.Status is "publish" or "draft" or "private" ? Loc.I["Products.Status." + Item.Status] : Item.Status;
+    public string Note { get; } = note ?? "";
+}
+
+public sealed class SuggestionRow(FileRow row, double score, string reason)
+{
+    double _score = score;
+    string _reason = reason;
+    public FileRow Row { get; } = row;
+    public string Code => Row.Code;
+    public string Barcode => Row.Barcode;
+    public string Description => Row.Description;
+    public string SupplierCode => Row.SupplierCode;
+    public string Why => _reason.Length == 0 ? "" : $"{_reason} ({_score:P0})";
+}

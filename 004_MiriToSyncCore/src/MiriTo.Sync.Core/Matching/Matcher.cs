@@ -1,0 +1,3 @@
+namespace MiriTo.Sync.Core.Matching;
+
+public enum MatchKind { Matched, New, Ambiguous }

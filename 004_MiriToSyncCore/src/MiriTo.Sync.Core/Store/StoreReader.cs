@@ -1,0 +1,3 @@
+using Microsoft.Data.Sqlite;
+
+namespace MiriTo.Sync.Core.Store;

@@ -1,0 +1,229 @@
+using MiriTo.Sync.Connectors;
+using MiriTo.Sync.Core;
+using MiriTo.Sync.Core.Licensing;
+using MiriTo.Sync.Core.Matching;
+using MiriTo.Sync.Core.Model;
+using MiriTo.Sync.Core.Planning;
+using MiriTo.Sync.Core.Pricing;
+using MiriTo.Sync.Core.Store;
+using MiriTo.Sync.Core.Storage;
+using MiriTo.Sync.Windows;
+using MiriTo.Sync.Windows.Licensing;
+
+/// <summary>Command-line entry point for MiriTo.Sync.</summary>
+class Program
+{
+    static int Main(string[] args) => MainAsync(args).GetAwaiter().GetResult();
+
+    static async Task<int> MainAsync(string[] args)
+    {
+        if (args.Length == 0 || args[0] is "help" or "--help" or "-h")
+        {
+            Console.WriteLine("""
+                MiriTo.Sync command line
+
+                  run      --site <url> [--file f.csv] [--columns names|positions] [--file-id <id>]
+                           [--mode preview] [--report dir] [--verbose] [--pricing]
+                             name time ALL; name time date [--time hh:mm] [--weekdays mon,tue]
+                             once unat [--minutes 10] [--shutdown] [--max-minutes n]
+                  openrow  one source row against one live product (no saving)
+                           --site <url> --row <file.csv> --code <SKU> [--columns names|positions] [--json file]
+                  watch    start the watcher for one store
+                             --site <url> --file <watched.csv> [--report dir]
+                  drop     manage the local drop outbox {pull | station sites | station remove}
+                  files    list remembered source files
+                  stores   list known WooCommerce stores
+                  store    manage stores {add|active|remove}
+                  values   store safety values for today, overall, and by month
+                  history  recent runs and their files
+                  runs     monthly summary [--year N] [--unsent] [--site <url>]
+                  discard  abandon an unfinished run: discard --site <url> --run <id>
+
+                Server connection (precedence: command line > environment > local machine)
+                  --api-url <url>    environment LEOSYNC_API_URL    else HKCU\..\LeoCore\ControllerUrl
+                  --api-token <t>    environment LEOSYNC_API_TOKEN  else the registry value below
+                                registry value ApiToken (USER scope, created by `setup`)
+                  --session <id>     environment LEOSYNC_API_SESSION_ID
+                                OR   --session-file <path>  environment LEOSYNC_ONLINE_SESSION_FILE
+                                OR   --deployment-file <path>  environment LEOSYNC_DEPLOYMENT_FILE
+                Several sites: separate the sections with a line holding ---
+                """);
+            return 0;
+        }
+        var argList = args.ToList();
+        var db = new LocalStore();
+
+        string? Arg(string name)
+        {
+            var index = argList.IndexOf(name);
+            return index < 0 || index + 1 >= argList.Count ? null : argList[index + 1];
+        }
+
+        bool Has(string name) => argList.Contains(name);
+
+        async Task<int> LicenceAsync()
+        {
+            var command = argList.ElementAtOrDefault(1);
+            if (command is "status" or null)
+            {
+                if (!LicenceService.Enforced)
+                {
+                    Console.WriteLine("Licensing is not switched on in this build: every feature is available.");
+                    return 0;
+                }
+                foreach (var s in db.Stores())
+                {
+                    var lic = LicenceService.For(db, s.SiteId);
+                    var c = lic.Claims;
+                    var state = lic.State switch
+                    {
+                        LicenceState.Valid =>
+                            $"{lic.Edition}{(lic.IsTrial ? " (trial)" : "")}, " +
+                            $"{(c is { Expires: DateTimeOffset e } ? "until " + e.ToString("yyyy-MM-dd") : "no end date")}" +
+                            $"{(c is { UpdatesUntil: DateTimeOffset u } && c.Expires is null ? ", updates until " + u.ToString("yyyy-MM-dd") : "")}" +
+                            $"{(c?.Holder is { Length: > 0 } h ? ", " + h : "")}",
+                        LicenceState.Free => "Free",
+                        _ => "no licence (Free is used by another store on this PC)"
+                    };
+                    Console.WriteLine($"{s.SiteId}  {s.SiteUrl}  {state}{(lic.Problem is { } pr ? "  [" + pr + "]" : "")}{(lic.ValidateDue ? "  (check due)" : "")}");
+                }
+                return 0;
+            }
+            if (argList.Count < 3) throw new InvalidOperationException("Give the store id (see: stores).");
+            var sid = db.Store(argList[2]) ?? throw new InvalidOperationException("Unknown store id.");
+            var r = command switch
+            {
+                "activate" => await LicenceService.ActivateAsync(db, sid,
+                    (argList.Count >= 4 && !argList[3].StartsWith("--") ? argList[3] : Prompt("Licence key: ")) is var key
+                        && !string.IsNullOrWhiteSpace(key) ? key : throw new InvalidOperationException("No licence key given."),
+                    Has("--move"), Arg("--replace")),
+                "trial" => await LicenceService.StartTrialAsync(db, sid),
+                "check" => await LicenceService.ValidateIfDueAsync(db, sid.SiteId, true),
+                "remove" => await LicenceService.RemoveAsync(db, sid.SiteId, Has("--even-offline")),
+                _ => throw new InvalidOperationException("Unknown licence command.")
+            };
+            if (r is null)
+            {
+                Console.WriteLine("This store has no licence on this PC.");
+                return 0;
+            }
+            if (r.Ok)
+            {
+                Console.WriteLine(command == "remove" ? "Licence removed from this PC."
+                                  : $"OK: {LicenceService.For(db, sid.SiteId).Edition}.");
+                return 0;
+            }
+            Console.Error.WriteLine($"{r.Status}: {r.Error}");
+            if (r.Status == "site_limit")
+                Console.Error.WriteLine($"Add --move to move the licence to this store ({r.ReassignRemaining} move(s) left in 12 months).");
+            foreach (var o in r.Sites) Console.Error.WriteLine($"  --replace {o.SiteId}   ({o.SiteHost})");
+            return 2;
+        }
+
+        if (args[0] == "licence" || args[0] == "licenses" || args[0] == "license")
+        {
+            return await LicenceAsync();
+        }
+        if (args[0] == "stores")
+        {
+            var stores = db.Stores();
+            if (stores.Count == 0) Console.WriteLine("No stores yet. Add one in the app under Connection.");
+            else foreach (var s in stores)
+                Console.WriteLine($"{(s.Active ? "*" : " ")} {s.SiteId,-12} {s.SiteUrl,-42} {s.Label}");
+            return 0;
+        }
+        if (args[0] == "values")
+        {
+            var local = new SafetyCoverage(db, Arg("--site"));
+            var today = local.WooChecked(DateTimeOffset.UtcNow);
+            Console.WriteLine("Store safety values (units threshold=0)");
+            Console.WriteLine($"Today    live products checked: {(today is { } t ? t.ToString() : "unknown")}   not checked: {local.WooUnchecked(DateTimeOffset.UtcNow)}");
+            var overall = local.Overall();
+            Console.WriteLine($"Overall  live products checked: {(overall.Checked is { } all ? all.ToString() : "unknown")}   not checked by any run: {overall.Unchecked}");
+            Console.WriteLine();
+            Console.WriteLine($"{"Month",-10}{"Planned value",16}{"Checked",14}{"Not checked",14}{"Runs",8}");
+            foreach (var m in local.Table())
+                Console.WriteLine($"{m.Year}-{m.Month:D2}  {m.Value,16:0.##}{(m.Checked is { } c ? c.ToString() : "unknown"),14}{m.Unchecked,14}{m.Runs,8}");
+            return 0;
+        }
+        if (args[0] == "history")
+        {
+            var runs = db.Runs(Arg("--site"));
+            if (runs.Count == 0) Console.WriteLine("No local runs recorded.");
+            else foreach (var r in runs)
+                Console.WriteLine($"{r.RunId[..8]}  {r.Created:u}  {r.Mode,-6} {r.Outcome,-7} {r.Workbook,-30} moved={r.Moved} changed={r.SourceChanged} failed={r.Failed} skipped={r.Skipped}");
+            return 0;
+        }
+        if (args[0] == "runs")
+        {
+            var year = Arg("--year") is { } y && int.TryParse(y, out var parsedYear) ? parsedYear : DateTimeOffset.Now.Year;
+            var monthly = db.Monthly(year, Arg("--site"));
+            Console.WriteLine($"{"Month",-12}{"Runs",6}{"Applied",9}{"Moved",7}{"Kept",6}{"DryRun",8}{"Pending",9}{"Failed",8}{"Skipped",9}{"Unsent",8}{"Value",14}{"Checked",10}{"NotChecked",13}{"Cached",9}");
+            foreach (var m in monthly.Where(m => !Has("--unsent") || m.Unsent > 0))
+                Console.WriteLine($"{year}-{m.Month:D2}     {m.Runs,6}{m.Applied,9}{m.Moved,7}{m.Unchanged,6}{m.DryRun,8}{m.Pending,9}{m.Failed,8}{m.Skipped,9}{m.Unsent,8}{m.Value,14:0.##}{m.Checked,10}{m.NotChecked,13}{m.FromCache,9}");
+            return 0;
+        }
+        if (args[0] == "watch")
+        {
+            return await WatcherCli.RunAsync(args, db);
+        }
+        if (args[0] == "drop")
+        {
+            return await DropCli.RunAsync(args, db);
+        }
+        if (args[0] == "store") { return StoreCli.Run(args, db); }
+        if (args[0] == "files")
+        {
+            var files = db.Files();
+            if (files.Count == 0) Console.WriteLine("No files remembered. Use 'analyse' or 'pick <path>'.");
+            else foreach (var f in files) Console.WriteLine($"{f.FileId}  {f.LastRows,5} rows  {f.LastPath}");
+            return 0;
+        }
+        Console.Error.WriteLine("Unknown command. Try: run, files, pick, reopen, discard.");
+        return 2;
+    }
+
+    internal static bool SafeStockMatch(PlannedChange c) => c.Set.TryGetValue("stock_quantity", out var stockValue) && stockValue is not null
+        ? Convert.ToInt32(stockValue) > 0 : c.Item.StockStatus == "instock";
+
+    /// <summary>Make text inert in spreadsheets by starting it with a text quote.</summary>
+    internal static string Text(string? value)
+    {
+        var text = value ?? "";
+        if (text.Length > 0 && text[0] is '=' or '+' or '-' or '@' or '\t' or '\r' or '\n')
+            text = "'" + text;
+        return "\"" + text.Replace("\"", "\"\"") + "\"";
+    }
+
+    static PriceRule MsrpRule(PriceFormula f, decimal v, string name, ref ProfilePrompts a) =>
+        new()
+        {
+            Name = name + a.roundText, Scope = new RuleScope { Kind = ScopeKind.Global },
+            Base = ColumnRole.Msrp, Formula = f, Value = v, Rounding = a.rounding
+        };
+
+    /// <summary>Read a line while hiding what is typed, so a secret does not go on
+    /// the record of the screen. Falls back to a visible read when input is
+    /// redirected.</summary>
+    internal static string Prompt(string question)
+    {
+        Console.Write(question);
+        if (Console.IsInputRedirected) return Console.ReadLine() ?? "";
+        var sb = new System.Text.StringBuilder();
+        while (true)
+        {
+            var key = Console.ReadKey(intercept: true);
+            if (key.Key == ConsoleKey.Enter) break;
+            if (key.Key == ConsoleKey.Backspace) { if (sb.Length > 0) sb.Length--; continue; }
+            if (!char.IsControl(key.KeyChar)) sb.Append(key.KeyChar);
+        }
+        Console.WriteLine();
+        return sb.ToString();
+    }
+
+    struct ProfilePrompts
+    {
+        public string roundText;
+        public Rounding rounding;
+    }
+}
