@@ -23,7 +23,7 @@ public static class DeviceFingerprint
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             if (key?.GetValue("MachineGuid") is string guid && guid.Length > 0) parts.Add(guid);
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException) { }
         try
         {
             using var searcher = new System.Management.ManagementObjectSearcher(

@@ -23,7 +23,7 @@ public static class Scheduler
     /// <summary>Install, replace, or remove the task for a profile. Returns true on success.</summary>
     public static (bool Ok, string Message) Apply(Profile p)
     {
-        if (p.Schedule.Mode is ScheduleMode.Manual or ScheduleMode.AppOnly)
+        if (p.Schedule.Mode is ScheduleMode.Manual or ScheduleMode.OnFileChange)
         {
             Remove(p);
             return (true, p.Schedule.Mode == ScheduleMode.Manual ? "No scheduled task." : "Watched by the tray agent while you are signed in.");
@@ -41,7 +41,7 @@ public static class Scheduler
             "/D", days,
             "/ST", p.Schedule.At,
         };
-        if (p.Schedule.Mode == ScheduleMode.Every)
+        if (p.Schedule.Mode == ScheduleMode.EveryHours)
         {
             var repeat = TimeSpan.Parse(p.Schedule.At, CultureInfo.InvariantCulture);
             var end = TimeSpan.Parse(p.Schedule.WindowEnd, CultureInfo.InvariantCulture);

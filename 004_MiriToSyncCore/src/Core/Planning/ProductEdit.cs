@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 using MiriTo.Sync.Core.Model;
-using static MiriTo.Sync.Core.Diff.Norm;
+using static MiriTo.Sync.Core.Norm;
 
 namespace MiriTo.Sync.Core.Planning;
 
@@ -202,7 +202,7 @@ public sealed class BuiltRun
     public required string ItemsHash { get; init; }
     public int ItemCount { get; init; }
     public List<RunPart> Parts { get; } = [];
-    public Dictionary<int, Sync.PlannedChange> ByOpId { get; } = [];
+    public Dictionary<int, PlannedChange> ByOpId { get; } = [];
     /// <summary>Items of the run that are a draft. Keyed with the same <c>op_id</c> as above.</summary>
-    public Dictionary<int, Sync.PlannedDraft> DraftsByOpId { get; } = [];
+    public Dictionary<int, PlannedDraft> DraftsByOpId { get; } = [];
 }

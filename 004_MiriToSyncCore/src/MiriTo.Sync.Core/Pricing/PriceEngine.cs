@@ -30,7 +30,7 @@ public sealed class PriceDecision
 public static class PriceEngine
 {
     /// <summary>True when a scope claims this item.</summary>
-    public static bool InScope(RuleScope scope, SourceRow row, StoreItem? item) => scope.Kind switch
+    public static bool InScope(RuleScope scope, SourceRow row, StoreItem? item = null) => scope.Kind switch
     {
         ScopeKind.All => true,
         ScopeKind.SourceCategory => scope.Values.Any(v => SameKey(row.Category, v)),
@@ -87,7 +87,7 @@ public static class PriceEngine
                 if (sale >= regular)
                 {
                     sale = null; // not a discount after all
-                    clearSale = rule.ExistingSale != SalePolicy.Keep;
+                    clearSale = rule.ExistingSale != SalePolicy.KeepExisting;
                 }
                 break;
         }

@@ -91,6 +91,7 @@ CREATE TABLE IF NOT EXISTS uploaded_images (site_id TEXT NOT NULL, source_sha256
     public void SaveProfile(Profile p)
     {
         p.UpdatedAt = DateTimeOffset.UtcNow;
+        if (p.CreatedAt == default) p.CreatedAt = p.UpdatedAt;
         using var c = Open();
         Exec(c, "INSERT OR REPLACE INTO profiles(id, json, updated_at) VALUES($k,$j,$u)",
             ("$k", p.Id), ("$j", JsonSerializer.Serialize(p, Json)), ("$u", p.UpdatedAt.ToString("o")));

@@ -13,10 +13,10 @@ public static class ProfileFactory
         var profile = new Profile { Id = slug + "-" + Guid.NewGuid().ToString("n")[..6], Name = name, SourceId = slug, StoreSiteId = storeSiteId, Source = new SourceSpec { Mode = SourceMode.File, Path = probe.FullPath, Sheet = probe.Sheet, HeaderRow = probe.HeaderRow } };
         for (var i = 0; i < probe.Columns.Count; i++)
         {
-            var role = i < roles.Count ? roles[i] : ColumnRole.Ignore;
-            if (role == ColumnRole.Ignore) continue;
+            var role = i < roles.Count ? roles[i] : ColumnRole.NotUsed;
+            if (role == ColumnRole.NotUsed) continue;
             profile.Columns.Add(new() { Index = probe.Columns[i].Index, Header = probe.Columns[i].Header, Role = role });
-            if (role is >= ColumnRole.Retail and <= ColumnRole.Cost) profile.PriceNames[role] = probe.Columns[i].Header;
+            if (role is >= ColumnRole.Price1 and <= ColumnRole.Price4) profile.PriceNames[role] = probe.Columns[i].Header;
         }
         profile.HeaderSignature = SourceReader.Signature(profile.Columns);
         profile.MatchKeys = [MatchKey.StoredLink];

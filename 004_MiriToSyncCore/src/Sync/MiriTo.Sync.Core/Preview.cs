@@ -16,7 +16,7 @@ public sealed class Preview
     public required Plan Plan { get; init; }
     public DateTimeOffset BuiltAt { get; init; } = DateTimeOffset.UtcNow;
     public int OrdersSubtracted { get; init; }
-    public IReadOnlyDictionary<long, int> Orders { get; init; }
+    public IReadOnlyDictionary<long, int>? Orders { get; init; }
 
     public List<ImageFill> ImageFills { get; } = [];
 

@@ -71,7 +71,7 @@ public static class LicenceService
         string? candidate = null;
         foreach (var s in db.Stores().OrderBy(s => s.PairedAt).ThenBy(s => s.SiteId, StringComparer.Ordinal))
             if (Entitlement.Evaluate(LicenceVault.Load(s.SiteId), s.SiteId, device, now, Verifier, true).State
-                != LicenceState.Unlicensed) { candidate = s.SiteId; break; }
+                != LicenceState.NotCovered) { candidate = s.SiteId; break; }
         var standing = candidate is null || candidate == siteId;
         return Entitlement.Evaluate(LicenceVault.Load(siteId), siteId, device, now, Verifier, standing);
     }
@@ -154,7 +154,7 @@ public static class LicenceService
         var silence = rec.LastCheck is { } last ? now - last : TimeSpan.MaxValue;        // no last check means never
 
         var due = force
-               || (e.State == LicenceState.Unlicensed && e.ValidateDue && silence > TimeSpan.FromHours(1))
+               || (e.State == LicenceState.Licensed && e.ValidateDue && silence > TimeSpan.FromHours(1))
                || (e.Problem == "offline_too_long" && silence > TimeSpan.FromHours(1));
         // A record already holding a final verdict is only asked about once a day.
         if (!due && e.Problem is "expired" or "trial_ended" or "over_limit" && silence > TimeSpan.FromDays(1))

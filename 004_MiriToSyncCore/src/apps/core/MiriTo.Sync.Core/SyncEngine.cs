@@ -125,7 +125,7 @@ public sealed class SyncEngine
             StockChanges = willChange.Count(c => c.ChangesStock),
             PriceChanges = willChange.Count(c => c.ChangesPrice),
             Links = willChange.Count(c => c.LinkCode is not null),
-            Drafts = RunBuilder.CountProducts(newProducts).Products,
+            Drafts = RunBuilder.CountProducts(newProducts).Total,
             Held = preview.Plan.Changes.Count(c => !c.Selected),
         };
         Db.SaveRun(local);

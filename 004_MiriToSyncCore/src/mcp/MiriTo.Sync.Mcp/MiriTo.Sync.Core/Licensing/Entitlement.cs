@@ -70,7 +70,7 @@ public sealed record Entitlement
 		Entitlement Free(string? problem, LicenceClaims? claims = null) => new()
 		{
 			State = freeAvailable
-				? LicenceState.FreeAvailable
+				? LicenceState.Free
 				: LicenceState.NotCovered,
 			Limits = Limits.Free,
 			Edition = "free",

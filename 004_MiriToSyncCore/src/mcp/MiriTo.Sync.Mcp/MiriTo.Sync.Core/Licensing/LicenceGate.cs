@@ -61,6 +61,9 @@ public sealed record LicenceBlock(string Code, int Value = 0, int Limit = 0)
 ///	nothing half-way has been done when it fires.</summary>
 public sealed class LicenceLimitException : InvalidOperationException
 {
+	public LicenceLimitException(IReadOnlyList<LicenceBlock> blocks)
+		: base(string.Join(" ", blocks.Select(b => b.English))) => Blocks = blocks;
+
 	public IReadOnlyList<LicenceBlock> Blocks { get; }
 }
 
@@ -78,10 +81,10 @@ public static class LicenceGate
 		if (act.Count > 1) return true;
 
 		var r = act[0];
-		if (r.Scope.Kind == PriceScopeKind.AllProducts
-			&& r.Target == PriceTarget.RegularPrice
+		if (r.Scope.Kind == ScopeKind.All
+			&& r.Target == PriceTarget.Regular
 			&& r.MinPrice is null
-			&& ((r.Formula is PriceFormula.SetPrice or PriceFormula.Divide && r.Value == 1m)
+			&& ((r.Formula is PriceFormula.Multiply or PriceFormula.Divide && r.Value == 1m)
 				|| (r.Formula == PriceFormula.MarginPercent && r.Value == 0m)
 				|| (r.Formula == PriceFormula.AddAmount && r.Value == 0m)))
 			return false;
@@ -140,7 +143,7 @@ public static class LicenceGate
 		if (l.MaxProductsPerRun is { } maxRun)
 		{
 			var moved = selectedList.Select(c => c.Item.Id).Distinct().Count()
-				+ RunBuilder.CountProducts(draftsList).ProductsChanged;
+				+ RunBuilder.CountProducts(draftsList).Total;
 			if (moved > maxRun)
 				blocks.Add(new(LicenceBlock.PerRun, moved, maxRun));
 		}
