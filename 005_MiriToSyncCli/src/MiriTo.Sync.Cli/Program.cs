@@ -13,7 +13,15 @@ using MiriTo.Sync.Windows.Licensing;
 /// <summary>Command-line entry point for MiriTo.Sync.</summary>
 class Program
 {
-    static int Main(string[] args) => MainAsync(args).GetAwaiter().GetResult();
+    static int Main(string[] args)
+    {
+        try { return MainAsync(args).GetAwaiter().GetResult(); }
+        catch (InvalidOperationException e)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 2;
+        }
+    }
 
     static async Task<int> MainAsync(string[] args)
     {
@@ -51,7 +59,7 @@ class Program
             return 0;
         }
         var argList = args.ToList();
-        var db = new LocalStore();
+        var db = new LocalStore(AppPaths.Database);
 
         string? Arg(string name)
         {
@@ -77,7 +85,7 @@ class Program
                     var c = lic.Claims;
                     var state = lic.State switch
                     {
-                        LicenceState.Valid =>
+                        LicenceState.Licensed =>
                             $"{lic.Edition}{(lic.IsTrial ? " (trial)" : "")}, " +
                             $"{(c is { Expires: DateTimeOffset e } ? "until " + e.ToString("yyyy-MM-dd") : "no end date")}" +
                             $"{(c is { UpdatesUntil: DateTimeOffset u } && c.Expires is null ? ", updates until " + u.ToString("yyyy-MM-dd") : "")}" +
@@ -134,7 +142,7 @@ class Program
         }
         if (args[0] == "values")
         {
-            var local = new SafetyCoverage(db, Arg("--site"));
+            var local = new SafetyCoverage(db, CliArgs.Site(db, Arg("--site")));
             var today = local.WooChecked(DateTimeOffset.UtcNow);
             Console.WriteLine("Store safety values (units threshold=0)");
             Console.WriteLine($"Today    live products checked: {(today is { } t ? t.ToString() : "unknown")}   not checked: {local.WooUnchecked(DateTimeOffset.UtcNow)}");
@@ -148,21 +156,40 @@ class Program
         }
         if (args[0] == "history")
         {
-            var runs = db.Runs(Arg("--site"));
+            var site = CliArgs.Site(db, Arg("--site"));
+            var runs = db.AllRuns().Where(r => site is null || r.SiteId == site).ToList();
             if (runs.Count == 0) Console.WriteLine("No local runs recorded.");
             else foreach (var r in runs)
-                Console.WriteLine($"{r.RunId[..8]}  {r.Created:u}  {r.Mode,-6} {r.Outcome,-7} {r.Workbook,-30} moved={r.Moved} changed={r.SourceChanged} failed={r.Failed} skipped={r.Skipped}");
+                Console.WriteLine($"{r.RunId[..8]}  {r.CreatedAt:u}  {r.Trigger,-6} {r.Status,-7} {r.SourceFile,-30} moved={r.Moved} changed={r.SourceChanged} failed={r.Failed} skipped={r.Skipped}");
             return 0;
         }
         if (args[0] == "runs")
         {
             var year = Arg("--year") is { } y && int.TryParse(y, out var parsedYear) ? parsedYear : DateTimeOffset.Now.Year;
-            var monthly = db.Monthly(year, Arg("--site"));
+            var monthly = db.Monthly(year, CliArgs.Site(db, Arg("--site")));
             Console.WriteLine($"{"Month",-12}{"Runs",6}{"Applied",9}{"Moved",7}{"Kept",6}{"DryRun",8}{"Pending",9}{"Failed",8}{"Skipped",9}{"Unsent",8}{"Value",14}{"Checked",10}{"NotChecked",13}{"Cached",9}");
             foreach (var m in monthly.Where(m => !Has("--unsent") || m.Unsent > 0))
                 Console.WriteLine($"{year}-{m.Month:D2}     {m.Runs,6}{m.Applied,9}{m.Moved,7}{m.Unchanged,6}{m.DryRun,8}{m.Pending,9}{m.Failed,8}{m.Skipped,9}{m.Unsent,8}{m.Value,14:0.##}{m.Checked,10}{m.NotChecked,13}{m.FromCache,9}");
             return 0;
         }
+        if (args[0] == "run")
+        {
+            var profiles = Arg("--profile") is { } id
+                ? [db.Profile(id) ?? throw new InvalidOperationException("Unknown profile id.")]
+                : CliArgs.Site(db, Arg("--site")) is { } site
+                    ? db.Profiles().Where(p => p.StoreSiteId == site).ToList()
+                    : throw new InvalidOperationException("Give --profile <id> or --site <url>.");
+            var failed = false;
+            foreach (var p in profiles)
+            {
+                var outcome = await UnattendedRun.ExecuteAsync(db, p, Has("--scheduled") ? "schedule" : "cli");
+                Console.WriteLine($"{p.Name}: {outcome.Status}: {outcome.Message}");
+                failed |= outcome.Status is "failed" or "stopped";
+            }
+            return failed ? 1 : 0;
+        }
+        if (args[0] == "openrow") return await OpenRowCli.RunAsync(args, db);
+        if (args[0] == "discard") return DropCli.Discard(args, db);
         if (args[0] == "watch")
         {
             return await WatcherCli.RunAsync(args, db);
@@ -195,13 +222,6 @@ class Program
         return "\"" + text.Replace("\"", "\"\"") + "\"";
     }
 
-    static PriceRule MsrpRule(PriceFormula f, decimal v, string name, ref ProfilePrompts a) =>
-        new()
-        {
-            Name = name + a.roundText, Scope = new RuleScope { Kind = ScopeKind.Global },
-            Base = ColumnRole.Msrp, Formula = f, Value = v, Rounding = a.rounding
-        };
-
     /// <summary>Read a line while hiding what is typed, so a secret does not go on
     /// the record of the screen. Falls back to a visible read when input is
     /// redirected.</summary>
@@ -219,11 +239,5 @@ class Program
         }
         Console.WriteLine();
         return sb.ToString();
-    }
-
-    struct ProfilePrompts
-    {
-        public string roundText;
-        public Rounding rounding;
     }
 }

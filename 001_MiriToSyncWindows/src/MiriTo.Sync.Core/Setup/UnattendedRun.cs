@@ -61,7 +61,7 @@ public static class UnattendedRun
             if (!profile.Schedule.AutoPublishSafeChanges)
             {
                 var note = $"Preview ready: {prepared.Plan.Changes.Count} changes to review.";
-                Log(db, profile, trigger, started, "prepared", note);
+                Log(db, profile, trigger, started, "prepared", note, prepared);
                 return new UnattendedOutcome("prepared", note, true);
             }
 
@@ -69,7 +69,7 @@ public static class UnattendedRun
             {
                 db.SetLastFileHash(profile.Id, prepared.File.Sha256);
                 var note = waiting > 0 ? $"No safe changes to publish; {waiting} items wait for review." : "Nothing to change.";
-                Log(db, profile, trigger, started, "nothing", note);
+                Log(db, profile, trigger, started, "nothing", note, prepared);
                 return new UnattendedOutcome("nothing", note, waiting > 0);
             }
 
@@ -107,8 +107,10 @@ public static class UnattendedRun
         string trigger,
         DateTimeOffset started,
         string status,
-        string note)
-        => db.SaveRun(new LocalRun
+        string note,
+        Core.Preview? preview = null)
+    {
+        var run = new LocalRun
         {
             RunId = $"local-{started.ToUnixTimeMilliseconds():x}",
             ProfileId = profile.Id,
@@ -117,5 +119,9 @@ public static class UnattendedRun
             Status = status,
             Trigger = trigger,
             Note = note,
-        });
+            SourceFile = preview?.File.FileName ?? "",
+        };
+        if (preview is not null) run.Record(preview);
+        db.SaveRun(run);
+    }
 }

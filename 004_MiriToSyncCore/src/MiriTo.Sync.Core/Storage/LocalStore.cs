@@ -121,6 +121,27 @@ CREATE TABLE IF NOT EXISTS uploaded_images (site_id TEXT NOT NULL, source_sha256
         Strings("SELECT json FROM runs WHERE profile_id=$p ORDER BY created_at DESC LIMIT $n", ("$p", profileId), ("$n", limit))
             .Select(j => JsonSerializer.Deserialize<LocalRun>(j, Json)!).ToList();
 
+    /// <summary>Every recorded run, newest first.</summary>
+    public List<LocalRun> AllRuns() =>
+        Strings("SELECT json FROM runs ORDER BY created_at DESC").Select(j => JsonSerializer.Deserialize<LocalRun>(j, Json)!).ToList();
+
+    /// <summary>The runs of one year by month, of one store or of all.</summary>
+    public List<MonthSummary> Monthly(int year, string? siteId = null) =>
+        AllRuns().Where(r => r.CreatedAt.Year == year && (siteId is null || r.SiteId == siteId))
+            .GroupBy(r => r.CreatedAt.Month).OrderBy(g => g.Key)
+            .Select(g => new MonthSummary(g.Key, g.Count(), g.Sum(r => r.Applied), g.Sum(r => r.Moved), g.Sum(r => r.Unchanged),
+                g.Count(r => r.Status == "prepared"), g.Count(r => r.Pending), g.Sum(r => r.Failed), g.Sum(r => r.Skipped),
+                g.Count(r => r.Unsent), g.Sum(r => r.Value), g.Sum(r => r.Checked ?? 0), g.Sum(r => r.NotChecked), g.Count(r => r.Cached)))
+            .ToList();
+
+    /// <summary>The source file of each profile, with the rows its last run read.</summary>
+    public List<RememberedFile> Files()
+    {
+        var runs = AllRuns();
+        return Profiles().Select(p => new RememberedFile(p.SourceId,
+            runs.FirstOrDefault(r => r.ProfileId == p.Id && r.Rows > 0)?.Rows ?? 0, p.Source.Path)).ToList();
+    }
+
     public LocalRun? Run(string runId) =>
         Strings("SELECT json FROM runs WHERE run_id=$k", ("$k", runId)).Select(j => JsonSerializer.Deserialize<LocalRun>(j, Json)!).FirstOrDefault();
 

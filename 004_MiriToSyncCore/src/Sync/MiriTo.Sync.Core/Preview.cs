@@ -17,6 +17,8 @@ public sealed class Preview
     public DateTimeOffset BuiltAt { get; init; } = DateTimeOffset.UtcNow;
     public int OrdersSubtracted { get; init; }
     public IReadOnlyDictionary<long, int>? Orders { get; init; }
+    /// <summary>The store's products came from the local cache, not from the store.</summary>
+    public bool FromCache { get; init; }
 
     public List<ImageFill> ImageFills { get; } = [];
 

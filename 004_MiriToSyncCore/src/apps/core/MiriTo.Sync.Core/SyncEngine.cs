@@ -57,6 +57,7 @@ public sealed class SyncEngine
             Profile = profile, File = file, Store = info, Catalogue = catalogue,
             Matches = matches, Plan = plan, Orders = orders,
             OrdersSubtracted = orders?.Values.Sum() ?? 0,
+            FromCache = cache is not null && freshness == Freshness.Cached,
         };
     }
 
@@ -95,6 +96,7 @@ public sealed class SyncEngine
         local.Applied = status.Applied;
         local.Skipped = status.Skipped;
         local.Failed = status.Failed;
+        local.Unchanged = status.Unchanged;
         local.Note = $"{label}: {status.Applied} applied, {status.Skipped} skipped, {status.Failed} failed";
         Db.SaveRun(local);
         return status;
@@ -127,7 +129,13 @@ public sealed class SyncEngine
             Links = willChange.Count(c => c.LinkCode is not null),
             Drafts = RunBuilder.CountProducts(newProducts).Total,
             Held = preview.Plan.Changes.Count(c => !c.Selected),
+            SourceChanged = Db.LastFileHash(preview.Profile.Id) != preview.File.Sha256,
+            Value = willChange.Sum(c => c.Set.TryGetValue("stock_quantity", out var q) && q is not null
+                && decimal.TryParse(c.PriceAfter, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var price)
+                ? Convert.ToDecimal(q, System.Globalization.CultureInfo.InvariantCulture) * price : 0m),
         };
+        local.Moved = willChange.Select(c => c.Item.Id).Distinct().Count() + local.Drafts;
+        local.Record(preview);
         Db.SaveRun(local);
 
         var status = await store.SubmitRunAsync(run, text, ct).ConfigureAwait(false);
@@ -148,6 +156,7 @@ public sealed class SyncEngine
         local.Applied = status.Applied;
         local.Skipped = status.Skipped;
         local.Failed = status.Failed;
+        local.Unchanged = status.Unchanged;
         Db.SaveRun(local);
 
         // A plain import records the file, so the next import is judged from this one.
