@@ -119,7 +119,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         try
         {
             using var store = _s.Connect();
-            _names ??= (await _s.Cache.CatalogueAsync(store, Freshness.CacheOrFetch)).ToDictionary(i => i.Id);
+            _names ??= (await _s.Cache.CatalogueAsync(store, Freshness.Cached)).ToDictionary(i => i.Id);
             int page = 1;
             while (true)
             {

@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using MiriTo.Sync.App.Services;
 using MiriTo.Sync.Core.Model;
 using MiriTo.Sync.Windows.Licensing;
-using MiriTo.Sync.Windows.Stores;
+using static MiriTo.Sync.Windows.Stores;
 
 namespace MiriTo.Sync.App.ViewModels;
 
@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnUpdateProgressChanged(string value) => OnPropertyChanged(nameof(HasUpdateProgress));
 
     public bool HasUpdate => Update != null;
-    public string UpdateText => Update == null ? "" : Loc.F("Update.Banner", Update.Version, AppVersion.Current);
+    public string UpdateText => Update == null ? "" : Loc.F("Update.Banner", Update.Version, AppVersion);
     public bool HasUpdateProgress => UpdateProgress.Length > 0;
 
     bool WorkInProgress() => FileWatchAgent.Busy
@@ -113,8 +113,8 @@ public sealed partial class MainViewModel : ObservableObject
     public string ScheduleLabel => State.Profile?.Schedule.Mode switch
     {
         ScheduleMode.Daily => $"{Loc.I["Schedule.Daily"]} {State.Profile.Schedule.At}",
-        ScheduleMode.Interval => $"{Loc.I["Schedule.Every"]} {State.Profile.Schedule.EveryHours} h",
-        ScheduleMode.Watch => Loc.I["Schedule.OnFile"],
+        ScheduleMode.EveryHours => $"{Loc.I["Schedule.Every"]} {State.Profile.Schedule.EveryHours} h",
+        ScheduleMode.OnFileChange => Loc.I["Schedule.OnFile"],
         _ => Loc.I["Schedule.Manual"],
     };
 

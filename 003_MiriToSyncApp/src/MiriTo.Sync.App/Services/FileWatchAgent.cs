@@ -55,7 +55,7 @@ public static class FileWatchAgent
         }
         Watchers.Clear();
 
-        foreach (var p in state.Db.Profiles().Where(p => p.Schedule.Mode == ScheduleMode.FileWatch && LicenceGate.CheckAutoSync(LicenceService.For(state.Db, p)) is null))
+        foreach (var p in state.Db.Profiles().Where(p => p.Schedule.Mode == ScheduleMode.OnFileChange && LicenceGate.CheckAutoSync(LicenceService.For(state.Db, p)) is null))
         {
             try
             {

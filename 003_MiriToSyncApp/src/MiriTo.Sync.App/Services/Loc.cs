@@ -52,9 +52,12 @@ public sealed class Loc : INotifyPropertyChanged
     public static string F(string key, params object?[] args) =>
         string.Format(CultureInfo.CurrentCulture, I[key], args);
 
+    /// <summary>The language a saved setting names: "ar", or "en" for anything else.</summary>
+    public static string Normalise(string? lang) => lang == "ar" ? "ar" : "en";
+
     public void SetLanguage(string lang)
     {
-        Language = lang == "ar" ? "ar" : "en";
+        Language = Normalise(lang);
         _cur = Language == "en" ? _en : LoadFile(Language);
         // New threads take this UI culture as their default.
         CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(Language == "ar" ? "ar-BH" : "en-GB");

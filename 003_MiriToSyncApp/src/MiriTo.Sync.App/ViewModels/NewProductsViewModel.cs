@@ -71,7 +71,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
         : new Rounding { Mode = RoundingMode.Nearest, Step = 0 };
 
     /// <summary>ชื่อที่ใช้ในเลเบลตัวอย่างและชื่อกฎราคา</summary>
-    private string BaseName => _s.Profile?.PriceName(ColumnRole.Price) ?? "Price";
+    private string BaseName => _s.Profile?.PriceName(ColumnRole.Price1) ?? "Price";
 
     // ───────────────────────────── โหลด/แสดง
 
@@ -83,9 +83,9 @@ public sealed partial class NewProductsViewModel : ObservableObject
         var rule = p.NewProducts.PriceRules.FirstOrDefault();
         var mode = rule is null ? DraftPriceMode.SameAsSync : rule.Formula switch
         {
-            PriceFormula.PercentAbove => DraftPriceMode.Markup,
-            PriceFormula.RatioAbove => DraftPriceMode.Divide,
-            PriceFormula.None => DraftPriceMode.None,
+            PriceFormula.MarginPercent => DraftPriceMode.Markup,
+            PriceFormula.Divide => DraftPriceMode.Divide,
+            PriceFormula.KeepWebsite => DraftPriceMode.None,
             _ => DraftPriceMode.SameAsSync,
         };
         PriceMode = PriceModes.First(o => o.Value == mode);
@@ -246,23 +246,23 @@ public sealed partial class NewProductsViewModel : ObservableObject
                 rules.PriceRules =
                 [
                     new() { Name = $"New products: {BaseName} {(div ? "÷" : "+")} {v:0.####}{(div ? "" : "%")}{round}",
-                            Scope = new() { Kind = ScopeKind.AllCategories },
-                            Base = ColumnRole.Price,
-                            Formula = div ? PriceFormula.RatioAbove : PriceFormula.PercentAbove,
+                            Scope = new() { Kind = ScopeKind.All },
+                            Base = ColumnRole.Price1,
+                            Formula = div ? PriceFormula.Divide : PriceFormula.MarginPercent,
                             Value = v, Rounding = r },
                 ];
                 break;
             case DraftPriceMode.None:
                 rules.PriceRules =
                 [
-                    new() { Name = "New products: no price", Formula = PriceFormula.None },
+                    new() { Name = "New products: no price", Formula = PriceFormula.KeepWebsite },
                 ];
                 break;
             default:
                 rules.PriceRules = [];
                 break;
         }
-        rules.SkuFrom = SkuFrom?.Value ?? SkuSource.Always;
+        rules.SkuFrom = SkuFrom?.Value ?? SkuSource.SupplierCodeThenCode;
         rules.TitleCaseNames = TitleCase;
         rules.AddParentCategories = AddParents;
         int n = 0;

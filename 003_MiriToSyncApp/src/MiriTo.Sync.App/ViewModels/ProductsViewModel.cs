@@ -98,21 +98,21 @@ public sealed partial class ProductsViewModel : ObservableObject
         ? (i.StockQuantity ?? 0) > 0 : i.StockStatus is "instock" or "onbackorder";
 
     [RelayCommand]
-    private Task LoadAsync() => LoadAsync(Freshness.Fresh);
+    private Task LoadAsync() => LoadAsync(Freshness.Refresh);
 
     /// <summary>Tab activation: refetch only when the cached data is stale.</summary>
-    public void Activated() => _ = LoadAsync(Freshness.IfStale);
+    public void Activated() => _ = LoadAsync(Freshness.Cached);
 
     private async Task LoadAsync(Freshness f)
     {
         if (_s.Profile == null) return;
-        Busy = _shownVersion < 0 || f != Freshness.IfStale;
+        Busy = _shownVersion < 0 || f != Freshness.Cached;
         Error = "";
         try
         {
             using var store = _s.Connect();
             var cache = _s.Cache;
-            var info = await cache.InfoAsync(store, f == Freshness.IfStale ? Freshness.IfStale : Freshness.Fresh);
+            var info = await cache.InfoAsync(store, f == Freshness.Cached ? Freshness.Cached : Freshness.Refresh);
             _dp = info.PriceDecimals;
             await _s.LoadListsAsync(store, f);
             CategoryOptions = CategoryOption.Build(_s.Categories);
@@ -120,7 +120,7 @@ public sealed partial class ProductsViewModel : ObservableObject
             OnPropertyChanged(nameof(HasBrands));
             var catalogue = await cache.CatalogueAsync(store, f, new Progress<(int, int)>(
                 p => { Busy = true; Status = Loc.F("Products.Loading", p.Item1, p.Item2); }));
-            if (cache.Version != _shownVersion || f != Freshness.IfStale)
+            if (cache.Version != _shownVersion || f != Freshness.Cached)
             {
                 Fill(catalogue);
                 _shownVersion = cache.Version;

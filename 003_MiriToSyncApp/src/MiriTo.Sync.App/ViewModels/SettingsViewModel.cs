@@ -144,7 +144,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             using var store = _s.Connect();
             var items = await _s.Cache.CatalogueAsync(store, Freshness.Full);
-            await _s.LoadListsAsync(store, Freshness.Missing);
+            await _s.LoadListsAsync(store, Freshness.Refresh);
             _s.Preview = null;
             ReloadNote = Loc.F("Settings.Reloaded", items.Count, DateTime.Now.ToString("t"));
         }
@@ -212,7 +212,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 parts.Add(Directory.Exists(p.Images.Folder)
                               ? Loc.F("Settings.PicturesCount", _s.Pictures(true).FileCount)
                               : Loc.I["Settings.PicturesMissingFolder"]);
-            ColumnMapping? c = p.Col(ColumnRole.Image);
+            ColumnMapping? c = p.Col(ColumnRole.ImageLink);
             parts.Add(c is null ? Loc.I["Settings.PicturesNoColumn"] : Loc.F("Settings.PicturesColumn", c.Header));
             return string.Join("  ·  ", parts);
         }
@@ -406,7 +406,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 if (MessageBox.Show(Loc.I["Licence.RemoveOffline"], "MiriTo Sync",
                         MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel) != MessageBoxResult.OK)
                     return LicenceText.Status(r);
-                r = await LicenceService.RemoveAsync(_s.Db, row.Store.SiteId, force: true);
+                r = await LicenceService.RemoveAsync(_s.Db, row.Store.SiteId, evenOffline: true);
             }
             return r.Ok || r.IsVerdict || r.IsTransient ? Loc.I["Licence.Removed"] : LicenceText.Status(r);
         });
@@ -519,7 +519,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             }
 
             _s.Db.SaveProfile(prepared);
-            if (prepared.Schedule.Mode != ScheduleMode.Off)
+            if (prepared.Schedule.Mode != ScheduleMode.Manual)
             {
                 (bool ok, string message) = Scheduler.Apply(prepared);
                 if (!ok)

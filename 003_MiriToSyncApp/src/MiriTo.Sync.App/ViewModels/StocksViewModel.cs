@@ -62,7 +62,7 @@ public sealed class ChangeRow : ObservableObject
         HoldReason.SaleJump => Loc.F("Hold.SaleJump", Percent(C.SaleBefore, C.SaleAfter), C.SaleBefore, C.SaleAfter),
         HoldReason.SaleNotLower => Loc.F("Hold.SaleNotLower", C.SaleAfter, C.PriceAfter),
         HoldReason.BadStock => Loc.F("Hold.BadStock", C.Row.Stock?.ToString("0.##") ?? ""),
-        _ => h.Text,
+        _ => h.Detail,
     }));
     static string Percent(string before, string after)
     {

@@ -1,6 +1,7 @@
 using System.CodeDom.Compiler;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -101,7 +102,7 @@ public sealed partial class WizardViewModel : ObservableObject
     [ObservableProperty] private decimal _newStep = 0.005m;
     public IReadOnlyList<Option<ColumnRole>> RoleOptions { get; }
     public IReadOnlyList<Option<ColumnRole>> PriceColumns =>
-        _p.Columns.Where(c => c.Role >= ColumnRole.CostNet0 && c.Role <= ColumnRole.PriceCustom5)
+        _p.Columns.Where(c => c.Role >= ColumnRole.Price1 && c.Role <= ColumnRole.Price4)
             .Select(c => new Option<ColumnRole>(c.Role, c.Header)).ToList();
     public IEnumerable<string>? SourceCategories =>
         _file?.Rows.Select(r => r.Category).Where(c => !string.IsNullOrWhiteSpace(c))
@@ -133,8 +134,8 @@ public sealed partial class WizardViewModel : ObservableObject
         SelectedStore = PairedStores.FirstOrDefault(x => x.SiteId == _p.StoreSiteId) ?? PairedStores.FirstOrDefault();
         ProfileName = _p.Name;
         FilePath = _p.Source.Mode == SourceMode.File ? _p.Source.Path : "";
-        FolderPath = _p.Source.Mode == SourceMode.Folder ? _p.Source.Path : "";
-        UseFolder = _p.Source.Mode == SourceMode.Folder;
+        FolderPath = _p.Source.Mode == SourceMode.NewestInFolder ? _p.Source.Path : "";
+        UseFolder = _p.Source.Mode == SourceMode.NewestInFolder;
         Pattern = _p.Source.Pattern;
         LoadRulesFromProfile();
         LoadStockAndSchedule();
@@ -200,7 +201,7 @@ public sealed partial class WizardViewModel : ObservableObject
     private async Task ProbeAsync() => await Run(async () =>
     {
         var path = UseFolder
-            ? SourceReader.ResolvePath(new SourceSpec { Mode = SourceMode.Folder, Path = FolderPath, Pattern = Pattern })
+            ? SourceReader.ResolvePath(new SourceSpec { Mode = SourceMode.NewestInFolder, Path = FolderPath, Pattern = Pattern })
             : FilePath;
         Status = Loc.I["Wizard.ReadingFile"];
         var (probe, values) = await Task.Run(() => SourceReader.Probe(path, Sheet));
@@ -225,7 +226,7 @@ public sealed partial class WizardViewModel : ObservableObject
         if (_p.Columns.Count > 0 && _p.Columns.All(c =>
                 c.Index < _probe.Columns.Count && Norm.Key(_probe.Columns[c.Index].Header) == Norm.Key(c.Header)))
         {
-            roles = _probe.Columns.Select(c => existing.TryGetValue(c.Index, out var old) ? old.Role : ColumnRole.Ignore).ToList();
+            roles = _probe.Columns.Select(c => existing.TryGetValue(c.Index, out var old) ? old.Role : ColumnRole.NotUsed).ToList();
         }
         else
         {
@@ -235,7 +236,7 @@ public sealed partial class WizardViewModel : ObservableObject
         Columns.Clear();
         foreach (var c in _probe.Columns)
         {
-            if (c.IsBlank && roles[c.Index] == ColumnRole.Ignore) continue;
+            if (c.IsBlank && roles[c.Index] == ColumnRole.NotUsed) continue;
             Columns.Add(new ColumnRow
             {
                 Index = c.Index,
@@ -250,30 +251,30 @@ public sealed partial class WizardViewModel : ObservableObject
     }
 
     public string ColumnsSummary => Columns.Count == 0 ? "" :
-        Loc.F("Wizard.ColumnsUsed", Columns.Count(c => c.Role != ColumnRole.Ignore), Columns.Count);
+        Loc.F("Wizard.ColumnsUsed", Columns.Count(c => c.Role != ColumnRole.NotUsed), Columns.Count);
 
     private string? ValidateColumns()
     {
-        if (Columns.Count(c => c.Role == ColumnRole.ItemCode) != 1)
+        if (Columns.Count(c => c.Role == ColumnRole.Code) != 1)
             return Loc.I["Wizard.NeedOneCode"];
-        var dup = Columns.Where(c => c.Role != ColumnRole.Ignore).GroupBy(c => c.Role).FirstOrDefault(g => g.Count() > 1);
+        var dup = Columns.Where(c => c.Role != ColumnRole.NotUsed).GroupBy(c => c.Role).FirstOrDefault(g => g.Count() > 1);
         if (dup is not null) return Loc.F("Wizard.DuplicateRole", Loc.I["Role." + dup.Key]);
-        if (!Columns.Any(c => c.Role is >= ColumnRole.Stock and <= ColumnRole.PriceCustom5))
+        if (!Columns.Any(c => c.Role is >= ColumnRole.Stock and <= ColumnRole.Price4))
             return Loc.I["Wizard.NeedStockOrPrice"];
         return null;
     }
 
     private void ApplyColumnsToProfile()
     {
-        _p.Columns = Columns.Where(c => c.Role != ColumnRole.Ignore)
+        _p.Columns = Columns.Where(c => c.Role != ColumnRole.NotUsed)
             .Select(c => new ColumnMapping { Index = c.Index, Header = c.Header == "(blank)" ? "" : c.Header, Role = c.Role })
             .ToList();
-        _p.PriceNames = _p.Columns.Where(c => c.Role is >= ColumnRole.CostNet0 and <= ColumnRole.PriceCustom5)
+        _p.PriceNames = _p.Columns.Where(c => c.Role is >= ColumnRole.Price1 and <= ColumnRole.Price4)
             .ToDictionary(c => c.Role, c => c.Header);
         _p.HeaderSignature = SourceReader.Signature(_p.Columns);
         _p.Source = new SourceSpec
         {
-            Mode = UseFolder ? SourceMode.Folder : SourceMode.File,
+            Mode = UseFolder ? SourceMode.NewestInFolder : SourceMode.File,
             Path = UseFolder ? FolderPath : FilePath,
             Pattern = Pattern,
             Sheet = _probe?.Sheet,
@@ -288,10 +289,10 @@ public sealed partial class WizardViewModel : ObservableObject
     private async Task TestMatchingAsync()
     {
         // code to code is always allowed.
-        _p.MatchKeys = [MatchKey.ItemCode];
-        if (KeySupplier && _p.Col(ColumnRole.Supplier) is not null) _p.MatchKeys.Add(MatchKey.Supplier);
-        if (KeyCode) _p.MatchKeys.Add(MatchKey.ShopCode);
-        if (KeyBarcode && _p.Col(ColumnRole.Barcode) is not null) _p.MatchKeys.Add(MatchKey.Barcode);
+        _p.MatchKeys = [MatchKey.StoredLink];
+        if (KeySupplier && _p.Col(ColumnRole.SupplierCode) is not null) _p.MatchKeys.Add(MatchKey.SupplierCodeToSku);
+        if (KeyCode) _p.MatchKeys.Add(MatchKey.CodeToSku);
+        if (KeyBarcode && _p.Col(ColumnRole.Barcode) is not null) _p.MatchKeys.Add(MatchKey.BarcodeToBarcode);
         if (string.IsNullOrEmpty(_p.SourceId)) _p.SourceId = ProfileFactory.Slug(ProfileName);
 
         Status = Loc.I["Review.Matching"];
@@ -300,7 +301,7 @@ public sealed partial class WizardViewModel : ObservableObject
         var byKind = _matches.Matched.GroupBy(m => m.By).Select(g => $"{g.Key}: {g.Count()}");
         MatchSummary = Loc.F("Wizard.MatchSummary",
             _matches.Matched.Count(), _file.Rows.Count, string.Join(" · ", byKind),
-            _matches.Rows.Count(r => r.Kind == MatchKind.Changes), _matches.Unlinked.Count);
+            _matches.Rows.Count(r => r.Kind == MatchKind.Ambiguous), _matches.Unlinked.Count);
         Status = "";
     }
 
@@ -332,8 +333,8 @@ public sealed partial class WizardViewModel : ObservableObject
             PriceFormula.KeepWebsite => Loc.I["Formula.KeepWebsite"],
             PriceFormula.Fixed => $"= {r.Value}",
             PriceFormula.Multiply => $"{_p.PriceName(r.Base)} × {r.Value:0.######}",
-            PriceFormula.Add => $"{_p.PriceName(r.Base)} + {r.Value}",
-            PriceFormula.AddPercent => $"{_p.PriceName(r.Base)} + {r.Value}%",
+            PriceFormula.AddAmount => $"{_p.PriceName(r.Base)} + {r.Value}",
+            PriceFormula.MarginPercent => $"{_p.PriceName(r.Base)} + {r.Value}%",
             _ => ""
         };
         var rounding = r.Rounding.Mode == RoundingMode.None
@@ -346,19 +347,19 @@ public sealed partial class WizardViewModel : ObservableObject
     private void Detect()
     {
         if (_matches is null) { Error = Loc.I["Wizard.TestMatchingFirst"]; return; }
-        var col = DetectColumn?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.CostNet0;
+        var col = DetectColumn?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.Price1;
         var result = PricingDetector.Detect(_matches.Matched, col, StoreInfo?.PriceDecimals ?? 2);
         Detected.Clear();
         foreach (var p in result.Patterns)
             Detected.Add(new DetectedRow { Pattern = p });
         DetectSummary = Loc.F("Wizard.DetectSummary",
-            result.ItemsCompared, result.Patterns.Count, result.Mixed.Count, result.Mixed.Sum(m => m.count));
+            result.ItemsCompared, result.Patterns.Count, result.Mixed.Count, result.Mixed.Sum(m => m.Diffs));
     }
 
     [RelayCommand]
     private void AcceptDetected()
     {
-        var col = DetectColumn?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.CostNet0;
+        var col = DetectColumn?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.Price1;
         foreach (var d in Detected.Where(d => d.Accept))
         {
             var rule = PricingDetector.ToRule(d.Pattern, col, _p.PriceName(col));
@@ -383,7 +384,7 @@ public sealed partial class WizardViewModel : ObservableObject
                 Kind = NewScope?.Value ?? ScopeKind.All,
                 Values = NewScopeValues.Split([',', ';', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList()
             },
-            Base = NewBase?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.CostNet0,
+            Base = NewBase?.Value ?? PriceColumns.FirstOrDefault()?.Value ?? ColumnRole.Price1,
             Formula = NewFormula?.Value ?? PriceFormula.Multiply,
             Value = value,
             Target = NewTarget?.Value ?? PriceTarget.Regular,

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Data;
@@ -94,9 +95,9 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
             || text.Contains(Search.Trim(), StringComparison.OrdinalIgnoreCase);
 
     [RelayCommand]
-    private Task LoadAsync() => LoadAsync(Freshness.Use);
+    private Task LoadAsync() => LoadAsync(Freshness.Cached);
 
-    public void Activated() => LoadAsync(Freshness.Fresh);
+    public void Activated() => LoadAsync(Freshness.Refresh);
 
     private async Task LoadAsync(Freshness f)
     {
@@ -106,7 +107,7 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
         {
             using var store = _s.Connect();
             Status = Loc.I["Store.Loading"];
-            var info = await _s.Cache.InfoAsync(store, f == Freshness.Fresh ? Freshness.Fresh : Freshness.Use);
+            var info = await _s.Cache.InfoAsync(store, f == Freshness.Refresh ? Freshness.Refresh : Freshness.Cached);
             CanMerge = info.Capabilities.Contains("merge_options");
             CanCreate = info.Capabilities.Contains("create_store_terms");
             await _s.LoadListsAsync(store, f);
@@ -262,7 +263,7 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
             _s.Cache.MarkChanged(groups.SelectMany(g => g.Drop).SelectMany(t => t.Products));
             _s.Cache.ForgetAttributes();
             _s.Preview = null; // the planner recomputes; mappings now point at the kept names
-            await LoadAsync(Freshness.Fresh);
+            await LoadAsync(Freshness.Refresh);
             SelectedAttribute = Attributes.FirstOrDefault(a => a.Attribute.Id == keepAttr)
                                 ?? SelectedAttribute;
             Status = Loc.F("Store.Merged", st.Applied, st.Skipped, st.Failed);
@@ -292,7 +293,7 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
                     case "create_brand": _s.Cache.ForgetBrands(); break;
                     default: _s.Cache.ForgetAttributes(); break;
                 }
-            await LoadAsync(Freshness.Fresh);
+            await LoadAsync(Freshness.Refresh);
             Tab = tab; // creating one stays where you were — you're working down a list
             SelectedAttribute = Attributes.FirstOrDefault(a => a.Attribute.Id == attrId)
                                 ?? SelectedAttribute;
@@ -316,9 +317,9 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
             Loc.I["Store.NewCategoryHelp"],
             Loc.I["Store.CategoryNames"],
             Loc.I["Store.Create"], multiLine: true,
-            dropdownLabel: Loc.I["Store.Parent"], dropdown: ask, initial: ask[0]);
+            choiceLabel: Loc.I["Store.Parent"], choices: ask, selected: ask[0]);
         if (a is not (var names, CategoryOption { } parent)) return;
-        var list = StoreCreate.Names(names);
+        var list = StoreCreate.Names(names, commas: false);
         await SendAsync(StoreCreate.Categories(list, parent.Id),
             Loc.F("Store.NewCategoryLabel", string.Join(", ", list)));
     }
@@ -333,7 +334,7 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
             Loc.I["Store.BrandNames"],
             Loc.I["Store.Create"], multiLine: true);
         if (a is not (var names, _)) return;
-        var list = StoreCreate.Names(names).Where(n => !_s.Brands.Any(b => b.Name.Equals(n, StringComparison.OrdinalIgnoreCase))).ToList();
+        var list = StoreCreate.Names(names, commas: false).Where(n => !_s.Brands.Any(b => b.Name.Equals(n, StringComparison.OrdinalIgnoreCase))).ToList();
         if (list.Count == 0) { Error = Loc.I["Store.BrandsExist"]; return; }
         await SendAsync(StoreCreate.Brands(list), Loc.F("Store.NewBrandLabel", string.Join(", ", list)));
     }

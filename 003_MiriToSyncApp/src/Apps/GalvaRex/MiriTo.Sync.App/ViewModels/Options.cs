@@ -1,10 +1,8 @@
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MiriTo.Sync.App.Services;
-using MiriTo.Sync.Core.Connectors;
 using MiriTo.Sync.Core.Model;
 using MiriTo.Sync.Core.Pricing;
-using MiriTo.Sync.Core.Sync;
 
 namespace MiriTo.Sync.App.ViewModels;
 
@@ -28,7 +26,7 @@ public sealed partial class ColumnRow : ObservableObject
 
     public bool LooksConfidential { get; init; }
 
-    public bool ShowCostWarning => LooksConfidential && Role != ColumnRole.Ignore;
+    public bool ShowCostWarning => LooksConfidential && Role != ColumnRole.NotUsed;
 }
 
 public sealed class RuleRow : ObservableObject

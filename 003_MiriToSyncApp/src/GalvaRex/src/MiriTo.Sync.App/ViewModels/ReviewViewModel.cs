@@ -42,7 +42,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         if (s.Preview is not null)
             Fill(s.Preview);
         else
-            _ = PrepareAsync(Freshness.UseCache);
+            _ = PrepareAsync(Freshness.Cached);
     }
 
     private bool Match(string text) =>
@@ -115,7 +115,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         }
     }
 
-    public string FilePriceName => _s.Profile?.PriceName(ColumnRole.Price) ?? Loc.I["Col.Price"];
+    public string FilePriceName => _s.Profile?.PriceName(ColumnRole.Price1) ?? Loc.I["Col.Price"];
 
     // The tab names carry their counts (CXL-75).
     public string TabChanges => $"{Loc.I["Review.Changes"]}  {Changes.Count}";
@@ -176,7 +176,7 @@ public sealed partial class ReviewViewModel : ObservableObject
     // Images column.
     public bool ShowImagesTab => _s.Preview is { StoreTakesImages: true }
         && _s.Profile is { Images.FillMissing: true } p
-        && (p.Images.Folder.Length > 0 || p.Col(ColumnRole.Images) is not null);
+        && (p.Images.Folder.Length > 0 || p.Col(ColumnRole.ImageLink) is not null);
 
     public string ImagesHelp
     {
@@ -255,14 +255,14 @@ public sealed partial class ReviewViewModel : ObservableObject
         // Pictures in a folder change while open; the only thing that finds
         // them is going back through the folder again.
         _s.Pictures(true);
-        return PrepareAsync(Freshness.Refetch);
+        return PrepareAsync(Freshness.Refresh);
     }
 
     // Shown again after a trip to Settings: use what the last preview saw,
     // never re-fetch the whole website behind the user's back (CXL-64).
     public void Activated()
     {
-        if (_s.Preview is null) _ = PrepareAsync(Freshness.UseCache);
+        if (_s.Preview is null) _ = PrepareAsync(Freshness.Cached);
         else if (!ReferenceEquals(_s.Preview, _shown)) Fill(_s.Preview);
     }
 
@@ -276,8 +276,8 @@ public sealed partial class ReviewViewModel : ObservableObject
         {
             using var store = _s.Connect();
             var p = await _s.Engine.PrepareAsync(_s.Profile, store, _s.ManualLinks,
-                new Progress<string>(m => Status = m), cache: _s.Cache, fresh: f);
-            await _s.LoadListsAsync(store, f == Freshness.Accept ? Freshness.Refetch : Freshness.UseCache);
+                new Progress<string>(m => Status = m), cache: _s.Cache, freshness: f);
+            await _s.LoadListsAsync(store, f == Freshness.Refresh ? Freshness.Refresh : Freshness.Cached);
             _s.Preview = p;
             Fill(p);
         }
@@ -301,7 +301,7 @@ public sealed partial class ReviewViewModel : ObservableObject
     {
         if (_s.Preview is not { } p || _s.Profile is not { } profile) return;
         var matches = Matcher.Match(profile, p.File.Rows,
-            products: p.Catalogue, manualLinks: _s.ManualLinks);
+            store: p.Catalogue, manualLinks: _s.ManualLinks);
         var plan = ChangePlanner.Build(profile, p.File, matches, p.Store, p.Orders);
 
         // Keep the ticks the user already made: resetting them after every
@@ -903,7 +903,7 @@ public sealed partial class ReviewViewModel : ObservableObject
             _s.Cache.MarkChanged(items.Select(i => i.Id));
             BulkNote = Loc.F("Review.WebActionDone", result.Applied, result.Skipped + result.Failed);
             var p = await _s.Engine.PrepareAsync(_s.Profile, store, _s.ManualLinks,
-                null, cache: _s.Cache, fresh: Freshness.UseCache);
+                null, cache: _s.Cache, freshness: Freshness.Cached);
             _s.Preview = p;
             Fill(p);
         }
