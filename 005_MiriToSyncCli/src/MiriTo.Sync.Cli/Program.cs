@@ -16,7 +16,7 @@ class Program
     static int Main(string[] args)
     {
         try { return MainAsync(args).GetAwaiter().GetResult(); }
-        catch (InvalidOperationException e)
+        catch (Exception e) when (e is InvalidOperationException or StoreException or ArgumentException or HttpRequestException)
         {
             Console.Error.WriteLine(e.Message);
             return 2;
