@@ -29,11 +29,7 @@ static class DropCli
                     Console.WriteLine($"{run.RunId}  the store never received it ({run.Status})");
                     continue;
                 }
-                run.Status = status.Status;
-                run.Applied = status.Applied;
-                run.Skipped = status.Skipped;
-                run.Failed = status.Failed;
-                run.Unchanged = status.Unchanged;
+                run.Finish(status);
                 db.SaveRun(run);
                 Console.WriteLine($"{run.RunId}  {run.Status}: {run.Applied} applied, {run.Skipped} skipped, {run.Failed} failed");
             }

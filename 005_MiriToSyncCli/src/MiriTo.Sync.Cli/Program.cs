@@ -61,11 +61,7 @@ class Program
         var argList = args.ToList();
         var db = new LocalStore(AppPaths.Database);
 
-        string? Arg(string name)
-        {
-            var index = argList.IndexOf(name);
-            return index < 0 || index + 1 >= argList.Count ? null : argList[index + 1];
-        }
+        string? Arg(string name) => CliArgs.Arg(args, name);
 
         bool Has(string name) => argList.Contains(name);
 

@@ -44,6 +44,16 @@ public sealed class LocalRun
     [JsonIgnore] public bool Pending => !RunId.StartsWith("local-", StringComparison.Ordinal)
         && Status is not ("sending" or "completed" or "completed_with_errors" or "failed" or "discarded");
 
+    /// <summary>What the store answered about the run.</summary>
+    public void Finish(Store.RunStatus status)
+    {
+        Status = status.Status;
+        Applied = status.Applied;
+        Skipped = status.Skipped;
+        Failed = status.Failed;
+        Unchanged = status.Unchanged;
+    }
+
     /// <summary>The figures of a run that read the file and the store.</summary>
     public void Record(Preview preview)
     {

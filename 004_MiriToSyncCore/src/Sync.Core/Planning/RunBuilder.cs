@@ -251,6 +251,10 @@ public static class RunBuilder
         return (groups.Count, groups.Sum(g => g.Count()));
     }
 
+    /// Products a run moves, as the per-run limit counts them: the items it changes and the new products.
+    public static int CountMoved(IEnumerable<PlannedChange> changes, IEnumerable<PlannedDraft> drafts) =>
+        changes.Select(c => c.Item.Id).Distinct().Count() + CountProducts(drafts).Total;
+
     public static (int Total, int Variable, int Products) CountProducts(IEnumerable<PlannedDraft> drafts)
     {
         var d = drafts.Where(d => d.Blocked == null).ToList();

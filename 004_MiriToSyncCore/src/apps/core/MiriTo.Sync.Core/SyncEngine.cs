@@ -1,3 +1,4 @@
+using System.Globalization;
 using MiriTo.Sync.Core.Import;
 using MiriTo.Sync.Core.Licensing;
 using MiriTo.Sync.Core.Matching;
@@ -92,11 +93,7 @@ public sealed class SyncEngine
             status = await store.GetRunAsync(run.RunId, "none", 1, ct).ConfigureAwait(false);
         }
 
-        local.Status = status.Status;
-        local.Applied = status.Applied;
-        local.Skipped = status.Skipped;
-        local.Failed = status.Failed;
-        local.Unchanged = status.Unchanged;
+        local.Finish(status);
         local.Note = $"{label}: {status.Applied} applied, {status.Skipped} skipped, {status.Failed} failed";
         Db.SaveRun(local);
         return status;
@@ -131,10 +128,10 @@ public sealed class SyncEngine
             Held = preview.Plan.Changes.Count(c => !c.Selected),
             SourceChanged = Db.LastFileHash(preview.Profile.Id) != preview.File.Sha256,
             Value = willChange.Sum(c => c.Set.TryGetValue("stock_quantity", out var q) && q is not null
-                && decimal.TryParse(c.PriceAfter, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var price)
-                ? Convert.ToDecimal(q, System.Globalization.CultureInfo.InvariantCulture) * price : 0m),
+                && decimal.TryParse(c.PriceAfter, NumberStyles.Number, CultureInfo.InvariantCulture, out var price)
+                ? Convert.ToDecimal(q, CultureInfo.InvariantCulture) * price : 0m),
+            Moved = RunBuilder.CountMoved(willChange, newProducts),
         };
-        local.Moved = willChange.Select(c => c.Item.Id).Distinct().Count() + local.Drafts;
         local.Record(preview);
         Db.SaveRun(local);
 
@@ -152,11 +149,7 @@ public sealed class SyncEngine
             progress?.Report(status);
         }
 
-        local.Status = status.Status;
-        local.Applied = status.Applied;
-        local.Skipped = status.Skipped;
-        local.Failed = status.Failed;
-        local.Unchanged = status.Unchanged;
+        local.Finish(status);
         Db.SaveRun(local);
 
         // A plain import records the file, so the next import is judged from this one.

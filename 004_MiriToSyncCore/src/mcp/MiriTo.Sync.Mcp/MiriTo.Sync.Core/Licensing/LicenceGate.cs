@@ -142,8 +142,7 @@ public static class LicenceGate
 
 		if (l.MaxProductsPerRun is { } maxRun)
 		{
-			var moved = selectedList.Select(c => c.Item.Id).Distinct().Count()
-				+ RunBuilder.CountProducts(draftsList).Total;
+			var moved = RunBuilder.CountMoved(selectedList, draftsList);
 			if (moved > maxRun)
 				blocks.Add(new(LicenceBlock.PerRun, moved, maxRun));
 		}
