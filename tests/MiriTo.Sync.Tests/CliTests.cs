@@ -127,6 +127,43 @@ public class CliTests(CliShop shop) : IClassFixture<CliShop>
     }
 
     [Fact]
+    public async Task Run_in_preview_mode_publishes_nothing_though_the_profile_would_and_records_a_prepared_run()
+    {
+        var home = TestHome.NewFolder();
+        var store = Paired(home);
+        WithProfile(home, store.SiteId, "TSH-M,Linen T-Shirt - M,61,24.00");
+        var before = await shop.Stock("TSH-M");
+
+        var r = Programs.Cli(home, "run", "--site", store.SiteUrl, "--mode", "preview");
+
+        Assert.Equal((0, "Acme: prepared: Preview ready: 1 changes to review."), Out(r));
+        Assert.Equal(before, await shop.Stock("TSH-M"));
+        Assert.Equal("prepared", Db(home).AllRuns().Single().Status);
+    }
+
+    [Fact]
+    public async Task Run_with_another_file_plans_from_it_and_reports_each_change_with_a_formula_made_inert()
+    {
+        var home = TestHome.NewFolder();
+        var (csv, p) = WithProfile(home, Paired(home).SiteId, "MUG-001,Classic Mug,52,12.90");
+        p.Columns.Add(new() { Index = 4, Header = "Barcode", Role = ColumnRole.Barcode });
+        p.MatchKeys.Add(MatchKey.BarcodeToBarcode);
+        Db(home).SaveProfile(p);
+        var other = Path.Combine(home, "other.csv");
+        File.WriteAllLines(other, [Header + ",Barcode", "=1+2,Tea Towel,9,5.00,8712345678906"]);
+        var reports = Path.Combine(home, "reports");
+
+        var r = Programs.Cli(home, "run", "--file-id", "acme", "--file", other, "--report", reports);
+
+        Assert.Equal(0, r.Code);
+        Assert.Equal(9, await shop.Stock("TOW-003"));
+        var report = Directory.GetFiles(reports).Single();
+        Assert.EndsWith($"Report: {report}", r.Out.Trim());
+        Assert.Contains("\"'=1+2\",103,\"TOW-003\",\"Tea Towel\",\"stock_quantity\",\"\",\"9\",\"\",\"yes\"", File.ReadAllLines(report));
+        Assert.Equal(csv, Db(home).Profile(p.Id)!.Source.Path);
+    }
+
+    [Fact]
     public void History_runs_values_and_files_show_what_a_run_recorded()
     {
         var home = TestHome.NewFolder();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MiriTo.Sync.Connectors;
 using MiriTo.Sync.Core;
 using MiriTo.Sync.Core.Licensing;
@@ -170,16 +171,22 @@ class Program
         }
         if (args[0] == "run")
         {
+            var site = CliArgs.Site(db, Arg("--site"));
+            var fileId = Arg("--file-id");
             var profiles = Arg("--profile") is { } id
                 ? [db.Profile(id) ?? throw new InvalidOperationException("Unknown profile id.")]
-                : CliArgs.Site(db, Arg("--site")) is { } site
-                    ? db.Profiles().Where(p => p.StoreSiteId == site).ToList()
-                    : throw new InvalidOperationException("Give --profile <id> or --site <url>.");
+                : site is not null || fileId is not null
+                    ? db.Profiles().Where(p => (site is null || p.StoreSiteId == site) && (fileId is null || p.SourceId == fileId)).ToList()
+                    : throw new InvalidOperationException("Give --profile <id>, --site <url> or --file-id <id>.");
+            var file = Arg("--file") is { } f ? Path.GetFullPath(f) : null;
             var failed = false;
             foreach (var p in profiles)
             {
-                var outcome = await UnattendedRun.ExecuteAsync(db, p, Has("--scheduled") ? "schedule" : "cli");
+                if (file is not null) p.Source = new SourceSpec { Mode = SourceMode.File, Path = file };
+                var outcome = await UnattendedRun.ExecuteAsync(db, p, Has("--scheduled") ? "schedule" : "cli",
+                    previewOnly: Arg("--mode") == "preview");
                 Console.WriteLine($"{p.Name}: {outcome.Status}: {outcome.Message}");
+                if (Arg("--report") is { } dir && outcome.Preview is { } planned) Console.WriteLine($"Report: {Report(dir, p, planned)}");
                 failed |= outcome.Status is "failed" or "stopped";
             }
             return failed ? 1 : 0;
@@ -204,6 +211,27 @@ class Program
         }
         Console.Error.WriteLine("Unknown command. Try: run, files, pick, reopen, discard.");
         return 2;
+    }
+
+    /// <summary>Writes what a run planned into a CSV file in <paramref name="dir"/>, a line for each field
+    /// a change sets; returns the file's path.</summary>
+    internal static string Report(string dir, Profile profile, Preview preview)
+    {
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, $"{profile.Id}-{DateTimeOffset.Now:yyyyMMdd-HHmmss}.csv");
+        var lines = new List<string> { "Code,Product id,SKU,Name,Field,Before,After,Held,In stock after" };
+        foreach (var c in preview.Plan.Changes)
+        {
+            var fields = c.Set.Select(kv => (Field: kv.Key, Before: c.Expect.GetValueOrDefault(kv.Key), After: kv.Value));
+            if (c.LinkCode is not null) fields = fields.Append(("link", c.Item.LinkFor(profile.SourceId), c.LinkCode));
+            var held = string.Join("; ", c.Holds.Select(h => $"{h.Reason}: {h.Detail}"));
+            foreach (var (field, before, after) in fields)
+                lines.Add(string.Join(",", Text(c.Row.Code), c.Item.Id, Text(c.Item.Sku), Text(c.Item.Name), Text(field),
+                    Text(Convert.ToString(before, CultureInfo.InvariantCulture)), Text(Convert.ToString(after, CultureInfo.InvariantCulture)),
+                    Text(held), Text(SafeStockMatch(c) ? "yes" : "no")));
+        }
+        File.WriteAllLines(path, lines);
+        return path;
     }
 
     internal static bool SafeStockMatch(PlannedChange c) => c.Set.TryGetValue("stock_quantity", out var stockValue) && stockValue is not null

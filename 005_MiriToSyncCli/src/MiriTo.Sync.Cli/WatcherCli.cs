@@ -11,6 +11,7 @@ static class WatcherCli
     {
         var site = CliArgs.Site(db, CliArgs.Required(args, "--site", "url"));
         var file = Path.GetFullPath(CliArgs.Required(args, "--file", "watched file"));
+        var report = CliArgs.Arg(args, "--report");
         var profile = db.Profiles().FirstOrDefault(p => p.StoreSiteId == site
                 && string.Equals(Path.GetFullPath(p.Source.Path), file, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException($"No profile of this store reads {file}.");
@@ -35,6 +36,7 @@ static class WatcherCli
             Interlocked.CompareExchange(ref changedAt, 0, at);
             var outcome = await UnattendedRun.ExecuteAsync(db, profile, "file");
             Console.WriteLine($"{DateTimeOffset.Now:HH:mm:ss}  {outcome.Status}: {outcome.Message}");
+            if (report is not null && outcome.Preview is { } planned) Console.WriteLine($"Report: {Program.Report(report, profile, planned)}");
         }
         return 0;
     }

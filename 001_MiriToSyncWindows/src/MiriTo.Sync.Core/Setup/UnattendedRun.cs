@@ -5,7 +5,7 @@ using MiriTo.Sync.Core.Store;
 namespace MiriTo.Sync.Windows;
 
 /// <summary>What an unattended attempt did, for the tray app to show.</summary>
-public sealed record UnattendedOutcome(string Status, string Message, bool NeedsAttention);
+public sealed record UnattendedOutcome(string Status, string Message, bool NeedsAttention, Core.Preview? Preview = null);
 
 /// <summary>One unattended attempt for a profile, end to end: fingerprint the file,
 /// connect, then either park the diff for review or publish what is safe and leave
@@ -13,7 +13,7 @@ public sealed record UnattendedOutcome(string Status, string Message, bool Needs
 public static class UnattendedRun
 {
     public static async Task<UnattendedOutcome> ExecuteAsync(LocalStore db, Profile profile, string trigger,
-        CancellationToken ct = default)
+        CancellationToken ct = default, bool previewOnly = false)
     {
         var started = DateTimeOffset.UtcNow;
         try
@@ -54,15 +54,15 @@ public static class UnattendedRun
             if (prepared.Plan.RunHold != null)
             {
                 Log(db, profile, trigger, started, "stopped", prepared.Plan.RunHold);
-                return new UnattendedOutcome("stopped", prepared.Plan.RunHold, true);
+                return new UnattendedOutcome("stopped", prepared.Plan.RunHold, true, prepared);
             }
 
             var waiting = prepared.Plan.Held.Count() + prepared.Plan.NewItems.Count + prepared.Plan.Ambiguous.Count;
-            if (!profile.Schedule.AutoPublishSafeChanges)
+            if (previewOnly || !profile.Schedule.AutoPublishSafeChanges)
             {
                 var note = $"Preview ready: {prepared.Plan.Changes.Count} changes to review.";
                 Log(db, profile, trigger, started, "prepared", note, prepared);
-                return new UnattendedOutcome("prepared", note, true);
+                return new UnattendedOutcome("prepared", note, true, prepared);
             }
 
             if (!prepared.Plan.ToPublish.Any())
@@ -70,7 +70,7 @@ public static class UnattendedRun
                 db.SetLastFileHash(profile.Id, prepared.File.Sha256);
                 var note = waiting > 0 ? $"No safe changes to publish; {waiting} items wait for review." : "Nothing to change.";
                 Log(db, profile, trigger, started, "nothing", note, prepared);
-                return new UnattendedOutcome("nothing", note, waiting > 0);
+                return new UnattendedOutcome("nothing", note, waiting > 0, prepared);
             }
 
             var run = await engine.PublishAsync(prepared, store, trigger, ct: ct);
@@ -79,7 +79,7 @@ public static class UnattendedRun
                         (waiting > 0 ? $"; {waiting} items wait for review" : "");
             run.Local.Note = note2;
             db.SaveRun(run.Local);
-            return new UnattendedOutcome(status.Status, note2, status.Failed > 0 || waiting > 0);
+            return new UnattendedOutcome(status.Status, note2, status.Failed > 0 || waiting > 0, prepared);
         }
         catch (Core.Licensing.LicenceLimitException held)
         {
