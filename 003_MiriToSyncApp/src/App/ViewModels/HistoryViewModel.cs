@@ -57,7 +57,7 @@ public sealed partial class HistoryViewModel : ObservableObject
                     // sofort letzter Lauf und „Seitenauswahl + letzter Lauf“ verfügbar waren (FIX_Punktliste 2.1/2.3).
                     if (r.IsFinished && _s.Db.Run(r.RunId) is { } local && local.Status != r.Status)
                     {
-                        local.Status = r.Status; local.Applied = r.Applied; local.Skipped = r.Skipped; local.Failed = r.Failed;
+                        local.Finish(r);
                         local.Note = Loc.F("History.Result", r.Applied, r.Skipped, r.Failed, r.Unchanged);
                         _s.Db.SaveRun(local);
                     }

@@ -56,7 +56,7 @@ public sealed partial class MainViewModel : ObservableObject
     public bool HasUpdateProgress => UpdateProgress.Length > 0;
 
     bool WorkInProgress() => FileWatchAgent.Busy
-        || _pages.Values.Any(p => p is PublishViewModel pv && pv.Running
+        || _pages.Values.Append(Page).Any(p => p is PublishViewModel pv && pv.Running
             || p is HistoryViewModel hv && hv.Busy
             || p is ProductsViewModel rv && rv.Busy
             || p is StoreDetailsViewModel sd && sd.Busy

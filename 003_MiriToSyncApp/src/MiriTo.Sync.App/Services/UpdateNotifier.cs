@@ -15,9 +15,14 @@ public static class UpdateNotifier
     {
         _ = Task.Run(async () =>
         {
+            UpdateInstaller.CleanUp();
             var found = await UpdateCheck.CheckIfDueAsync(db, atStart: true);
             if (found is not null && UpdateCheck.ShouldAnnounce(db, found))
-                window.Dispatcher.Invoke(() => vm.Update = found);
+                window.Dispatcher.Invoke(() =>
+                {
+                    vm.Update = found;
+                    if (!window.IsVisible) FileWatchAgent.Notify("MiriTo Sync", vm.UpdateText);
+                });
         });
     }
 

@@ -278,6 +278,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
             row.BrandIsSet = true;
         }
         _s.SaveProfile();
+        _s.Preview = null;
         Status = Loc.F("NewProducts.Saved", n);
     }
 }

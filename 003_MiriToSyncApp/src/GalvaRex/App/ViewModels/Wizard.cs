@@ -137,6 +137,13 @@ public sealed partial class WizardViewModel : ObservableObject
         FolderPath = _p.Source.Mode == SourceMode.NewestInFolder ? _p.Source.Path : "";
         UseFolder = _p.Source.Mode == SourceMode.NewestInFolder;
         Pattern = _p.Source.Pattern;
+        Sheet = _p.Source.Sheet;
+        if (!_isNew)
+        {
+            KeySupplier = _p.MatchKeys.Contains(MatchKey.SupplierCodeToSku);
+            KeyCode = _p.MatchKeys.Contains(MatchKey.CodeToSku);
+            KeyBarcode = _p.MatchKeys.Contains(MatchKey.BarcodeToBarcode);
+        }
         LoadRulesFromProfile();
         LoadStockAndSchedule();
 
@@ -437,9 +444,9 @@ public sealed partial class WizardViewModel : ObservableObject
         Buffer = _p.Stock.Buffers.FirstOrDefault(b => b.Scope.Kind == ScopeKind.All)?.Units ?? 0;
         SubtractOrders = _p.SubtractOrdersSinceExport;
         ScheduleMode = _p.Schedule.Mode;
-        At = _p.Schedule.At;
-        EveryHours = _p.Schedule.EveryHours;
-        WindowEnd = _p.Schedule.WindowEnd;
+        At = _p.Schedule.At ?? At;
+        if (_p.Schedule.EveryHours > 0) EveryHours = _p.Schedule.EveryHours;
+        WindowEnd = _p.Schedule.WindowEnd ?? WindowEnd;
         AutoPublish = _p.Schedule.AutoPublishSafeChanges;
     }
 
@@ -503,6 +510,10 @@ public sealed partial class WizardViewModel : ObservableObject
                 break;
             case 3:
                 if (string.IsNullOrWhiteSpace(ProfileName)) { Error = Loc.I["Wizard.NeedName"]; return; }
+                _p.MatchKeys = [MatchKey.StoredLink];
+                if (KeySupplier && _p.Col(ColumnRole.SupplierCode) is not null) _p.MatchKeys.Add(MatchKey.SupplierCodeToSku);
+                if (KeyCode) _p.MatchKeys.Add(MatchKey.CodeToSku);
+                if (KeyBarcode && _p.Col(ColumnRole.Barcode) is not null) _p.MatchKeys.Add(MatchKey.BarcodeToBarcode);
                 DetectColumn ??= PriceColumns.FirstOrDefault();
                 NewBase ??= PriceColumns.FirstOrDefault();
                 NewScope ??= ScopeKinds[1];

@@ -317,7 +317,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         {
             Profile = profile, File = p.File, Store = p.Store,
             Catalogue = p.Catalogue, Matches = matches, Plan = plan,
-            BuiltAt = p.BuiltAt, Orders = p.Orders, OrdersSubtracted = p.OrdersSubtracted,
+            BuiltAt = p.BuiltAt, Orders = p.Orders, OrdersSubtracted = p.OrdersSubtracted, FromCache = p.FromCache,
         };
         Fill(_s.Preview);
         foreach (var r in NewItems.Concat(Ignored).Where(r => ticked.Contains(r.Code))) r.Ticked = true;
@@ -816,7 +816,10 @@ public sealed partial class ReviewViewModel : ObservableObject
     {
         if (_s.Profile is null || rows is null) return;
         foreach (var r in rows.Cast<object>().OfType<FileRow>().ToList())
+        {
             _s.Profile.IgnoredCodes.Remove(r.Code);
+            if (_s.Preview?.Matches.Rows.FirstOrDefault(m => m.Row == r.Row)?.Item is { } item) _s.Profile.IgnoredProductIds.Remove(item.Id);
+        }
         _s.SaveProfile();
         Recompute();
     }
