@@ -8,6 +8,7 @@ using MiriTo.Sync.Core.Model;
 using MiriTo.Sync.Core.Planning;
 using MiriTo.Sync.Core.Storage;
 using MiriTo.Sync.Core.Store;
+using SkiaSharp;
 using Media = System.Windows.Media;
 
 namespace MiriTo.Sync.App.Services;
@@ -97,7 +98,7 @@ public static class ImagePrep
 
     /// <summary>
     /// Cut to the middle square when asked, no longer than the chosen edge, on white (a JPEG holds no
-    /// transparency). WPF has no WebP encoder, so every picture is written as JPEG.
+    /// transparency), then written in the profile's format: JPEG by WPF, WebP by SkiaSharp (WPF has no WebP encoder).
     /// </summary>
     private static PreparedImage Prepare(byte[] raw, string sourceSha, string name, ImageRules rules)
     {
@@ -122,13 +123,27 @@ public static class ImagePrep
         var canvas = new RenderTargetBitmap(tw, th, 96, 96, Media.PixelFormats.Pbgra32);
         canvas.Render(visual);
 
-        var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
-        encoder.Frames.Add(BitmapFrame.Create(canvas));
-        using var output = new MemoryStream();
-        encoder.Save(output);
-        byte[] data = output.ToArray();
+        byte[] data;
+        bool webp = ImageRules.NormalFormat(rules.Format) == "webp";
+        if (webp)
+        {
+            var pixels = new byte[tw * th * 4];
+            canvas.CopyPixels(pixels, tw * 4, 0);
+            using var image = SKImage.FromPixelCopy(new SKImageInfo(tw, th, SKColorType.Bgra8888, SKAlphaType.Premul), pixels, tw * 4);
+            using var encoded = image.Encode(SKEncodedImageFormat.Webp, 85);
+            data = encoded.ToArray();
+        }
+        else
+        {
+            var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
+            encoder.Frames.Add(BitmapFrame.Create(canvas));
+            using var output = new MemoryStream();
+            encoder.Save(output);
+            data = output.ToArray();
+        }
         string stem = Path.GetFileNameWithoutExtension(name);
-        return new PreparedImage(data, Sha(data), (stem.Length > 0 ? stem : sourceSha[..12]) + ".jpg", "image/jpeg", sourceSha);
+        return new PreparedImage(data, Sha(data), (stem.Length > 0 ? stem : sourceSha[..12]) + (webp ? ".webp" : ".jpg"),
+            webp ? "image/webp" : "image/jpeg", sourceSha);
     }
 
     private static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
