@@ -293,13 +293,19 @@ public sealed partial class WizardViewModel : ObservableObject
     // =========================================================================
     // step 3 - matching
     // =========================================================================
-    private async Task TestMatchingAsync()
+    /// <summary>The profile's match keys from the ticks of the matching step.</summary>
+    private void SetMatchKeys()
     {
         // code to code is always allowed.
         _p.MatchKeys = [MatchKey.StoredLink];
         if (KeySupplier && _p.Col(ColumnRole.SupplierCode) is not null) _p.MatchKeys.Add(MatchKey.SupplierCodeToSku);
         if (KeyCode) _p.MatchKeys.Add(MatchKey.CodeToSku);
         if (KeyBarcode && _p.Col(ColumnRole.Barcode) is not null) _p.MatchKeys.Add(MatchKey.BarcodeToBarcode);
+    }
+
+    private async Task TestMatchingAsync()
+    {
+        SetMatchKeys();
         if (string.IsNullOrEmpty(_p.SourceId)) _p.SourceId = ProfileFactory.Slug(ProfileName);
 
         Status = Loc.I["Review.Matching"];
@@ -510,10 +516,7 @@ public sealed partial class WizardViewModel : ObservableObject
                 break;
             case 3:
                 if (string.IsNullOrWhiteSpace(ProfileName)) { Error = Loc.I["Wizard.NeedName"]; return; }
-                _p.MatchKeys = [MatchKey.StoredLink];
-                if (KeySupplier && _p.Col(ColumnRole.SupplierCode) is not null) _p.MatchKeys.Add(MatchKey.SupplierCodeToSku);
-                if (KeyCode) _p.MatchKeys.Add(MatchKey.CodeToSku);
-                if (KeyBarcode && _p.Col(ColumnRole.Barcode) is not null) _p.MatchKeys.Add(MatchKey.BarcodeToBarcode);
+                SetMatchKeys();
                 DetectColumn ??= PriceColumns.FirstOrDefault();
                 NewBase ??= PriceColumns.FirstOrDefault();
                 NewScope ??= ScopeKinds[1];
