@@ -115,6 +115,28 @@ public class CorePlanningTests
     }
 
     [Fact]
+    public void Draft_of_a_new_variant_group_with_no_second_member_is_neither_sent_nor_counted()
+    {
+        var group = new VariantGroup { Name = "Tee", Members = [new() { Code = "N1" }] };
+        PlannedDraft[] drafts = [new() { Row = new() { Code = "N1" }, Name = "Tee S", Price = "9.99", Group = group }];
+
+        var run = RunBuilder.Build(CoreData.Profile("x.csv"), new SourceFile { FullPath = "x.csv" }, [], "run-1", drafts);
+
+        Assert.Equal(0, run.ItemCount);
+        Assert.Equal((0, 0, 0), RunBuilder.CountProducts(drafts));
+        Assert.Equal(0, RunBuilder.CountLive(drafts));
+    }
+
+    [Fact]
+    public void Variant_values_are_what_the_names_do_not_share_and_a_lone_name_keeps_its_own()
+    {
+        Assert.Equal(("Winter", "White|Yellow"), Pair(VariantNaming.Suggest(["Winter White", "Winter Yellow"])));
+        Assert.Equal(("Shampoo 250 ml", "Shampoo 250 ml"), Pair(VariantNaming.Suggest(["Shampoo 250 ml"], ["N1"])));
+
+        static (string, string) Pair((string Parent, List<string> Members) s) => (s.Parent, string.Join("|", s.Members));
+    }
+
+    [Fact]
     public void Draft_plan_names_prices_files_and_blocks_new_products()
     {
         var p = CoreData.Profile(CoreData.Csv(

@@ -66,7 +66,7 @@ public static class SourceReader
     var current = r.Name ?? sheets[0];
 
     var buffer = new List<object?[]>();
-    while (buffer.Count < 25 && r.Read())
+    while ((buffer.Count < 25 || buffer.Count <= headerRow) && r.Read())
     {
       var arr = new object?[r.FieldCount];
       for (var i = 0; i < r.FieldCount; i++) arr[i] = r.GetValue(i);

@@ -39,7 +39,7 @@ public static class ImagePlanner
         var parentIds = matches
             .Where(m => m.Item != null && m.Item.Type == "variation")
             .Select(m => m.Item!.ParentId)
-            .Where(parents.ContainsKey)
+            .Where(id => parents.ContainsKey(id) && !fills.Any(f => f.Item.Id == id))
             .Distinct();
 
         foreach (var parentId in parentIds)

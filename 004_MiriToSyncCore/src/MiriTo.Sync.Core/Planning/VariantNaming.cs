@@ -64,7 +64,7 @@ public static partial class VariantNaming
                 if (k < 0) break;
                 pos.Add(k);
             }
-            if (pos.Count == others.Count)
+            if (others.Count > 0 && pos.Count == others.Count)
             {
                 parentIdx[i] = true;
                 used[0][i] = true;

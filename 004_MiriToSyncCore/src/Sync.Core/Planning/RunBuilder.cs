@@ -238,7 +238,7 @@ public static class RunBuilder
         var d = drafts.Where(d => d.Blocked == null).ToList();
         var groups = VariantGroups(d);
         var inGroups = groups.SelectMany(g => g).ToHashSet();
-        var solo = d.Count(d => !inGroups.Contains(d) && d.Price != null);
+        var solo = d.Count(d => !inGroups.Contains(d) && d.Group == null && d.Price != null);
         var variable = groups.Count(g => !g.Key.AddsToExisting && g.All(d => d.Price != null));
         return solo + variable;
     }
@@ -261,7 +261,7 @@ public static class RunBuilder
         var groups = VariantGroups(d);
         var variants = groups.Where(g => !g.Key.AddsToExisting).ToList();
         var variations = variants.Sum(g => g.Count());
-        return (d.Count - groups.Sum(g => g.Count()) + variants.Count, variants.Count, variations);
+        return (d.Count(d => d.Group == null) + variants.Count, variants.Count, variations);
     }
 
     private static JsonObject ToJson(Dictionary<string, object?> d)

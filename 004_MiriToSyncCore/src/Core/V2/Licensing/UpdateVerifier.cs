@@ -41,7 +41,7 @@ public sealed class UpdateVerifier(IReadOnlyDictionary<string, string> trustedKe
             Notes = SignedToken.Str(root, "notes") ?? "",
             DownloadUrl = SignedToken.Str(root, "download_url"),
             Sha256 = SignedToken.Str(root, "sha256"),
-            Size = root.TryGetProperty("size", out var s) && s.TryGetInt64(out var n) ? n : null,
+            Size = root.TryGetProperty("size", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt64(out var n) ? n : null,
         };
     }
 }

@@ -111,7 +111,7 @@ public static class PricingDetector
                         // A factor of the shape 1 / (1 − m) — one of the markdown seeds above — is reported as the
                         // percentage m when that lands on a tenth of a per cent.
                         var off = 1 - 1 / f;
-                        decimal? percent = Simplicity(f) > 4 && Math.Abs(Math.Round(off * 1000) - off * 1000) < .0001m
+                        decimal? percent = Simplicity(f) > 4 && Math.Abs(Math.Round(off * 1000) - off * 1000) < .001m
                             ? Math.Round(off * 100, 2) : null;
                         bestPercent = percent;
                         best = new DetectedPattern
