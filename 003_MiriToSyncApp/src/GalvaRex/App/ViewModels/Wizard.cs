@@ -172,12 +172,16 @@ public sealed partial class WizardViewModel : ObservableObject
 
     private async Task LoadStoreAsync()
     {
-        if (SelectedStore is null) return;
+        if (SelectedStore is not { } store) return;
         Status = Loc.I["Wizard.CheckingStore"];
-        using var c = Stores.Connect(SelectedStore);
-        StoreInfo = await c.HandshakeAsync();
-        _catalogue = await c.GetCatalogueAsync(progress: new Progress<(int done, int total)>(p =>
+        using var c = Stores.Connect(store);
+        var info = await c.HandshakeAsync();
+        if (store != SelectedStore) return;    // another store was chosen meanwhile; its own load fills these
+        StoreInfo = info;
+        var catalogue = await c.GetCatalogueAsync(progress: new Progress<(int done, int total)>(p =>
             Status = Loc.F("Review.LoadingProducts", p.done, p.total)));
+        if (store != SelectedStore) return;
+        _catalogue = catalogue;
         Status = "";
         OnPropertyChanged(nameof(StoreSummary));
     }
