@@ -237,8 +237,7 @@ public static class RunBuilder
     {
         var d = drafts.Where(d => d.Blocked == null).ToList();
         var groups = VariantGroups(d);
-        var inGroups = groups.SelectMany(g => g).ToHashSet();
-        var solo = d.Count(d => !inGroups.Contains(d) && d.Group == null && d.Price != null);
+        var solo = d.Count(d => d.Group == null && d.Price != null);
         var variable = groups.Count(g => !g.Key.AddsToExisting && g.All(d => d.Price != null));
         return solo + variable;
     }
