@@ -192,6 +192,7 @@ public static class SmokeTest
         }
         var oldFolder = p.Images.Folder;
         var oldLive = p.NewProducts.CreateLive;
+        var oldFill = p.Images.FillMissing;
         VariantGroup? group = null;
         try
         {
@@ -285,6 +286,7 @@ public static class SmokeTest
         {
             p.Images.Folder = oldFolder;
             p.NewProducts.CreateLive = oldLive;
+            p.Images.FillMissing = oldFill;
             if (group is not null) p.NewProducts.Groups.Remove(group);
             s.SaveProfile();
             s.Cache.MarkStale();
