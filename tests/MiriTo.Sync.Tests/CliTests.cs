@@ -261,7 +261,7 @@ public class CliTests(CliShop shop) : IClassFixture<CliShop>
         Assert.Equal((2, $"No profile of this store reads {other}."),
             Err(Programs.Cli(home, "watch", "--site", shop.Shop.Url, "--file", other)));
 
-        using var watch = Programs.Start("005_MiriToSyncCli", "MiriToSync.Cli.dll", ["watch", "--site", shop.Shop.Url, "--file", csv], home);
+        using var watch = Programs.Start("src/MiriTo.Sync.Cli", "MiriToSync.Cli.dll", ["watch", "--site", shop.Shop.Url, "--file", csv], home);
         try
         {
             Assert.StartsWith($"Watching {csv} for Acme.", Line(watch, TimeSpan.FromSeconds(20)));

@@ -32,7 +32,7 @@ internal static class Programs
     /// <summary>Runs the command line with its data in <paramref name="home"/>.</summary>
     public static (int Code, string Out, string Err) Cli(string home, params string[] args)
     {
-        using var p = Start("005_MiriToSyncCli", "MiriToSync.Cli.dll", args, home);
+        using var p = Start("src/MiriTo.Sync.Cli", "MiriToSync.Cli.dll", args, home);
         p.StandardInput.Close();
         var output = p.StandardOutput.ReadToEndAsync();
         var error = p.StandardError.ReadToEndAsync();
