@@ -1,3 +1,0 @@
-using Microsoft.Data.Sqlite;
-
-namespace MiriTo.Sync.Core.Store;
