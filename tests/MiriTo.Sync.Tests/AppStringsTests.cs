@@ -7,7 +7,7 @@ namespace MiriTo.Sync.Tests;
 public class AppStringsTests
 {
     static Dictionary<string, string> Strings(string lang) => JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(
-        Path.Combine(Programs.Repo, "003_MiriToSyncApp", "src", "MiriTo.Sync.App", "Resources", $"Strings.{lang}.json")))!;
+        Path.Combine(Programs.Repo, "src", "MiriTo.Sync.App", "Resources", $"Strings.{lang}.json")))!;
 
     static string Placeholders(string text) => string.Join(" ", Regex.Matches(text, @"\{\d+(:[^}]*)?\}").Select(m => m.Value).Order());
 
