@@ -1,6 +1,6 @@
 namespace MiriTo.Sync.Windows;
 
-/// <summary>Where this Windows machine keeps its state. Under %LOCALAPPDATA%\LeoCore Sync.
+/// <summary>Where this Windows machine keeps its state. Under %LOCALAPPDATA%\MiriTo Sync.
 /// DPAPI-protected device keys live here too; the protection is what stops
 /// another local account reading them.</summary>
 public static class AppPaths

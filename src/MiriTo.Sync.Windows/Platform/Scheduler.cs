@@ -43,9 +43,9 @@ public static class Scheduler
         };
         if (p.Schedule.Mode == ScheduleMode.EveryHours)
         {
-            var repeat = TimeSpan.Parse(p.Schedule.At, CultureInfo.InvariantCulture);
+            var start = TimeSpan.Parse(p.Schedule.At, CultureInfo.InvariantCulture);
             var end = TimeSpan.Parse(p.Schedule.WindowEnd, CultureInfo.InvariantCulture);
-            var duration = end > repeat ? end - repeat : TimeSpan.FromHours(24) - repeat + end;
+            var duration = end > start ? end - start : TimeSpan.FromHours(24) - start + end;
             args.AddRange(new[]
             {
                 "/RI", (Math.Max(1, p.Schedule.EveryHours) * 60).ToString(),

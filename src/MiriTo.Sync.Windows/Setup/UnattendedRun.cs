@@ -33,14 +33,13 @@ public static class UnattendedRun
                 return new UnattendedOutcome("skipped", "File unchanged since the last run.", false);
             }
 
-            var loaded = db.Store(profile.StoreSiteId)
+            var conn = db.Store(profile.StoreSiteId)
                 ?? throw new InvalidOperationException("The store for this profile is not paired on this PC.");
             // Refresh the licence if it is due before checking it.
-            try { await Licensing.LicenceService.ValidateIfDueAsync(db, loaded.SiteId, ct: ct); }
+            try { await Licensing.LicenceService.ValidateIfDueAsync(db, conn.SiteId, ct: ct); }
             catch (Exception ex) when (ex is not OperationCanceledException)
             { /* The last validated state stays in force. */ }
 
-            var conn = loaded;
             if (trigger is "schedule" or "file"
                 && Core.Licensing.LicenceGate.CheckAutoSync(Licensing.LicenceService.For(db, conn.SiteId)) is { } held)
             {
@@ -75,11 +74,11 @@ public static class UnattendedRun
 
             var run = await engine.PublishAsync(prepared, store, trigger, ct: ct);
             var status = run.Status;
-            var note2 = $"{status.Applied} applied, {status.Skipped} skipped, {status.Failed} failed" +
+            var summary = $"{status.Applied} applied, {status.Skipped} skipped, {status.Failed} failed" +
                         (waiting > 0 ? $"; {waiting} items wait for review" : "");
-            run.Local.Note = note2;
+            run.Local.Note = summary;
             db.SaveRun(run.Local);
-            return new UnattendedOutcome(status.Status, note2, status.Failed > 0 || waiting > 0, prepared);
+            return new UnattendedOutcome(status.Status, summary, status.Failed > 0 || waiting > 0, prepared);
         }
         catch (Core.Licensing.LicenceLimitException held)
         {
