@@ -139,15 +139,15 @@ class Program
         }
         if (args[0] == "values")
         {
-            var local = new SafetyCoverage(db, CliArgs.Site(db, Arg("--site")));
-            var today = local.WooChecked(DateTimeOffset.UtcNow);
+            var coverage = new SafetyCoverage(db, CliArgs.Site(db, Arg("--site")));
+            var today = coverage.WooChecked(DateTimeOffset.UtcNow);
             Console.WriteLine("Store safety values (units threshold=0)");
-            Console.WriteLine($"Today    live products checked: {(today is { } t ? t.ToString() : "unknown")}   not checked: {local.WooUnchecked(DateTimeOffset.UtcNow)}");
-            var overall = local.Overall();
+            Console.WriteLine($"Today    live products checked: {(today is { } t ? t.ToString() : "unknown")}   not checked: {coverage.WooUnchecked(DateTimeOffset.UtcNow)}");
+            var overall = coverage.Overall();
             Console.WriteLine($"Overall  live products checked: {(overall.Checked is { } all ? all.ToString() : "unknown")}   not checked by any run: {overall.Unchecked}");
             Console.WriteLine();
             Console.WriteLine($"{"Month",-10}{"Planned value",16}{"Checked",14}{"Not checked",14}{"Runs",8}");
-            foreach (var m in local.Table())
+            foreach (var m in coverage.Table())
                 Console.WriteLine($"{m.Year}-{m.Month:D2}  {m.Value,16:0.##}{(m.Checked is { } c ? c.ToString() : "unknown"),14}{m.Unchecked,14}{m.Runs,8}");
             return 0;
         }
