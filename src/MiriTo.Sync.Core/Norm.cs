@@ -188,7 +188,6 @@ public static class Norm
     /// <summary>Column letter from a zero-based index: A..Z, AA, AB ...</summary>
     public static string ColumnLetter(int index)
     {
-        var letter = "";
         Span<char> buffer = stackalloc char[8]; // eight letters cover every int index
         var at = buffer.Length;
         index++;
@@ -198,7 +197,6 @@ public static class Norm
             buffer[--at] = (char)('A' + value);
             index = (index - (value + 1)) / 26;
         }
-        letter = buffer[at..].ToString();
-        return letter;
+        return buffer[at..].ToString();
     }
 }

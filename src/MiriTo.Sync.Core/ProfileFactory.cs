@@ -29,7 +29,7 @@ public static class ProfileFactory
 
     public static string Slug(string s)
     {
-        var x = Regex.Replace(Path.GetFileNameWithoutExtension(s).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
-        return x == "" ? "source" : x[..Math.Min(40, x.Length)];
+        var slug = Regex.Replace(Path.GetFileNameWithoutExtension(s).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        return slug == "" ? "source" : slug[..Math.Min(40, slug.Length)];
     }
 }

@@ -67,7 +67,7 @@ public static class Matcher
         foreach (var row in rows)
         {
             RowMatch? m = null;
-            var linkId = manualLinks is not null && manualLinks.TryGetValue(row.Code, out var id) && byId.TryGetValue(id, out var item)
+            var manual = manualLinks is not null && manualLinks.TryGetValue(row.Code, out var id) && byId.TryGetValue(id, out var item)
                 ? new RowMatch
                 {
                     Row = row,
@@ -77,7 +77,7 @@ public static class Matcher
                     NeedsLink = item.LinkFor(profile.SourceId) != row.Code,
                 }
                 : null;
-            if (linkId is not null) m = linkId;
+            if (manual is not null) m = manual;
             foreach (var key in profile.MatchKeys)
             {
                 if (m is not null) break;
@@ -173,8 +173,8 @@ public static class Matcher
                 var theirs = Tokens(i.Name);
                 if (theirs.Count > 0)
                 {
-                    var j = (double)words.Intersect(theirs).Count() / words.Union(theirs).Count();
-                    if (j >= 0.5 && j * 0.85 > score) { score = j * 0.85; reason = "Similar name"; }
+                    var jaccard = (double)words.Intersect(theirs).Count() / words.Union(theirs).Count();
+                    if (jaccard >= 0.5 && jaccard * 0.85 > score) { score = jaccard * 0.85; reason = "Similar name"; }
                 }
             }
             if (score >= 0.5) scored.Add(new Suggestion { Item = i, Score = score, Reason = reason });

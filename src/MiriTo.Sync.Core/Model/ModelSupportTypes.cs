@@ -16,7 +16,7 @@ public sealed class SourceSpec
     public string Pattern { get; set; } = "*.xlsx";
     public string? Sheet { get; set; }          // null: the first sheet with data
     public int? HeaderRow { get; set; }     // null: the sheet's header row, found
-                                            // where adequacy §18.3 says (row 1, for every existing profile)
+                                            // (row 1, for every existing profile)
 }
 
 public sealed class ScheduleSpec
@@ -26,11 +26,11 @@ public sealed class ScheduleSpec
     public int EveryHours { get; set; }
     public string? WindowEnd { get; set; }      // HH:mm, for Window
     public List<DayOfWeek> Days { get; set; } = [];
-    public bool AutoPublishSafeChanges { get; set; } // adequacy §15.3; false today
+    public bool AutoPublishSafeChanges { get; set; } // false today
 }
 
 /// <summary>A supplier. The non-source fields are the place for per-product and
-/// per-supplier things that don't fit the price rules (§14.8, 2026-07-16);
+/// per-supplier things that don't fit the price rules;
 /// nothing reads them yet.</summary>
 public sealed class Profile
 {

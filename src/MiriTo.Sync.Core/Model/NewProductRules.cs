@@ -11,12 +11,12 @@ namespace MiriTo.Sync.Core.Model;
 /// </summary>
 public sealed class NewProductRules
 {
-    /// <summary>Which column mapping to use and draft pricing for new products
-    /// (§14.1, §14.2). <b>When this is off every option below is dark</b>:
+    /// <summary>Which column mapping to use and draft pricing for new products.
+    /// <b>When this is off every option below is dark</b>:
     /// existing products keep syncing, and nothing here reaches a draft.</summary>
     public bool CreateLive { get; set; }
 
-    /// <summary>"displays in the next filled year" (2026-07-16): from the
+    /// <summary>"displays in the next filled year": from the
     /// supplier's full codes, since a brand can publish more than one prefix
     /// (a prefix band was wrong: BEST PROFESSIONAL published 265 between 25 and
     /// 26). Refused before end of year.</summary>
@@ -25,21 +25,21 @@ public sealed class NewProductRules
     /// <summary>Export names are stored lowercase; title-casing at create time
     /// reads properly in the store. A store needing exact names turns it off.
     /// Named-only: words arrive title-cased and brand initialisms judge a word
-    /// by its own initials ("DHA or DMAE", 2026-07-16).</summary>
+    /// by its own initials ("DHA or DMAE").</summary>
     public bool TitleCaseNames { get; set; } = true;
 
     /// <summary>Every drafted product is added under each rooted parent of its
     /// chosen categories, so the store's tree filters show child-only items.
-    /// Draft-only: the live write doesn't have these yet (adequacy §3.6).</summary>
+    /// Draft-only: the live write doesn't have these yet.</summary>
     public bool AddParentCategories { get; set; } = true;
 
     /// <summary>Ordered pricing rules for new products, evaluated the same way
     /// as LINE price rules (first match per variable field, priority order).
     /// Empty: new products go out at their file price. Existing products are
-    /// never repriced by these, and no store-page reading applies (§14.6).</summary>
+    /// never repriced by these, and no store-page reading applies.</summary>
     public List<PriceRule> PriceRules { get; set; } = [];
 
-    /// <summary>Supplier category display name -> store category ids (§14.5).
+    /// <summary>Supplier category display name -> store category ids.
     /// A name several ids share is an open question, queued not guessed.</summary>
     [System.Text.Json.Serialization.JsonObjectCreationHandling(
         System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
@@ -52,32 +52,32 @@ public sealed class NewProductRules
     public Dictionary<string, List<long>> BrandMap { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Variant families the operator has grouped (§14.3).</summary>
+    /// <summary>Variant families the operator has grouped.</summary>
     public List<VariantGroup> Groups { get; set; } = [];
 
     /// <summary>Per-item draft overrides. Empty price: file price, ×10. Null
     /// category/brand: the names being mapped. Never used for live writes.
     /// Stored as settable objects so the planner can create or edit an item in
-    /// place: an indexer's <c>get</c> demands it already exist (2026-07-16).</summary>
+    /// place: an indexer's <c>get</c> demands it already exist.</summary>
     [System.Text.Json.Serialization.JsonObjectCreationHandling(
         System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, DraftOverride> Items { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Image rules for new-product creation (adequacy §22). The operator
+/// <summary>Image rules for new-product creation. The operator
 /// supplies a flat folder of normal-orientation photos; creation size-checks
 /// each against <see cref="OutputKey"/>'s target and uploads it, to a rooted
-/// category or brand only. Variants never get images (§22.3): they show their
+/// category or brand only. Variants never get images: they show their
 /// parent's. <see cref="Size"/> and <see cref="Square"/> are saved but not
-/// applied (§22.6): the source network has one working image path, and a photo
+/// applied: the source network has one working image path, and a photo
 /// at another size is routed rather than bent toward it.</summary>
 public sealed class ImageRules
 {
     public string Folder { get; set; } = "";
 
-    /// <summary>Replaced rather than deleted: <c>POST</c> DELETE isn't routed
-    /// (2026-07-16), so a new image is added and the set's other images are
+    /// <summary>Replaced rather than deleted: <c>POST</c> DELETE isn't routed,
+    /// so a new image is added and the set's other images are
     /// then removed through <c>POST products/images/delete</c>.</summary>
     public bool FillMissing { get; set; } = true;
 
@@ -87,13 +87,13 @@ public sealed class ImageRules
     public int Size { get; set; } = 800;
     public bool Square { get; set; } = true;
 
-    /// <summary>The export serves 600, 800, 1000, 1200, or 1600 px (fields.md
-    /// §7.2.1): 800 and 1000 wherever the image shows, 1200 in the full-size
+    /// <summary>The export serves 600, 800, 1000, 1200, or 1600 px:
+    /// 800 and 1000 wherever the image shows, 1200 in the full-size
     /// pane, 600 on thumbnails. Anything else the store resizes.</summary>
     public static readonly int[] Sizes = [600, 800, 1000, 1200, 1600];
 
     /// <summary>Memory and resizing reduce a settings change to "anything
-    /// memorised against the old choice is stale" (adequacy §22.5), and jpg /
+    /// memorised against the old choice is stale", and jpg /
     /// jpeg are one choice: typed "JPEG" over a saved "jpg" changed nothing.</summary>
     public static string NormalFormat(string? format)
     {
@@ -109,7 +109,7 @@ public sealed class ImageRules
         FormattableString.Invariant($"{NormalFormat(Format)}|{NormalSize(Size)}|{(Square ? "square" : "fit")}");
 
     /// <summary>Rewrites the settings to the normal ones; true when it did, so
-    /// the caller can warn once that stored picks are gone (adequacy §22.5).</summary>
+    /// the caller can warn once that stored picks are gone.</summary>
     public bool Normalise()
     {
         var f = NormalFormat(Format);
@@ -121,7 +121,7 @@ public sealed class ImageRules
     }
 }
 
-/// <summary>An operator-made variant family (§14.3): the supplier gives each
+/// <summary>An operator-made variant family: the supplier gives each
 /// size its own product, so "256 ML COULE TERELAY" and "256 ML CREME..."
 /// become one listing with a parent and variant options. The CLI's flat
 /// mapping has no such concept.</summary>
@@ -135,16 +135,16 @@ public sealed class VariantGroup
     /// of the value as that product's own existing variant value; 0 to create
     /// a new parent instead (the default, since blending an existing variant
     /// into a new parent changes its URL and removes it from anywhere links
-    /// into it, adequacy §3.3). <see cref="ParentValue"/> decides the shape:
+    /// into it). <see cref="ParentValue"/> decides the shape:
     /// non-empty converts the product's single variant into this parent;
     /// empty extends an existing parent. The store writes have no
-    /// batch_operations shape (§4.5) and ship via the one-shot harness.</summary>
+    /// batch_operations shape and ship via the one-shot harness.</summary>
     public long ParentId { get; set; }
     public string ParentValue { get; set; } = "";
 
     /// <summary>The variant attribute's id, from the store's attribute list: the
-    /// existing-parent writes need it, and a group's catalogue match stores it
-    /// (adequacy §21.3). 0 when the operator's group hasn't been matched yet.</summary>
+    /// existing-parent writes need it, and a group's catalogue match stores it.
+    /// 0 when the operator's group hasn't been matched yet.</summary>
     public long AttributeId { get; set; }
 
     [JsonIgnore] public bool AddsToExisting => ParentId > 0;
@@ -160,7 +160,7 @@ public sealed class VariantMember
 /// <summary>A per-group draft override. Variant members have no codes in the
 /// source (SKUs come from the supplier's preview pages), and their names
 /// reduce to different option values than their group name, so draft payloads
-/// and phase-two grouping keys are looked up by group overrides rather than
+/// and grouping keys are looked up by group overrides rather than
 /// per member. Live syncs use the source-derived mapping, unchanged.</summary>
 public sealed class DraftOverride
 {

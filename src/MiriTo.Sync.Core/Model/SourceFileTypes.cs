@@ -8,7 +8,7 @@ public sealed class SourceRow
     public decimal?[] Prices { get; init; } = new decimal?[4]; // P1 at index 0
     public decimal? Stock { get; init; }
     public string? Barcode { get; init; }
-    public string? SupplierCode { get; init; }              // col E (fields.md §7)
+    public string? SupplierCode { get; init; }              // col E
     public string? Category { get; init; }                  // supplier's
     public string? Brand { get; init; }                     // supplier's
     public string? Unit { get; init; }                      // col O, display only

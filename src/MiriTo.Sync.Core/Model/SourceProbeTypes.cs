@@ -8,7 +8,7 @@ public sealed class ColumnInfo
     public List<string> Samples { get; init; } = [];
     public ColumnRole Suggested { get; init; }
     public bool LooksConfidential { get; init; }            // stock / reserved / qty
-    public bool IsBlank { get; init; }                      // padding past the last named column (fields.md §2.3)
+    public bool IsBlank { get; init; }                      // padding past the last named column
 }
 
 public sealed class WorkbookProbe

@@ -84,9 +84,9 @@ public static class DraftPlanner
             if (raw < 0 && profile.Stock.ClampNegativeToZero) raw = 0;
             raw -= profile.Stock.Buffers.Where(b => PriceEngine.InScope(b.Scope, row))
                 .Select(b => b.Units).DefaultIfEmpty(0).Max();
-            var stockD = Math.Floor(raw);
-            var stock = stockD > int.MaxValue ? 0 : (int)Math.Max(0, stockD);
-            if (stockD > int.MaxValue && blocked == null)
+            var whole = Math.Floor(raw);
+            var stock = whole > int.MaxValue ? 0 : (int)Math.Max(0, whole);
+            if (whole > int.MaxValue && blocked == null)
                 blocked = "The stock in the file is more than the website can hold.";
 
             var decision = PriceEngine.Decide(profile.NewProducts.PriceRules.Count > 0
@@ -113,9 +113,9 @@ public static class DraftPlanner
                 cats = [.. mapped];
                 catFrom = "map";
             }
-            else if (catName.Length > 0 && suggestions.TryGetValue(catName, out var s))
+            else if (catName.Length > 0 && suggestions.TryGetValue(catName, out var suggested))
             {
-                cats = [.. s.CategoryIds];
+                cats = [.. suggested.CategoryIds];
                 catFrom = "suggested";
             }
             else
@@ -129,15 +129,15 @@ public static class DraftPlanner
                 brands = [.. ib];
                 brandFrom = "item";
             }
-            else if (brandName.Length > 0 && profile.NewProducts.BrandMap.TryGetValue(brandName, out var mapped2))
+            else if (brandName.Length > 0 && profile.NewProducts.BrandMap.TryGetValue(brandName, out var brandMapped))
             {
-                brands = [.. mapped2];
+                brands = [.. brandMapped];
                 brandFrom = "map";
             }
             else if (brandName.Length > 0 && brandSuggestions != null
-                   && brandSuggestions.TryGetValue(brandName, out var s2))
+                   && brandSuggestions.TryGetValue(brandName, out var brandSuggested))
             {
-                brands = [.. s2.CategoryIds];
+                brands = [.. brandSuggested.CategoryIds];
                 brandFrom = "suggested";
             }
 

@@ -44,8 +44,8 @@ public static class ProductEdit
             else
             {
                 var amount = ParsePrice(sale) ?? throw new ArgumentException($"\"{sale}\" is not a price.");
-                var pPrice = ParsePrice((string?)set["regular_price"] ?? p.RegularPrice);
-                if (amount <= 0 || (pPrice is not null && amount >= pPrice))
+                var regularPrice = ParsePrice((string?)set["regular_price"] ?? p.RegularPrice);
+                if (amount <= 0 || (regularPrice is not null && amount >= regularPrice))
                     throw new ArgumentException("The sale price must be more than 0 and lower than the regular price.");
                 set["sale_price"] = Price(amount, dp);
             }

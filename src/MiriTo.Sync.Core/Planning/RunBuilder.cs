@@ -21,12 +21,12 @@ public static class RunBuilder
         runId ??= NewRunId();
         var items = new List<JsonObject>();
         var changes = new Dictionary<int, PlannedChange>();
-        var builder = new Dictionary<int, PlannedDraft>();
+        var draftsByOpId = new Dictionary<int, PlannedDraft>();
         var opId = 0;
         foreach (var c in selected)
         {
             opId++;
-            var set = new JsonObject
+            var op = new JsonObject
             {
                 ["op_id"] = opId,
                 ["op"] = c.Set.Count == 0 ? "link" : "update",
@@ -36,10 +36,10 @@ public static class RunBuilder
             };
             if (c.LinkCode != null)
             {
-                set["link"] = new JsonObject { ["source_id"] = profile.SourceId, ["code"] = c.LinkCode };
-                ((JsonObject)set["expect"]!)["_link"] = c.Item.LinkFor(profile.SourceId);
+                op["link"] = new JsonObject { ["source_id"] = profile.SourceId, ["code"] = c.LinkCode };
+                ((JsonObject)op["expect"]!)["_link"] = c.Item.LinkFor(profile.SourceId);
             }
-            items.Add(set);
+            items.Add(op);
             changes[opId] = c;
         }
 
@@ -53,7 +53,7 @@ public static class RunBuilder
         foreach (var d in ready.Where(d => !inGroups.Contains(d) && d.Group == null))
         {
             opId++;
-            var attrs = Imgs(d.Row.Code);
+            var imageIds = Imgs(d.Row.Code);
             var set = new JsonObject
             {
                 ["name"] = d.Name,
@@ -68,9 +68,9 @@ public static class RunBuilder
                 set["category_ids"] = new JsonArray((from id in d.CategoryIds select (JsonNode?)JsonValue.Create(id)).ToArray());
             if (d.BrandIds.Count > 0)
                 set["brand_ids"] = new JsonArray((from id in d.BrandIds select (JsonNode?)JsonValue.Create(id)).ToArray());
-            if (attrs.Count > 0) set["image_id"] = attrs[0];
-            if (attrs.Count > 1)
-                set["gallery_ids"] = Arr(attrs.Skip(1).Take(20));
+            if (imageIds.Count > 0) set["image_id"] = imageIds[0];
+            if (imageIds.Count > 1)
+                set["gallery_ids"] = Arr(imageIds.Skip(1).Take(20));
 
             items.Add(new JsonObject
             {
@@ -79,7 +79,7 @@ public static class RunBuilder
                 ["set"] = set,
                 ["link"] = new JsonObject { ["source_id"] = profile.SourceId, ["code"] = d.Row.Code }
             });
-            builder[opId] = d;
+            draftsByOpId[opId] = d;
         }
 
         foreach (var g in groups)
@@ -89,7 +89,7 @@ public static class RunBuilder
             var variations = new JsonArray();
             foreach (var d in g.OrderBy(d => order.FindIndex(c => c.Equals(d.Row.Code, StringComparison.OrdinalIgnoreCase))))
             {
-                var attrs = Imgs(d.Row.Code);
+                var imageIds = Imgs(d.Row.Code);
                 var v = new JsonObject
                 {
                     ["code"] = d.Row.Code,
@@ -100,7 +100,7 @@ public static class RunBuilder
                 if (d.Sku.Length > 0) v["sku"] = d.Sku;
                 if (d.Price != null) v["regular_price"] = d.Price;
                 if (d.Barcode.Length > 0) v["barcode"] = d.Barcode;
-                if (attrs is { Count: > 0 }) v["image_id"] = attrs[0];
+                if (imageIds is { Count: > 0 }) v["image_id"] = imageIds[0];
                 variations.Add(v);
             }
 
@@ -122,7 +122,7 @@ public static class RunBuilder
                     ["set"] = set,
                     ["link"] = new JsonObject { ["source_id"] = profile.SourceId }
                 });
-                builder[opId] = g.First();
+                draftsByOpId[opId] = g.First();
                 continue;
             }
 
@@ -153,7 +153,7 @@ public static class RunBuilder
                 ["set"] = group,
                 ["link"] = new JsonObject { ["source_id"] = profile.SourceId }
             });
-            builder[opId] = g.First();
+            draftsByOpId[opId] = g.First();
         }
 
         foreach (var (item, ids) in images?.Fills ?? new List<(StoreItem, List<long>)>())
@@ -186,7 +186,7 @@ public static class RunBuilder
         };
         var run = Pack(profile, runId, items, sourceFile);
         foreach (var (k, v) in changes) run.ByOpId[k] = v;
-        foreach (var (k, v) in builder) run.DraftsByOpId[k] = v;
+        foreach (var (k, v) in draftsByOpId) run.DraftsByOpId[k] = v;
         return run;
     }
 
@@ -195,8 +195,8 @@ public static class RunBuilder
 
     private static BuiltRun Pack(Profile profile, string runId, List<JsonObject> items, JsonObject sourceFile)
     {
-        var copyArr = new JsonArray(items.Select(i => (JsonNode?)i.DeepClone()).ToArray());
-        var itemsHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(copyArr.ToJsonString()))).ToLowerInvariant();
+        var allItems = new JsonArray(items.Select(i => (JsonNode?)i.DeepClone()).ToArray());
+        var itemsHash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(allItems.ToJsonString()))).ToLowerInvariant();
 
         var run = new BuiltRun { RunId = runId, ItemsHash = itemsHash, ItemCount = items.Count };
         var chunks = items.Chunk(ItemsPerPart).ToList();
@@ -235,9 +235,9 @@ public static class RunBuilder
     /// products whose drafts are all priced.
     public static int CountLive(IEnumerable<PlannedDraft> drafts)
     {
-        var d = drafts.Where(d => d.Blocked == null).ToList();
-        var groups = VariantGroups(d);
-        var solo = d.Count(d => d.Group == null && d.Price != null);
+        var ready = drafts.Where(d => d.Blocked == null).ToList();
+        var groups = VariantGroups(ready);
+        var solo = ready.Count(d => d.Group == null && d.Price != null);
         var variable = groups.Count(g => !g.Key.AddsToExisting && g.All(d => d.Price != null));
         return solo + variable;
     }
@@ -256,11 +256,11 @@ public static class RunBuilder
 
     public static (int Total, int Variable, int Products) CountProducts(IEnumerable<PlannedDraft> drafts)
     {
-        var d = drafts.Where(d => d.Blocked == null).ToList();
-        var groups = VariantGroups(d);
+        var ready = drafts.Where(d => d.Blocked == null).ToList();
+        var groups = VariantGroups(ready);
         var variants = groups.Where(g => !g.Key.AddsToExisting).ToList();
         var variations = variants.Sum(g => g.Count());
-        return (d.Count(d => d.Group == null) + variants.Count, variants.Count, variations);
+        return (ready.Count(d => d.Group == null) + variants.Count, variants.Count, variations);
     }
 
     private static JsonObject ToJson(Dictionary<string, object?> d)

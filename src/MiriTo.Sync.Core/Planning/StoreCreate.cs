@@ -4,8 +4,8 @@ using MiriTo.Sync.Core.Model;
 namespace MiriTo.Sync.Core.Planning;
 
 /// <summary>
-/// Metadata the new-product file must set up before the products arrive (§14.7
-/// step 5), so slivers don't full-match and attach stock to a phantom product.
+/// Metadata the new-product file must set up before the products arrive,
+/// so slivers don't full-match and attach stock to a phantom product.
 /// </summary>
 public static class StoreCreate
 {
@@ -20,7 +20,7 @@ public static class StoreCreate
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-    /// <summary>Categories nest under Whole Store, the root (§14.5). Even a
+    /// <summary>Categories nest under Whole Store, the root. Even a
     /// flat list has to land somewhere, and Whole Store is always right.</summary>
     public static List<JsonObject> Categories(IEnumerable<string> names, long parentId) =>
         names.Select((n, i) => new JsonObject

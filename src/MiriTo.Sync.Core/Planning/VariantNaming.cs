@@ -23,7 +23,7 @@ public static partial class VariantNaming
 
     /// <summary>Units that stay with their quantity: "250" + "ml" is one value,
     /// though "Biolage R.A.W. Decalcifying Shampoo 1L" keeps its name intact
-    /// (§2.1, 2026-07-16).</summary>
+    /// (2026-07-16).</summary>
     private static readonly HashSet<string> Units = new(StringComparer.OrdinalIgnoreCase)
     {
         "L", "LT", "LTR", "LTRS", "LITRE", "LITRES", "LITER", "LITERS", "ML",
@@ -45,7 +45,7 @@ public static partial class VariantNaming
         // value as an option and can't use a parent (`Catalogue.StandaloneValues`).
         if (toks.Count == 0) return ("", []);
 
-        var parentIdx = new bool[toks[0].Count];
+        var inParent = new bool[toks[0].Count];
         var others = toks.Skip(1).Select(t => t.Select(x => x.ToUpperInvariant()).ToList()).ToList();
         var used = toks.Select(t => new bool[t.Count]).ToList();
 
@@ -66,7 +66,7 @@ public static partial class VariantNaming
             }
             if (others.Count > 0 && pos.Count == others.Count)
             {
-                parentIdx[i] = true;
+                inParent[i] = true;
                 used[0][i] = true;
                 for (int t = 0; t < pos.Count; t++) used[t + 1][pos[t]] = true;
             }
@@ -98,7 +98,7 @@ public static partial class VariantNaming
         bool keepQuantity = false;
         for (int i = 0; i < toks[0].Count; i++)
         {
-            if (!parentIdx[i]) continue;
+            if (!inParent[i]) continue;
             // Once per difference, not once per value (the DHA
             // "1.5oz" / "3oz" names both reduce to "3", which doubled and
             // stayed blank on the second).

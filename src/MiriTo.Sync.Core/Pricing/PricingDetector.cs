@@ -44,7 +44,7 @@ public static class PricingDetector
 
         var result = new DetectionResult { ItemsCompared = pairs.Count };
 
-        // Per category, the ratio the most others lie within half a per mille of. A category where too few items
+        // Per category, the ratio the most others lie within half a per cent of. A category where too few items
         // agree on it is reported as mixed; otherwise its factor is the median of the agreeing ratios.
         var cats = new List<(string Cat, decimal Factor, List<Pair> Items)>();
         foreach (var g in pairs.GroupBy(p => p.Cat, StringComparer.OrdinalIgnoreCase))
@@ -90,8 +90,8 @@ public static class PricingDetector
             }
             for (var m = .01m; m <= .6m; m += .0005m)
             {
-                var step = 1 / (1 - m);
-                if (Math.Abs(step - factor) <= factor * .006m) seeds.Add(Math.Round(step, 6));
+                var markdownFactor = 1 / (1 - m);
+                if (Math.Abs(markdownFactor - factor) <= factor * .006m) seeds.Add(Math.Round(markdownFactor, 6));
             }
             DetectedPattern? best = null;
             decimal? bestPercent = null;

@@ -17,12 +17,12 @@ public sealed class LocalStore
         Converters = { new JsonStringEnumConverter() },
     };
 
-    private readonly string _cs;
+    private readonly string _connectionString;
 
     public LocalStore(string dbPath)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
-        _cs = new SqliteConnectionStringBuilder { DataSource = dbPath, Mode = SqliteOpenMode.ReadWriteCreate, Cache = SqliteCacheMode.Shared }.ToString();
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = dbPath, Mode = SqliteOpenMode.ReadWriteCreate, Cache = SqliteCacheMode.Shared }.ToString();
         using (var c = Open())
         {
             Exec(c, """
@@ -40,7 +40,7 @@ CREATE TABLE IF NOT EXISTS uploaded_images (site_id TEXT NOT NULL, source_sha256
 
     private SqliteConnection Open()
     {
-        var c = new SqliteConnection(_cs);
+        var c = new SqliteConnection(_connectionString);
         c.Open();
         return c;
     }

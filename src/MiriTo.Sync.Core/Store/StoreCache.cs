@@ -36,8 +36,8 @@ public sealed class StoreCache(string siteId)
     private bool _stale;                 // forces a catalogue request on the next CatalogueAsync call
     private DateTimeOffset? _infoAt, _categoriesAt, _attributesAt, _brandsAt;
 
-    /// <summary>(num, is delta) of the previous catalogue request — for the UI status.</summary>
-    public (int num, bool isDelta) LastDownload { get; private set; }
+    /// <summary>(count, is delta) of the previous catalogue request — for the UI status.</summary>
+    public (int count, bool isDelta) LastDownload { get; private set; }
 
     bool Expired(DateTimeOffset? at) => at is null || (AutoRefresh is { } r && DateTimeOffset.UtcNow - at.Value > r);
 
@@ -117,8 +117,8 @@ public sealed class StoreCache(string siteId)
                     var missing = dirty.Where(id => !changed.Items.Any(i => i.Id == id)).ToList();
                     if (missing.Count > 0 && CanDelta)
                     {
-                        var prices = await store.GetCatalogueDeltaAsync(null, missing, null, ct).ConfigureAwait(false);
-                        n += Merge(prices);
+                        var byId = await store.GetCatalogueDeltaAsync(null, missing, null, ct).ConfigureAwait(false);
+                        n += Merge(byId);
                     }
 
                     if (changed.ServerTime > 0) _since = changed.ServerTime;
