@@ -17,7 +17,7 @@ public partial class App : Application
         base.OnStartup(e);
         DispatcherUnhandledException += OnUnhandled;
         var db = new LocalStore(AppPaths.Database);
-        ThemeManager.Apply(db.Get("theme") ?? "oxblood",
+        ThemeManager.Apply(db.Get("theme") ?? ThemeManager.DefaultKey,
             Enum.TryParse<ThemeMode>(db.Get("theme_mode"), out var m) ? m : default);
         Loc.I.SetLanguage(db.Get("language") ?? "en");
 

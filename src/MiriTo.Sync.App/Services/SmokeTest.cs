@@ -24,7 +24,7 @@ public static class SmokeTest
         PresentationTraceSources.DataBindingSource.Listeners.Add(listener);
         PresentationTraceSources.DataBindingSource.Switch.Level = SourceLevels.Error;
 
-        Task asf(string name, int waitMs = 1500, Window? target = null)
+        Task Shot(string name, int waitMs = 1500, Window? target = null)
         {
             return Snap(w, outDir, name, waitMs, target);
         }
@@ -35,20 +35,20 @@ public static class SmokeTest
 
             vm.Go("review");
             for (int i = 0; i < 240 && (vm.Page as ReviewViewModel)?.Busy == true; i++) await Task.Delay(500);
-            await asf("1-review");
+            await Shot("1-review");
 
             if (vm.Page is ReviewViewModel rv)
             {
                 rv.Tab = 2;  // Not matched
-                await asf("2-review-notmatched", 500);
+                await Shot("2-review-notmatched", 500);
                 rv.Tab = 5;  // Warnings
-                await asf("3-review-warnings", 500);
+                await Shot("3-review-warnings", 500);
                 rv.Tab = 1;  // New products
                 foreach (var n in rv.NewItems.Where(x => x.WebCategory.Length > 0).Take(3)) n.Ticked = true;
-                await asf("2b-review-new", 500);
+                await Shot("2b-review-new", 500);
                 // The same list with the zero-stock filter on.
                 rv.HideZeroStock = true;
-                await asf("2d-review-new-instock", 500);
+                await Shot("2d-review-new-instock", 500);
                 rv.HideZeroStock = false;
                 // Grouped picks open the variant editor: two ticked rows, each with a size value.
                 var vs = rv.NewItems.Where(x => x.Ticked).Take(2).Select((x, n) => new VariantsDialog.Line
@@ -57,82 +57,82 @@ public static class SmokeTest
                 {
                     var vd = VariantsDialog.ForSelfTest(vm.State.Attributes, vs);
                     vd.Show();
-                    await asf("2c-variants-dialog", 800, vd);
+                    await Shot("2c-variants-dialog", 800, vd);
                     vd.Close();
                 }
                 // The add-to modal with one ticked row: first a variable product picked,
                 // then a simple one.
                 var vl = rv.NewItems.Where(x => x.Ticked).Take(1).Select(x => new VariantsDialog.Line
                     { Code = x.Code, Description = x.Description, Value = "9 L" }).ToList();
-                if (vl.Count == 1 && vm.State.Preview is { } avp)
+                if (vl.Count == 1 && vm.State.Preview is { } preview)
                 {
-                    var add = AddToProductDialog.ForSelfTest(avp.Catalogue, vm.State.Attributes, vl, "");
+                    var add = AddToProductDialog.ForSelfTest(preview.Catalogue, vm.State.Attributes, vl, "");
                     add.Show();
                     add.ProductsGrid.SelectedItem = add.ProductsGrid.Items.Cast<AddToProductDialog.ProductRow>()
                         .FirstOrDefault(x => x.Item.Type == "variable");
-                    await asf("2e-addto-dialog", 800, add);
+                    await Shot("2e-addto-dialog", 800, add);
                     add.ProductsGrid.SelectedItem = add.ProductsGrid.Items.Cast<AddToProductDialog.ProductRow>()
                         .FirstOrDefault(x => x.Item.Type == "simple");
-                    await asf("2f-addto-convert", 500, add);
+                    await Shot("2f-addto-convert", 500, add);
                     add.Close();
                 }
                 rv.Tab = 3;  // Not in store
-                await asf("2g-review-orphans", 500);
+                await Shot("2g-review-orphans", 500);
                 rv.Tab = 1;
                 rv.ContinueToPublishCommand.Execute(null);
             }
             else vm.Go("publish");
-            await asf("4-publish", 500);
+            await Shot("4-publish", 500);
 
             vm.Go("history");
-            await asf("5-history", 4000);   // the store probe + run list load after the page opens
+            await Shot("5-history", 4000);   // the store probe + run list load after the page opens
 
             vm.Go("newproducts");
-            await asf("5b-new-products", 4000);  // same probe-on-load shape as History
+            await Shot("5b-new-products", 4000);  // same probe-on-load shape as History
 
             vm.Go("products");
             for (int i = 0; i < 240 && (vm.Page as ProductsViewModel)?.Busy != false; i++) await Task.Delay(500);
             // The walk picks a row that can be synced.
             if (vm.Page is ProductsViewModel sp)
                 sp.Selected = sp.RowsView.Cast<ProductRow>().FirstOrDefault(x => x.Item.IsSyncable);
-            await asf("5f-products", 800);
+            await Shot("5f-products", 800);
 
             vm.Go("store");
-            await asf("5c-store-categories", 5000);   // live store fetch
+            await Shot("5c-store-categories", 5000);   // live store fetch
             if (vm.Page is StoreDetailsViewModel sd)
             {
-                sd.Tab = 1; await asf("5d-store-attributes", 500);
-                sd.Tab = 2; await asf("5e-store-variants", 500);
-                sd.Tab = 3; await asf("5g-store-brands", 500);
+                sd.Tab = 1; await Shot("5d-store-attributes", 500);
+                sd.Tab = 2; await Shot("5e-store-variants", 500);
+                sd.Tab = 3; await Shot("5g-store-brands", 500);
             }
 
             vm.Go("setup");
-            await asf("6-setup-store", 6000);   // store test + store pickers
+            await Shot("6-setup-store", 6000);   // store test + store pickers
             if (vm.Page is WizardViewModel wz)
             {
                 await wz.NextCommand.ExecuteAsync(null);
-                await asf("7-setup-file", 3000);        // template reader
+                await Shot("7-setup-file", 3000);        // template reader
                 await wz.NextCommand.ExecuteAsync(null);
-                await asf("8-setup-columns", 500);
+                await Shot("8-setup-columns", 500);
                 await wz.NextCommand.ExecuteAsync(null);
-                await asf("9-setup-matching", 4000);    // distinct SKU/barcode load
+                await Shot("9-setup-matching", 4000);    // distinct SKU/barcode load
                 await wz.NextCommand.ExecuteAsync(null);
                 wz.DetectCommand.Execute(null);
-                await asf("10-setup-pricing", 1000);
+                await Shot("10-setup-pricing", 1000);
                 await wz.NextCommand.ExecuteAsync(null);
-                await asf("11-setup-stock", 500);
+                await Shot("11-setup-stock", 500);
             }
 
             vm.Go("settings");
-            await asf("12-settings", 500);
+            await Shot("12-settings", 500);
 
             // Collapse mode: pinned off, hover pretends the pointer is on the rail.
             bool wasPinned = vm.SidebarPinned;
             vm.SidebarPinned = false;
             vm.Go("review");
-            await asf("15-sidebar-unpinned", 800);
+            await Shot("15-sidebar-unpinned", 800);
             vm.SidebarHover = true;
-            await asf("16-sidebar-hover", 500);
+            await Shot("16-sidebar-hover", 500);
             vm.SidebarHover = false;
             vm.SidebarPinned = wasPinned;
             vm.Go("settings");
@@ -140,7 +140,7 @@ public static class SmokeTest
             // Real local publish with images. Opt-in: MIRITO_SYNC_SMOKE_PUBLISH=local,
             // and only against a store on this machine.
             if (Environment.GetEnvironmentVariable("MIRITO_SYNC_SMOKE_PUBLISH") == "local")
-                await LocalPublishAsync(vm, outDir, log, asf);
+                await LocalPublishAsync(vm, outDir, log, Shot);
 
             // Dark theme for the Arabic shots; the default theme is restored afterwards.
             ThemeManager.Apply("midnight", ThemeMode.Dark);
@@ -149,10 +149,10 @@ public static class SmokeTest
             Loc.I.SetLanguage("ar");
             vm.Go("review");
             for (int i = 0; i < 240 && (vm.Page as ReviewViewModel)?.Busy == true; i++) await Task.Delay(500);
-            await asf("13-review-ar-dark-midnight");
+            await Shot("13-review-ar-dark-midnight");
             vm.Go("settings");
-            await asf("14-settings-ar-dark", 500);
-            ThemeManager.Apply("oxblood", ThemeMode.Light);
+            await Shot("14-settings-ar-dark", 500);
+            ThemeManager.Apply(ThemeManager.DefaultKey, ThemeMode.Light);
             Loc.I.SetLanguage("en");
         }
         catch (Exception ex)
@@ -234,7 +234,7 @@ public static class SmokeTest
             await r.RefreshAsync();
             r.Tab = 6;  // Upload images
             await shot("17-review-images", 800, null);
-            foreach (var ri in r.ImageFills.Where(x => bare is not null && x.F.Item.Id == bare.Item.Id))
+            foreach (var ri in r.ImageFills.Where(x => bare is not null && x.Fill.Item.Id == bare.Item.Id))
                 ri.Selected = true;  // the image row of the matched item without an image
             r.Tab = 1;  // New products: tick the rows themselves
             foreach (var f in r.NewItems.Where(x => x.Code == newRows[0].Code || x.Code == newRows[1].Code))

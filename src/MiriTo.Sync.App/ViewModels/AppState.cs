@@ -93,9 +93,9 @@ public sealed partial class AppState : ObservableObject
         StoreCache c = Cache;
         try { var list = await c.CategoriesAsync(store, f); Categories = list; CategoryNames = list.GroupBy(x => x.Id).ToDictionary(g => g.Key, g => g.First().Name); }
         catch (StoreException) { }
-        try { var list = await c.AttributesAsync(store, f); Attributes = list; }
+        try { Attributes = await c.AttributesAsync(store, f); }
         catch (StoreException) { }
-        try { var list = await c.BrandsAsync(store, f); Brands = list.Brands; }
+        try { Brands = (await c.BrandsAsync(store, f)).Brands; }
         catch (StoreException) { }
     }
 

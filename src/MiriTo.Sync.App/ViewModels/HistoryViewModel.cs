@@ -44,8 +44,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             {
                 using var store = _s.Connect();
                 var remote = await store.ListRunsAsync(1);
-                // Rückgängig-Aufträge je Originalauftrag holen: zeigt den Status der Rücknahme
-                // (/supersync Prüfung 2026-07-11 #12).
+                // Rückgängig-Aufträge je Originalauftrag holen: zeigt den Status der Rücknahme.
                 var undos = remote.Runs
                     .Where(r => r.Type == "undo" && r.UndoOf != null && r.Status != "failed")
                     .GroupBy(r => r.UndoOf!).ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.CreatedAt).First());
@@ -54,7 +53,7 @@ public sealed partial class HistoryViewModel : ObservableObject
                     var undo = undos.GetValueOrDefault(r.RunId);
                     onStore.Add(r.RunId);
                     // Lokalen Status nachziehen, falls der Lauf in der App gestartet wurde, damit für ihn bereits
-                    // sofort letzter Lauf und „Seitenauswahl + letzter Lauf“ verfügbar waren (FIX_Punktliste 2.1/2.3).
+                    // sofort letzter Lauf und „Seitenauswahl + letzter Lauf“ verfügbar waren.
                     if (r.IsFinished && _s.Db.Run(r.RunId) is { } local && local.Status != r.Status)
                     {
                         local.Finish(r);
@@ -74,9 +73,9 @@ public sealed partial class HistoryViewModel : ObservableObject
                         Status = r.Status.Replace('_', ' ') + (undo?.Status is "completed" ? " · " + Loc.I["History.Undone"]
                             : undo?.Status is "completed_with_errors" ? " · " + Loc.I["History.UndonePartly"]
                             : undo is null ? "" : " · " + Loc.I["History.Undoing"]),
-                        // /supersync Prüfung 2026-05-23 #1: Undo ist eine Self-Diff-Rückführung — auch bei „Mit Fehlern
+                        // Undo ist eine Self-Diff-Rückführung — auch bei „Mit Fehlern
                         // abgeschlossen" sinnvoll (Retry/Teilrücknahme), sobald noch etwas angewendet wurde. Ohne
-                        // laufende Rücknahme oder vom Server akzeptiertes Ursprungs-Undo (#12).
+                        // laufende Rücknahme oder vom Server akzeptiertes Ursprungs-Undo.
                         CanUndo = r.Status is "completed" or "completed_with_errors" && r.Applied > 0
                                   && (undo is null || undo.Status == "completed_with_errors"),
                         UndoRetry = undo?.Status == "completed_with_errors",
@@ -87,7 +86,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             catch (Exception ex) { Error = ex.Message; }
 
             // Lauf ohne Eintrag am Laden (lokaler Prototypenlauf, manuell von hier gestartet): aus der lokalen
-            // DB nachreichen (FIX_Punktliste 2.1).
+            // DB nachreichen.
             foreach (var l in _s.Db.Runs(_s.Profile.Id, 200).Where(l => !onStore.Contains(l.RunId)))
                 list.Add(new RunRow
                 {
@@ -160,10 +159,10 @@ public sealed partial class HistoryViewModel : ObservableObject
         return list.Distinct().Where(k => k is not ("live" or "_link_from"))
             .Select(k => (
                 k switch { "_link" => Loc.I["Field.link"], _ => Loc.I["Field." + k] },
-                V(before, k), V(after ?? set, k)))
+                ValueText(before, k), ValueText(after ?? set, k)))
             .ToList();
 
-        static string V(JsonElement? o, string k) => o?.TryGetProperty(k, out var x) == true
+        static string ValueText(JsonElement? o, string k) => o?.TryGetProperty(k, out var x) == true
             ? x.ValueKind switch { JsonValueKind.Null => "—", JsonValueKind.True => "yes", JsonValueKind.False => "no", _ => x.ToString() }
             : "";
     }

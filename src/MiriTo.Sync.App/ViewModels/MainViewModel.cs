@@ -58,7 +58,7 @@ public sealed partial class MainViewModel : ObservableObject
     bool WorkInProgress() => FileWatchAgent.Busy
         || _pages.Values.Append(Page).Any(p => p is PublishViewModel pv && pv.Running
             || p is HistoryViewModel hv && hv.Busy
-            || p is ProductsViewModel rv && rv.Busy
+            || p is ProductsViewModel prv && prv.Busy
             || p is StoreDetailsViewModel sd && sd.Busy
             || p is NewProductsViewModel np && np.Busy);
 

@@ -23,7 +23,7 @@ namespace MiriTo.Sync.App.ViewModels;
 public sealed partial class ProductsViewModel : ObservableObject
 {
     private readonly AppState _s;
-    private int _dp = 3;
+    private int _priceDecimals = 3;
 
     public ProductsViewModel(AppState s)
     {
@@ -113,7 +113,7 @@ public sealed partial class ProductsViewModel : ObservableObject
             using var store = _s.Connect();
             var cache = _s.Cache;
             var info = await cache.InfoAsync(store, f == Freshness.Cached ? Freshness.Cached : Freshness.Refresh);
-            _dp = info.PriceDecimals;
+            _priceDecimals = info.PriceDecimals;
             await _s.LoadListsAsync(store, f);
             CategoryOptions = CategoryOption.Build(_s.Categories);
             BrandOptions = _s.BrandOptions();
@@ -144,8 +144,8 @@ public sealed partial class ProductsViewModel : ObservableObject
         var keep = Selected?.Id;
         _inStock = catalogue.Where(i => i.IsSyncable && HasStock(i))
             .Select(i => i.Id).ToHashSet();
-        foreach (var v in catalogue.Where(i => i.Type == "variation" && _inStock.Contains(i.Id))
-                     .Select(i => i.ParentId).ToList()) _inStock.Add(v);
+        foreach (var parentId in catalogue.Where(i => i.Type == "variation" && _inStock.Contains(i.Id))
+                     .Select(i => i.ParentId).ToList()) _inStock.Add(parentId);
         foreach (var i in catalogue.Where(i => !i.IsSyncable && i.Type != "variable" && HasStock(i)))
             _inStock.Add(i.Id);
         Rows.Clear();
@@ -234,14 +234,14 @@ public sealed partial class ProductsViewModel : ObservableObject
         {
             if (!int.TryParse(EditStock.Trim(),
                     System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var q))
+                    System.Globalization.CultureInfo.InvariantCulture, out var quantity))
             { Error = Loc.F("Products.BadStock", EditStock); return; }
-            changes.StockQuantity = q;
+            changes.StockQuantity = quantity;
         }
-        JsonObject? obj;
-        try { obj = ProductEdit.Item(item, changes, _dp); }
+        JsonObject? batchItem;
+        try { batchItem = ProductEdit.Item(item, changes, _priceDecimals); }
         catch (ArgumentException e) { Error = e.Message; return; }
-        if (obj == null) { EditNote = Loc.I["Products.NothingChanged"]; return; }
+        if (batchItem == null) { EditNote = Loc.I["Products.NothingChanged"]; return; }
         if (ProductEdit.DropsSale(item, changes)
             && MessageBox.Show(Loc.F("Products.SaleWillGo", item.SalePrice, EditPrice.Trim()),
                    "MiriTo Sync", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
@@ -251,11 +251,11 @@ public sealed partial class ProductsViewModel : ObservableObject
         {
             using var store = _s.Connect();
             var status = await _s.Engine.PublishItemsAsync(_s.Profile, _s.Store!.SiteId,
-                RunBuilder.BuildItems(_s.Profile, [obj], Loc.F("Products.EditLabel", item.Name)),
+                RunBuilder.BuildItems(_s.Profile, [batchItem], Loc.F("Products.EditLabel", item.Name)),
                 Loc.F("Products.EditLabel", item.Name), store);
             if (status.Applied > 0)
             {
-                ProductEdit.Apply(item, obj);
+                ProductEdit.Apply(item, batchItem);
                 _s.Cache.Touch();
                 _shownVersion = _s.Cache.Version;
                 sel.Changed();

@@ -123,15 +123,15 @@ public sealed partial class PublishViewModel : ObservableObject
         get
         {
             if (DraftCount == 0) return "";
-            var s = CreateLive
+            var note = CreateLive
                 ? Loc.F("Publish.NoteLive", LiveIfChosen)
                     + (DraftCount - LiveIfChosen > 0 ? "\n" + Loc.F("Publish.NoteLiveNoPrice", DraftCount - LiveIfChosen) : "")
                 : Loc.F("Publish.NoteDrafts", DraftCount);
-            if (WithVariants > 0) s += "\n" + Loc.F("Publish.NoteVariants", WithVariants, Variants);
+            if (WithVariants > 0) note += "\n" + Loc.F("Publish.NoteVariants", WithVariants, Variants);
             if (!CreateLive && DraftsWithoutPrice > 0)
-                s += "\n" + Loc.F("Publish.NoteDraftsNoPrice", DraftsWithoutPrice);
-            if (DraftsBlocked > 0) s += "\n" + Loc.F("Publish.NoteDraftsBlocked", DraftsBlocked);
-            return s;
+                note += "\n" + Loc.F("Publish.NoteDraftsNoPrice", DraftsWithoutPrice);
+            if (DraftsBlocked > 0) note += "\n" + Loc.F("Publish.NoteDraftsBlocked", DraftsBlocked);
+            return note;
         }
     }
     /// <summary>Changes that switch stock tracking on for a product — said up front.</summary>

@@ -18,9 +18,9 @@ using System.Windows.Data;
 
 namespace MiriTo.Sync.App.ViewModels;
 
-// Everything for one run (CXL-5): the file, the shop, the matching and the
+// Everything for one run: the file, the shop, the matching and the
 // website's catalogue are read once; the rows are classified once; the user
-// sees the counts, works each kind in its own tab, then publishes (CXL-54, CXL-59).
+// sees the counts, works each kind in its own tab, then publishes.
 public sealed partial class ReviewViewModel : ObservableObject
 {
     private readonly AppState _s;
@@ -70,7 +70,7 @@ public sealed partial class ReviewViewModel : ObservableObject
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private string _error = "";
     [ObservableProperty] private string _header = "";
-    // The tab's search box (CXL-67): narrows what the current tab shows.
+    // The tab's search box: narrows what the current tab shows.
     [ObservableProperty] private string _filter = "";
     [ObservableProperty] private int _tab;
     [ObservableProperty] private string _runHold = "";
@@ -117,7 +117,7 @@ public sealed partial class ReviewViewModel : ObservableObject
 
     public string FilePriceName => _s.Profile?.PriceName(ColumnRole.Price1) ?? Loc.I["Col.Price"];
 
-    // The tab names carry their counts (CXL-75).
+    // The tab names carry their counts.
     public string TabChanges => $"{Loc.I["Review.Changes"]}  {Changes.Count}";
     public string TabNew
     {
@@ -126,8 +126,8 @@ public sealed partial class ReviewViewModel : ObservableObject
             // With the zero-stock filter on, show the count of rows in stock
             // next to the total so the hidden rows are not a mystery.
             if (!HideZeroStock) return $"{Loc.I["Review.New"]}  {NewItems.Count}";
-            var all = NewItems.Count(r => r.Row.Stock.GetValueOrDefault() > 0);
-            return $"{Loc.I["Review.New"]}  {all}/{NewItems.Count}";
+            var inStock = NewItems.Count(r => r.Row.Stock.GetValueOrDefault() > 0);
+            return $"{Loc.I["Review.New"]}  {inStock}/{NewItems.Count}";
         }
     }
     public string TabNotMatched => $"{Loc.I["Review.NotMatched"]}  {NotMatched.Count}";
@@ -149,7 +149,7 @@ public sealed partial class ReviewViewModel : ObservableObject
     public int ImagesWithPictures => ImageFills.Where(ImageShown).Count(r => r.HasPictures);
 
     // With variations hidden, only the other rows are shown.
-    private bool ImageShown(ImageRow r) => !HideVariants || r.F.Item.Type != "variation";
+    private bool ImageShown(ImageRow r) => !HideVariants || r.Fill.Item.Type != "variation";
 
     public bool HideVariants
     {
@@ -202,7 +202,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         _ => Loc.F("Review.SelectedSummary", SelectedCount, Held.Count(c => !c.Selected)),
     };
 
-    // Ticking one row of a variant group ticks the rest of the group (CXL-97).
+    // Ticking one row of a variant group ticks the rest of the group.
     private bool _tickingGroup;
     private Preview? _shown;       // the preview on screen right now
     private void OnTickChanged(object? sender, PropertyChangedEventArgs e)
@@ -234,7 +234,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         return r;
     }
 
-    // Which rows one act applies to (CXL-16, CXL-89). The "New" and "Ignored"
+    // Which rows one act applies to. The "New" and "Ignored"
     // tabs work on everything ticked; when nothing is ticked there, and on the
     // other tabs, the highlighted rows are used.
     public IList? RowsToAct(IList? highlighted) => Tab switch
@@ -259,7 +259,7 @@ public sealed partial class ReviewViewModel : ObservableObject
     }
 
     // Shown again after a trip to Settings: use what the last preview saw,
-    // never re-fetch the whole website behind the user's back (CXL-64).
+    // never re-fetch the whole website behind the user's back.
     public void Activated()
     {
         if (_s.Preview is null) _ = PrepareAsync(Freshness.Cached);
@@ -296,7 +296,7 @@ public sealed partial class ReviewViewModel : ObservableObject
 
     // ----- Reclassifying -----
 
-    // After changing what is ignored or what a row was linked to (CXL-7, CXL-8).
+    // After changing what is ignored or what a row was linked to.
     private void Recompute()
     {
         if (_s.Preview is not { } p || _s.Profile is not { } profile) return;
@@ -305,14 +305,14 @@ public sealed partial class ReviewViewModel : ObservableObject
         var plan = ChangePlanner.Build(profile, p.File, matches, p.Store, p.Orders);
 
         // Keep the ticks the user already made: resetting them after every
-        // small edit made a big list useless (CXL-52).
+        // small edit made a big list useless.
         var wasTicked = p.Plan.Changes.GroupBy(c => (c.Item.Id, c.Row.Code))
             .ToDictionary(g => g.Key, g => g.First().Selected);
         foreach (var c in plan.Changes)
             if (wasTicked.TryGetValue((c.Item.Id, c.Row.Code), out var t)) c.Selected = t;
         var ticked = NewItems.Concat(Ignored).Where(r => r.Ticked).Select(r => r.Code)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var pictures = ImageFills.Where(r => r.Selected).Select(r => r.F.Item.Id).ToHashSet();
+        var pictures = ImageFills.Where(r => r.Selected).Select(r => r.Fill.Item.Id).ToHashSet();
         _s.Preview = new Preview
         {
             Profile = profile, File = p.File, Store = p.Store,
@@ -321,11 +321,11 @@ public sealed partial class ReviewViewModel : ObservableObject
         };
         Fill(_s.Preview);
         foreach (var r in NewItems.Concat(Ignored).Where(r => ticked.Contains(r.Code))) r.Ticked = true;
-        // Fill() wiped the picture ticks: put them back, like the product ticks above (CXL-86).
-        foreach (var r in ImageFills.Where(r => pictures.Contains(r.F.Item.Id))) r.Selected = true;
+        // Fill() wiped the picture ticks: put them back, like the product ticks above.
+        foreach (var r in ImageFills.Where(r => pictures.Contains(r.Fill.Item.Id))) r.Selected = true;
     }
 
-    // Says why the run is held back, with the numbers it was held for (CXL-17).
+    // Says why the run is held back, with the numbers it was held for.
     public static string RunHoldText(Plan p) => p.RunHold is null
         ? ""
         : Loc.F("Review.RunHoldItems", p.RunHoldItems, p.RunHoldOf, p.RunHoldPrices, p.RunHoldOutOfStock);
@@ -351,7 +351,7 @@ public sealed partial class ReviewViewModel : ObservableObject
             (c.IsHeld ? Held : Changes).Add(row);
         }
         // Choosing a category for a new product needs the store's list -- fetched
-        // at connect (CXL-9). Until then, offer the names already known.
+        // at connect. Until then, offer the names already known.
         CategoryOptions = _s.Categories.Count > 0
             ? CategoryOption.Build(_s.Categories)
             : new[] { new CategoryOption(0, Loc.I["NewProducts.NoCategory"]) }
@@ -415,7 +415,7 @@ public sealed partial class ReviewViewModel : ObservableObject
                                         ? m.Item!.Sku : m.Row.Code)
                                   : Loc.I["Images.NoneInColumn"]))
                 .OrderBy(x => x.f.Code, StringComparer.OrdinalIgnoreCase);
-            // A parent's picture is drawn on its variations' pages (CXL-118).
+            // A parent's picture is drawn on its variations' pages.
             // Without a SKU of its own, it is named after a matched variation.
             var variantCode = p.Matches.Matched.Where(m => m.Item is { Type: "variation" })
                 .GroupBy(m => m.Item!.ParentId).ToDictionary(g => g.Key, g => g.First().Row.Code);
@@ -446,7 +446,7 @@ public sealed partial class ReviewViewModel : ObservableObject
 
         RunHold = RunHoldText(p.Plan);
         // A printed list or a copied file gets checked long after it is made;
-        // say how old it is before anything gets written from it (CXL-12).
+        // say how old it is before anything gets written from it.
         var age = DateTimeOffset.Now - p.File.Modified.ToLocalTime();
         Header = Loc.F("Review.Header", p.File.FileName, p.File.Modified.ToLocalTime().ToString("g"),
             p.File.Rows.Count, p.Catalogue.Count, p.BuiltAt.ToLocalTime().ToString("t"))
@@ -461,7 +461,7 @@ public sealed partial class ReviewViewModel : ObservableObject
 
     // Every draft goes through here -- the preview, a category or brand edit,
     // a Rebuild -- so the picker choosing the category always agrees with
-    // the name (CXL-10, CXL-21).
+    // the name.
     private void ShowDraft(FileRow row, PlannedDraft d)
     {
         row.Quiet = true; // these lines write the row's own choices back out
@@ -469,7 +469,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         {
             row.Options = CategoryOptions;
             // A suggestion keeps its Id, even when the profile's map still
-            // holds its old spelling (CXL-21) -- the review must show the
+            // holds its old spelling -- the review must show the
             // category the product will actually be put into.
             var main = d.CategoryIds.FirstOrDefault();
             row.CategoryChoice = CategoryOption.Deepest(CategoryOptions, d.CategoryIds)
@@ -485,16 +485,16 @@ public sealed partial class ReviewViewModel : ObservableObject
                                        : d.VariantValue + " · " + d.Group.Name;
             row.CategoryByHand = d.CategoryFrom == "item";
             row.BrandOptions = BrandOptions;
-            var bid = d.BrandIds.FirstOrDefault();
-            row.BrandChoice = BrandOptions.FirstOrDefault(o => o.Id == bid)
-                ?? BrandOptions.FirstOrDefault(); // "No brand" when none fits (CXL-26)
+            var brandId = d.BrandIds.FirstOrDefault();
+            row.BrandChoice = BrandOptions.FirstOrDefault(o => o.Id == brandId)
+                ?? BrandOptions.FirstOrDefault(); // "No brand" when none fits
             row.BrandByHand = d.BrandFrom == "item";
         }
         finally { row.Quiet = false; }
     }
 
     // Recomputes the given rows as typed (category and price), without reading
-    // the file or the website, and without disturbing the other rows (CXL-79).
+    // the file or the website, and without disturbing the other rows.
     private void Redraw(IEnumerable<FileRow> rows)
     {
         if (_s.Preview is not { } p) return;
@@ -804,7 +804,7 @@ public sealed partial class ReviewViewModel : ObservableObject
                 case ChangeRow c: _s.Profile.IgnoredCodes.Add(c.Code); break;
                 case FileRow f: _s.Profile.IgnoredCodes.Add(f.Code); break;
                 case WebRow w: _s.Profile.IgnoredProductIds.Add(w.Id); break;
-                case ImageRow i: _s.Profile.IgnoredProductIds.Add(i.F.Item.Id); break;
+                case ImageRow i: _s.Profile.IgnoredProductIds.Add(i.Fill.Item.Id); break;
             }
         }
         _s.SaveProfile();
@@ -928,7 +928,7 @@ public sealed partial class ReviewViewModel : ObservableObject
         if (_s.Preview is { } p)
         {
             p.ImageFills.Clear();
-            p.ImageFills.AddRange(ImageFills.Where(r => r.Selected).Select(r => r.F));
+            p.ImageFills.AddRange(ImageFills.Where(r => r.Selected).Select(r => r.Fill));
         }
         _s.Navigate("publish");
     }

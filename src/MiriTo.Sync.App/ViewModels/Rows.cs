@@ -17,7 +17,7 @@ public sealed partial class ThemeCard : ObservableObject
   public Brush Primary => new SolidColorBrush(Def.Primary);
   public Brush Dark => new SolidColorBrush(Def.PrimaryDark);
   public Brush Accent => new SolidColorBrush(Def.Accent);
-  public bool IsDefault => Def.Key == "oxblood";
+  public bool IsDefault => Def.Key == ThemeManager.DefaultKey;
   [ObservableProperty] private bool _isSelected;
 }
 

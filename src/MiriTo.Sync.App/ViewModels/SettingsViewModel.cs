@@ -490,8 +490,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         {
             // Cheap to refuse before reading: nothing that size is a profile, and ReadAllText on
             // an arbitrary file someone handed us is reading it all before anything can say no.
-            var size = new FileInfo(dlg.FileName).Length;
-            if (size > 20_000_000) throw new ProfileTransferException("not_profile");
+            if (new FileInfo(dlg.FileName).Length > 20_000_000) throw new ProfileTransferException("not_profile");
             Profile incoming = ProfileTransfer.Read(File.ReadAllText(dlg.FileName));
             Profile? replacing = null;
             Profile? current = _s.Profile;
@@ -564,11 +563,11 @@ public sealed partial class SettingsViewModel : ObservableObject
         get
         {
             DateTimeOffset? last = UpdateCheck.LastCheck(_s.Db);
-            string first = AvailableUpdate is { } a ? Loc.F("Update.Available", a.Version)
+            string first = AvailableUpdate is { } update ? Loc.F("Update.Available", update.Version)
                 : last is null ? Loc.F("Update.NotChecked", AppVersion)
                 : Loc.F("Update.UpToDate", AppVersion);
             var parts = new List<string> { first };
-            if (AvailableUpdate is { Notes.Length: > 0 } a2) parts.Add(a2.Notes);
+            if (AvailableUpdate is { Notes.Length: > 0 } withNotes) parts.Add(withNotes.Notes);
             if (last is { } l) parts.Add(Loc.F("Update.LastCheck", l.ToLocalTime().ToString("g")));
             return string.Join("  ·  ", parts);
         }
@@ -586,8 +585,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         UpdateError = "";
         try
         {
-            UpdateInfo? found = await Task.Run(() => UpdateCheck.CheckAsync(_s.Db));
-            _main.Update = found;
+            _main.Update = await Task.Run(() => UpdateCheck.CheckAsync(_s.Db));
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

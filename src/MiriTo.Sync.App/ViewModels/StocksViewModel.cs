@@ -9,24 +9,24 @@ namespace MiriTo.Sync.App.ViewModels;
 
 public sealed class ChangeRow : ObservableObject
 {
-    public PlannedChange C { get; }
-    public ChangeRow(PlannedChange c) { C = c; }
-    public bool Selected { get => C.Selected; set { C.Selected = value; OnPropertyChanged(nameof(Selected)); } }
-    public string Code => C.Row.Code;
-    public string Sku => C.Item.Sku;
-    public string Barcode => C.Row.Barcode ?? "";
-    public string Name => C.Item.Name;
-    public string Category => C.Row.Category ?? "";
+    public PlannedChange Planned { get; }
+    public ChangeRow(PlannedChange c) { Planned = c; }
+    public bool Selected { get => Planned.Selected; set { Planned.Selected = value; OnPropertyChanged(nameof(Selected)); } }
+    public string Code => Planned.Row.Code;
+    public string Sku => Planned.Item.Sku;
+    public string Barcode => Planned.Row.Barcode ?? "";
+    public string Name => Planned.Item.Name;
+    public string Category => Planned.Row.Category ?? "";
     // «not tracked» yerelleştirilmiş metne çevrilir
     static string Tracked(string v) => v == "not tracked" ? Loc.I["Review.NotTracked"] : v;
-    public string Stock => C.ChangesStock ? Tracked(C.StockBefore) + " → " + Tracked(C.StockAfter) : Tracked(C.StockBefore);
-    public string Price => C.Set.ContainsKey("regular_price") ? C.PriceBefore + " → " + C.PriceAfter : C.PriceBefore;
+    public string Stock => Planned.ChangesStock ? Tracked(Planned.StockBefore) + " → " + Tracked(Planned.StockAfter) : Tracked(Planned.StockBefore);
+    public string Price => Planned.Set.ContainsKey("regular_price") ? Planned.PriceBefore + " → " + Planned.PriceAfter : Planned.PriceBefore;
     // Promosyon fiyatı: tabloda piyasadaki (eskisi) → yazılacak (yenisi). Eski hali yoksa → "—".
     public string Sale {
         get
         {
-            if (!C.Set.TryGetValue("sale_price", out var sv)) return C.Item.SalePrice.Length > 0 ? C.Item.SalePrice : "";
-            var before = C.Item.SalePrice.Length > 0 ? C.Item.SalePrice : "—";
+            if (!Planned.Set.TryGetValue("sale_price", out var sv)) return Planned.Item.SalePrice.Length > 0 ? Planned.Item.SalePrice : "";
+            var before = Planned.Item.SalePrice.Length > 0 ? Planned.Item.SalePrice : "—";
             var after = sv is string s && s.Length > 0 ? s : "—";
             return before + " → " + after;
         }
@@ -36,14 +36,14 @@ public sealed class ChangeRow : ObservableObject
     {
         get
         {
-            var before = Norm.ParsePrice(C.Item.RegularPrice);
-            decimal? after = C.Set.TryGetValue("regular_price", out var v) ? Norm.ParsePrice((string?)v) : null;
+            var before = Norm.ParsePrice(Planned.Item.RegularPrice);
+            decimal? after = Planned.Set.TryGetValue("regular_price", out var v) ? Norm.ParsePrice((string?)v) : null;
             if (before is not > 0 || after is null) return "";
             return ((after.Value - before.Value) / before.Value * 100).ToString("+0.0;-0.0;0") + "%";
         }
     }
-    public string Rule => C.RuleName;
-    public string By => MatchLabel(C.MatchedBy) + (C.LinkCode != null ? " " + Loc.I["Match.NewLink"] : "");
+    public string Rule => Planned.RuleName;
+    public string By => MatchLabel(Planned.MatchedBy) + (Planned.LinkCode != null ? " " + Loc.I["Match.NewLink"] : "");
     public static string MatchLabel(string by) => by switch
     {
         "Stored link" => Loc.I["Match.Stored"],
@@ -53,24 +53,24 @@ public sealed class ChangeRow : ObservableObject
         "Manual link" => Loc.I["Match.Manual"],
         _ => by,
     };
-    public string Holds => string.Join(" ", C.Holds.Select(h => h.Reason switch
+    public string Holds => string.Join(" ", Planned.Holds.Select(h => h.Reason switch
     {
         HoldReason.ZeroPrice => Loc.I["Hold.ZeroPrice"],
-        HoldReason.PriceJump => Loc.F("Hold.PriceJump", Change, C.PriceBefore, C.PriceAfter),
-        HoldReason.NegativeStock => Loc.F("Hold.NegativeStock", C.Row.Stock?.ToString("0.##") ?? ""),
+        HoldReason.PriceJump => Loc.F("Hold.PriceJump", Change, Planned.PriceBefore, Planned.PriceAfter),
+        HoldReason.NegativeStock => Loc.F("Hold.NegativeStock", Planned.Row.Stock?.ToString("0.##") ?? ""),
         HoldReason.Duplicate => Loc.I["Hold.Duplicate"],
-        HoldReason.SaleJump => Loc.F("Hold.SaleJump", Percent(C.SaleBefore, C.SaleAfter), C.SaleBefore, C.SaleAfter),
-        HoldReason.SaleNotLower => Loc.F("Hold.SaleNotLower", C.SaleAfter, C.PriceAfter),
-        HoldReason.BadStock => Loc.F("Hold.BadStock", C.Row.Stock?.ToString("0.##") ?? ""),
+        HoldReason.SaleJump => Loc.F("Hold.SaleJump", Percent(Planned.SaleBefore, Planned.SaleAfter), Planned.SaleBefore, Planned.SaleAfter),
+        HoldReason.SaleNotLower => Loc.F("Hold.SaleNotLower", Planned.SaleAfter, Planned.PriceAfter),
+        HoldReason.BadStock => Loc.F("Hold.BadStock", Planned.Row.Stock?.ToString("0.##") ?? ""),
         _ => h.Detail,
     }));
     static string Percent(string before, string after)
     {
         return Norm.ParsePrice(before) is > 0 and var b && Norm.ParsePrice(after) is { } a ? ((a - b) / b * 100).ToString("+0.0;-0.0;0") + "%" : "";
     }
-    public bool IsHeld => C.IsHeld;
-    public bool HasStock => C.ChangesStock;
-    public bool HasPrice => C.ChangesPrice;
+    public bool IsHeld => Planned.IsHeld;
+    public bool HasStock => Planned.ChangesStock;
+    public bool HasPrice => Planned.ChangesPrice;
 }
 
 public sealed class FileRow : ObservableObject
@@ -121,16 +121,16 @@ public sealed class FileRow : ObservableObject
 public sealed class ImageRow(ImageFill f, string hint = "") : ObservableObject
 {
     string _hint = hint;
-    public ImageFill F { get; } = f;
+    public ImageFill Fill { get; } = f;
     // Fotoğrafı hiç bulunmayanlar seçilemiyor — onlara bir şey yapılamıyor
-    public bool HasPictures => F.Sources.Count > 0;
-    public bool Selected { get => F.Selected; set { F.Selected = value && HasPictures; OnPropertyChanged(nameof(Selected)); } }
-    public string Code => F.Code;
-    public string Sku => F.Item.Sku;
-    public string Name => F.Item.Name;
-    public string Kind => F.Item.Type switch { "variation" => Loc.I["Images.KindVariant"], "variable" => Loc.I["Images.KindVariable"], _ => Loc.I["Images.KindProduct"] };
-    public string Found => HasPictures ? Loc.F("Images.FoundCount", F.Sources.Count) + "  ·  " + string.Join(", ", F.Sources.Take(3).Select(s => s.Name)) : _hint;
-    public string Tip => HasPictures ? string.Join("\n", F.Sources.Select(s => s.Location)) : _hint;
+    public bool HasPictures => Fill.Sources.Count > 0;
+    public bool Selected { get => Fill.Selected; set { Fill.Selected = value && HasPictures; OnPropertyChanged(nameof(Selected)); } }
+    public string Code => Fill.Code;
+    public string Sku => Fill.Item.Sku;
+    public string Name => Fill.Item.Name;
+    public string Kind => Fill.Item.Type switch { "variation" => Loc.I["Images.KindVariant"], "variable" => Loc.I["Images.KindVariable"], _ => Loc.I["Images.KindProduct"] };
+    public string Found => HasPictures ? Loc.F("Images.FoundCount", Fill.Sources.Count) + "  ·  " + string.Join(", ", Fill.Sources.Take(3).Select(s => s.Name)) : _hint;
+    public string Tip => HasPictures ? string.Join("\n", Fill.Sources.Select(s => s.Location)) : _hint;
 }
 
 public sealed class WebRow(StoreItem i, string? note = null)

@@ -14,7 +14,7 @@ using MiriTo.Sync.Core.Store;
 
 namespace MiriTo.Sync.App.ViewModels;
 
-/// <summary>«Om butiken» — your categories and variants vs. what the store already has.</summary>
+/// <summary>«Your shop» — your categories and variants vs. what the store already has.</summary>
 public sealed partial class StoreDetailsViewModel : ObservableObject
 {
     private readonly AppState _s;
@@ -130,13 +130,13 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
 
         // file each list under wherever its products all sit, so it's visible which level it
         // belongs to, with the file next to it.
-        var from = new Dictionary<long, List<string>>();
+        var fromCategory = new Dictionary<long, List<string>>();
         void Place(IReadOnlyCollection<long> ids, string label)
         {
             var at = CategoryOption.Deepest(options, ids);
             if (at is { Id: > 0 })
             {
-                if (!from.TryGetValue(at.Id, out var l)) l = from[at.Id] = [];
+                if (!fromCategory.TryGetValue(at.Id, out var l)) l = fromCategory[at.Id] = [];
                 l.Add(label);
             }
         }
@@ -155,7 +155,7 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
             {
                 Path = o.Path,
                 Count = counts.GetValueOrDefault(o.Id),
-                FromFile = from.TryGetValue(o.Id, out var from2) ? string.Join(", ", from2.OrderBy(x => x)) : "",
+                FromFile = fromCategory.TryGetValue(o.Id, out var labels) ? string.Join(", ", labels.OrderBy(x => x)) : "",
             });
 
         Attributes.Clear();
@@ -198,9 +198,9 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
                 });
         }
 
-        var created = Variants.Count(v => v.IsNew);
+        var notInShop = Variants.Count(v => v.IsNew);
         Summary = Loc.F("Store.Summary", Categories.Count, Attributes.Count,
-                        Attributes.Sum(a => a.Options), p.NewProducts.Groups.Count, created);
+                        Attributes.Sum(a => a.Options), p.NewProducts.Groups.Count, notInShop);
 
         // which wanted list each brand is for — by hand, and the ones the rules worked out
         var fromBrand = new Dictionary<long, List<string>>();
@@ -309,16 +309,16 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
     private async Task NewCategoryAsync()
     {
         if (_s.Profile is null) return;
-        var ask = CategoryOption.Build(_s.Categories);
-        ask[0] = new CategoryOption(0, Loc.I["Store.TopLevel"]);
+        var parents = CategoryOption.Build(_s.Categories);
+        parents[0] = new CategoryOption(0, Loc.I["Store.TopLevel"]);
 
-        var a = InputDialog.Ask(
+        var answer = InputDialog.Ask(
             Loc.I["Store.NewCategory"],
             Loc.I["Store.NewCategoryHelp"],
             Loc.I["Store.CategoryNames"],
             Loc.I["Store.Create"], multiLine: true,
-            choiceLabel: Loc.I["Store.Parent"], choices: ask, selected: ask[0]);
-        if (a is not (var names, CategoryOption { } parent)) return;
+            choiceLabel: Loc.I["Store.Parent"], choices: parents, selected: parents[0]);
+        if (answer is not (var names, CategoryOption { } parent)) return;
         var list = StoreCreate.Names(names, commas: false);
         await SendAsync(StoreCreate.Categories(list, parent.Id),
             Loc.F("Store.NewCategoryLabel", string.Join(", ", list)));
@@ -328,12 +328,12 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
     private async Task NewBrandAsync()
     {
         if (_s.Profile is null) return;
-        var a = InputDialog.Ask(
+        var answer = InputDialog.Ask(
             Loc.I["Store.NewBrand"],
             Loc.I["Store.NewBrandHelp"],
             Loc.I["Store.BrandNames"],
             Loc.I["Store.Create"], multiLine: true);
-        if (a is not (var names, _)) return;
+        if (answer is not (var names, _)) return;
         var list = StoreCreate.Names(names, commas: false).Where(n => !_s.Brands.Any(b => b.Name.Equals(n, StringComparison.OrdinalIgnoreCase))).ToList();
         if (list.Count == 0) { Error = Loc.I["Store.BrandsExist"]; return; }
         await SendAsync(StoreCreate.Brands(list), Loc.F("Store.NewBrandLabel", string.Join(", ", list)));
@@ -343,12 +343,12 @@ public sealed partial class StoreDetailsViewModel : ObservableObject
     private async Task NewAttributeAsync()
     {
         if (_s.Profile is null) return;
-        var a = InputDialog.Ask(
+        var answer = InputDialog.Ask(
             Loc.I["Store.NewAttribute"],
             Loc.I["Store.NewAttributeHelp"],
             Loc.I["Store.AttributeName"],
             Loc.I["Store.Create"]);
-        if (a is not (var raw, _)) return;
+        if (answer is not (var raw, _)) return;
         var name = raw.Trim();
         if (name.Length > 50) { Error = Loc.I["Store.NameTooLong"]; return; }
         var existing = Attributes.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));

@@ -79,8 +79,7 @@ public partial class AddToProductDialog : Window
 
     private void Filter()
     {
-        var q = SearchBox.Text.Trim();
-        var words = q.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var words = SearchBox.Text.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var keep = Picked;
         ProductsGrid.ItemsSource = _all.Where(p => words.All(w =>
             (p.Sku + " " + p.Name).Contains(w, StringComparison.CurrentCultureIgnoreCase))).Take(300).ToList();
@@ -108,7 +107,7 @@ public partial class AddToProductDialog : Window
             {
                 var after = _lines.Select(l => l.Description).Append(p.Name).ToList();
                 var guess = VariantNaming.Suggest(after);
-                OwnValueBox.Text = guess.Item2.Count == _lines.Count + 1 ? guess.Item2[^1] : ""; // only accept a clean shape
+                OwnValueBox.Text = guess.Members.Count == _lines.Count + 1 ? guess.Members[^1] : ""; // only accept a clean shape
             }
         }
         else

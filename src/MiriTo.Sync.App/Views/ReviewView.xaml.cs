@@ -45,7 +45,7 @@ public partial class ReviewView : UserControl
 
     // Hide / Out-of-stock on Review act on whatever's selected in the Web tab, or the Orphan tab when it is current.
     private System.Collections.IList WebSelection(ViewModels.ReviewViewModel vm)
-        => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(vm.Tab == TabOrphan ? OrphanGrid.SelectedItems : WebGrid.SelectedItems));
+        => (vm.Tab == TabOrphan ? OrphanGrid.SelectedItems : WebGrid.SelectedItems).Cast<object>().ToList();
     private async void Hide_Click(object sender, RoutedEventArgs e)
     { if (DataContext is ViewModels.ReviewViewModel vm) await vm.HideOnWebsiteAsync(WebSelection(vm)); }
     private async void OutOfStock_Click(object sender, RoutedEventArgs e)

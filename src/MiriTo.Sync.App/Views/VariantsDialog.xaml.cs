@@ -58,11 +58,11 @@ public partial class VariantsDialog : Window
             AttributeNote.Text = Loc.I["Variants.OnlyThisProductNote"];
             return;
         }
-        var news = _lines.Count(l =>
+        var newCount = _lines.Count(l =>
             l.Value.Trim().Length > 0 && AttributeMatcher.FindTerm(a, l.Value) is null);
-        AttributeNote.Text = news == 0
+        AttributeNote.Text = newCount == 0
             ? Loc.F("Variants.AllExist", a.Name)
-            : Loc.F("Variants.SomeNew", news, a.Name);
+            : Loc.F("Variants.SomeNew", newCount, a.Name);
     }
 
     private void Attribute_Changed(object sender, SelectionChangedEventArgs e)
