@@ -31,7 +31,7 @@ public sealed record CategoryOption(long Id, string Path)
     }
 
     /// <summary>
-    /// ترجمه الأعمق مع باقى التصنيفات الفرعيه.
+    /// The deepest category's path plus any other categories not on its parent chain.
     /// </summary>
     public static string Describe(IReadOnlyList<CategoryOption> options, IReadOnlyCollection<long> ids)
     {
@@ -73,7 +73,7 @@ public sealed record CategoryOption(long Id, string Path)
 }
 
 /// <summary>
-/// صف من التصنيفات: إيه اللى فى الملف، وعدد المنتجات.
+/// One file category: its name as in the file, product counts, and the shop category/brand chosen for it.
 /// </summary>
 public sealed partial class CategoryMapRow : ObservableObject
 {

@@ -44,7 +44,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             {
                 using var store = _s.Connect();
                 var remote = await store.ListRunsAsync(1);
-                // Rückgängig-Aufträge je Originalauftrag holen: zeigt den Status der Rücknahme.
+                // Get the latest non-failed undo run for each original run: shows the status of the undo.
                 var undos = remote.Runs
                     .Where(r => r.Type == "undo" && r.UndoOf != null && r.Status != "failed")
                     .GroupBy(r => r.UndoOf!).ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.CreatedAt).First());
@@ -52,8 +52,8 @@ public sealed partial class HistoryViewModel : ObservableObject
                 {
                     var undo = undos.GetValueOrDefault(r.RunId);
                     onStore.Add(r.RunId);
-                    // Lokalen Status nachziehen, falls der Lauf in der App gestartet wurde, damit für ihn bereits
-                    // sofort letzter Lauf und „Seitenauswahl + letzter Lauf“ verfügbar waren.
+                    // If the run was started from this app and its local record has a different status, bring
+                    // that local record up to date with the store's final status and result.
                     if (r.IsFinished && _s.Db.Run(r.RunId) is { } local && local.Status != r.Status)
                     {
                         local.Finish(r);
@@ -73,9 +73,9 @@ public sealed partial class HistoryViewModel : ObservableObject
                         Status = r.Status.Replace('_', ' ') + (undo?.Status is "completed" ? " · " + Loc.I["History.Undone"]
                             : undo?.Status is "completed_with_errors" ? " · " + Loc.I["History.UndonePartly"]
                             : undo is null ? "" : " · " + Loc.I["History.Undoing"]),
-                        // Undo ist eine Self-Diff-Rückführung — auch bei „Mit Fehlern
-                        // abgeschlossen" sinnvoll (Retry/Teilrücknahme), sobald noch etwas angewendet wurde. Ohne
-                        // laufende Rücknahme oder vom Server akzeptiertes Ursprungs-Undo.
+                        // Undo is a self-diff reversal — it also makes sense for "Completed with
+                        // errors" (retry/partial undo), as long as something was applied. Only when there is
+                        // no undo yet, or the last undo completed with errors (then it can be retried).
                         CanUndo = r.Status is "completed" or "completed_with_errors" && r.Applied > 0
                                   && (undo is null || undo.Status == "completed_with_errors"),
                         UndoRetry = undo?.Status == "completed_with_errors",
@@ -85,8 +85,8 @@ public sealed partial class HistoryViewModel : ObservableObject
             }
             catch (Exception ex) { Error = ex.Message; }
 
-            // Lauf ohne Eintrag am Laden (lokaler Prototypenlauf, manuell von hier gestartet): aus der lokalen
-            // DB nachreichen.
+            // Runs with no record on the store (recorded only in this PC's local DB): add them from
+            // the local DB.
             foreach (var l in _s.Db.Runs(_s.Profile.Id, 200).Where(l => !onStore.Contains(l.RunId)))
                 list.Add(new RunRow
                 {
@@ -107,7 +107,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         Items.Clear();
         DetailTitle = "";
         var run = Selected;
-        // Nur Läufe am Laden: lokale Aufzeichnungen (Zweit-PC) haben keinen Laden-Eintrag.
+        // Only runs on the store have details: runs recorded only locally have no store record.
         if (run is not { OnStore: true })
         {
             if (_loadingItems) Busy = _loadingItems = false;
@@ -122,8 +122,8 @@ public sealed partial class HistoryViewModel : ObservableObject
             int page = 1;
             while (true)
             {
-                // Ladevorgänge werden beim Wechsel der Auswahl gezählt; ein überholter
-                // Detail-Load darf dann keine alten Zeilen mehr in die neue Detailseite schreiben.
+                // Each detail load (selection or filter change) gets a number; a stale
+                // detail load must not write its old rows into the new detail view.
                 var r = await store.GetRunAsync(run.RunId, issues ? "failed" : "all", page);
                 if (load != _itemsLoad) return;
                 foreach (var it in r.Items ?? new())
@@ -195,11 +195,11 @@ public sealed partial class HistoryViewModel : ObservableObject
                 await Task.Delay(1500);
                 st = await store.GetRunAsync(st.RunId, "none", 1);
             }
-            _s.Preview = null;                    // Vorschau vom alten Stand verworfen
-            _s.Cache.MarkStale();                   // Sync zeigt neuen Bestand
-            _s.Cache.ForgetCategories();            // neue/entfernte Kategorien auch an Produkt-Dialogen
-            _s.Cache.ForgetAttributes();            // Varianten-Attribute/-Werte
-            _s.Cache.ForgetBrands();                // Hersteller: neu angelegt -> Laden-Sicht wieder laden
+            _s.Preview = null;                    // discard the preview made from the old state
+            _s.Cache.MarkStale();                   // so Sync shows the new stock
+            _s.Cache.ForgetCategories();            // new/removed categories, also in the product dialogs
+            _s.Cache.ForgetAttributes();            // variation attributes/values
+            _s.Cache.ForgetBrands();                // brands: newly created ones -> reload the store's list
             System.Windows.MessageBox.Show(Loc.F("History.UndoDone", st.Applied, st.Skipped, st.Failed) +
                 (st.Failed > 0 ? "\n\n" + Loc.I["History.UndoAgainHint"] : ""), "MiriTo Sync",
                 System.Windows.MessageBoxButton.OK, st.Failed > 0 ? System.Windows.MessageBoxImage.Warning : System.Windows.MessageBoxImage.Information);

@@ -13,8 +13,8 @@ using MiriTo.Sync.Core.Model;
 
 namespace MiriTo.Sync.App.ViewModels;
 
-/// <summary>หน้าสินค้าใหม่ — ตั้งค่าสินค้าใหม่<b>โดยไม่แตะไฟล์</b>: หมวดที่แนะนำ
-/// (ปุ่ม "รับค่าที่ระบบแนะนำ") + วิธีราคา + SKU + การแต่งชื่อ</summary>
+/// <summary>New products page — set up new products <b>without touching the file</b>: suggested categories
+/// (pre-selected, kept with "Save settings") + price method + SKU + name formatting</summary>
 public sealed partial class NewProductsViewModel : ObservableObject
 {
     private readonly AppState _s;
@@ -31,7 +31,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
     [ObservableProperty] private bool _addParents = true;
     [ObservableProperty] private string _priceExample = "";
     [ObservableProperty] private bool _hasBrands;
-    /// <summary>ขั้นการตัดเศษที่เลือกได้</summary>
+    /// <summary>Rounding steps to choose from</summary>
     public IReadOnlyList<decimal> RoundSteps { get; } = new decimal[]
     { 0.001m, 0.005m, 0.01m, 0.05m, 0.1m, 0.25m, 0.5m, 1m };
     [ObservableProperty] private decimal _roundStep = 0.01m;
@@ -70,10 +70,10 @@ public sealed partial class NewProductsViewModel : ObservableObject
         ? new Rounding { Mode = RoundMode!.Value, Step = RoundStep }
         : new Rounding { Mode = RoundingMode.Nearest, Step = 0 };
 
-    /// <summary>ชื่อที่ใช้ในเลเบลตัวอย่างและชื่อกฎราคา</summary>
+    /// <summary>Name used in the example label and in the price rule's name</summary>
     private string BaseName => _s.Profile?.PriceName(ColumnRole.Price1) ?? "Price";
 
-    // ───────────────────────────── โหลด/แสดง
+    // ───────────────────────────── Load/show settings
 
 
     private void ReadRules()
@@ -135,10 +135,10 @@ public sealed partial class NewProductsViewModel : ObservableObject
 
     partial void OnRoundStepChanged(decimal value) => UpdateExample();
 
-    // ───────────────────────────── โหลดหมวด + แนะนำ
+    // ───────────────────────────── Load categories + suggestions
 
 
-    public void Activated() => _ = LoadAsync();       // กลับเข้าหน้า = อ่านสดใหม่
+    public void Activated() => _ = LoadAsync();       // coming back to the page = read afresh
 
     [RelayCommand]
     private async Task LoadAsync()
@@ -170,7 +170,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
         var map = _s.Profile!.NewProducts.CategoryMap;     // multi-map (List<long>)
         var brandOptions = _s.BrandOptions();
         var brandMap = _s.Profile!.NewProducts.BrandMap;
-        HasBrands = brandOptions.Count > 1;                // ยี่ห้อไม่ใช่ interface หลัก — คอลัมน์นี้โผล่เฉพาะเมื่อร้านมีแบรนด์แล้ว
+        HasBrands = brandOptions.Count > 1;                // brands aren't a core feature — this column only shows once the shop has brands
         var newCodes = pv.Plan.NewItems.Select(n => n.Row.Code).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var linkedBySource = pv.Matches.Matched.Where(m => m.Row.Category is not null)
             .GroupBy(m => m.Row.Category!.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -186,7 +186,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
             bool assigned = false;
             List<long> ids;
             if (map.TryGetValue(g.Key, out var mapped))
-            {                                              // ที่เคย "รับ" ทิ้งไว้
+            {                                              // saved earlier ("accepted")
                 chosen = CategoryOption.Deepest(options, mapped) ?? options[0];
                 ids = [.. mapped]; assigned = true;
             }
@@ -226,7 +226,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
         RowsView.Refresh();
     }
 
-    // ───────────────────────────── บันทึก
+    // ───────────────────────────── Save
 
     [RelayCommand]
     private void Save()
@@ -241,7 +241,7 @@ public sealed partial class NewProductsViewModel : ObservableObject
                 if (!TryValue(out var v)) { Error = Loc.I["NewProducts.EnterValue"]; return; }
                 var div = PriceMode!.Value == DraftPriceMode.Divide;
                 var r = CurrentRounding;
-                // การตัดเศษใส่ไว้ในชื่อกฎเลย
+                // rounding is also spelled out in the rule name
                 var round = r.Step > 0 ? $", round {r.Mode.ToString().ToLowerInvariant()} to {r.Step.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture)}" : "";
                 rules.PriceRules =
                 [

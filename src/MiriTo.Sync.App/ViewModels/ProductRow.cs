@@ -4,8 +4,8 @@ using MiriTo.Sync.Core.Model;
 
 namespace MiriTo.Sync.App.ViewModels;
 
-/// <summary>Produkt z katalogu nacteny ze serveru <b>jen pro cteni</b> (read-only).
-/// Flat radek pro obsah DataGridu; kategorie a znacku dopocitavaji predane funkce.</summary>
+/// <summary>A catalogue product loaded from the server, as a <b>read-only</b> row (edits go through the editor).
+/// Flat row for the DataGrid; the category and brand text come from the functions passed in.</summary>
 public sealed class ProductRow : ObservableObject
 {
     private readonly Func<StoreItem, string> _cats, _brands;
@@ -24,10 +24,10 @@ public sealed class ProductRow : ObservableObject
     public string Stock => Item.ManageStock ? (Item.StockQuantity?.ToString() ?? "") : Item.StockStatus;
     public string Categories => _cats(Item);
     public string Brand => _brands(Item);
-    /// <summary>Kod radku predany pri vytvoreni.</summary>
+    /// <summary>The linked file code, passed in when the row is created.</summary>
     public string Code { get; }
     public bool IsVariation => Item.Type == "variation";
 
-    /// <summary>Zvedne PropertyChanged pro vsechny sloupce (<c>""</c>).</summary>
+    /// <summary>Raises PropertyChanged for all columns (<c>""</c>).</summary>
     public void Changed() => OnPropertyChanged(string.Empty);
 }

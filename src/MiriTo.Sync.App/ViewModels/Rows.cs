@@ -6,8 +6,8 @@ using MiriTo.Sync.Core.Store;
 
 namespace MiriTo.Sync.App.ViewModels;
 
-/// Seite des Einstellungen-Themenwechslers: eine Farbwelt zum Auswählen, mit
-/// ihren drei Markenfarben als kleine Proben.
+/// Card in the Settings theme picker: a colour theme to choose, with
+/// its three brand colours shown as small swatches.
 public sealed partial class ThemeCard : ObservableObject
 {
   public required ThemeDef Def { get; init; }
@@ -21,7 +21,7 @@ public sealed partial class ThemeCard : ObservableObject
   [ObservableProperty] private bool _isSelected;
 }
 
-/// Eine Site in der Lizenz-Übersicht.
+/// One site in the licence overview.
 public sealed class LicenceRow
 {
   public required StoreConnection Store { get; init; }
@@ -33,7 +33,7 @@ public sealed class LicenceRow
 
   private static string D(DateTimeOffset d) => d.ToLocalTime().ToString("d");
 
-  /// Erste Zeile: was kann die Site, wie lange.
+  /// First line: what the site is licensed for, and until when.
   public string Edition => Entitlement.State switch
   {
     LicenceState.Licensed when Entitlement.IsTrial && Entitlement.Claims?.Expires is { } trialEnd =>
@@ -48,7 +48,7 @@ public sealed class LicenceRow
     _ => Loc.I["Licence.Free"],
   };
 
-  /// Zweite Zeile: wem die Lizenz ausgestellt ist, was nicht stimmt, wann zuletzt geprüft.
+  /// Second line: who the licence is issued to, what is wrong, when it was last checked.
   public string Detail
   {
     get

@@ -17,11 +17,11 @@ public sealed class ChangeRow : ObservableObject
     public string Barcode => Planned.Row.Barcode ?? "";
     public string Name => Planned.Item.Name;
     public string Category => Planned.Row.Category ?? "";
-    // «not tracked» yerelleştirilmiş metne çevrilir
+    // "not tracked" is turned into the localised text
     static string Tracked(string v) => v == "not tracked" ? Loc.I["Review.NotTracked"] : v;
     public string Stock => Planned.ChangesStock ? Tracked(Planned.StockBefore) + " → " + Tracked(Planned.StockAfter) : Tracked(Planned.StockBefore);
     public string Price => Planned.Set.ContainsKey("regular_price") ? Planned.PriceBefore + " → " + Planned.PriceAfter : Planned.PriceBefore;
-    // Promosyon fiyatı: tabloda piyasadaki (eskisi) → yazılacak (yenisi). Eski hali yoksa → "—".
+    // Sale price: in the table, live (old) → to be written (new). A missing old or new value shows as "—".
     public string Sale {
         get
         {
@@ -31,7 +31,7 @@ public sealed class ChangeRow : ObservableObject
             return before + " → " + after;
         }
     }
-    // Piyasadaki fiyata göre değişim oranı
+    // Percentage change against the live price
     public string Change
     {
         get
@@ -90,12 +90,12 @@ public sealed class FileRow : ObservableObject
     public string WebCategory { get; set; }
     string _categoryTip;
     public string CategoryTip { get => _categoryTip; set => SetProperty(ref _categoryTip, value); }
-    // Açıkken seçim değişiklikleri Edited'ı tetiklemiyor
+    // While set, changes (category, price, brand) don't fire Edited
     internal bool Quiet { get; set; }
     internal Action<FileRow, string>? Edited { get; set; }
     public IReadOnlyList<CategoryOption>? Options { get; set; }
     CategoryOption? _categoryChoice;
-    // Boşaltılamaz — null değer yok sayılır
+    // Can't be cleared — a null value is ignored
     public CategoryOption? CategoryChoice { get => _categoryChoice; set { if (value is not null && SetProperty(ref _categoryChoice, value) && !Quiet) Edited?.Invoke(this, "cat"); } }
     string _draftPrice;
     public string DraftPrice { get => _draftPrice; set { if (SetProperty(ref _draftPrice, value ?? "") && !Quiet) Edited?.Invoke(this, "price"); } }
@@ -106,7 +106,7 @@ public sealed class FileRow : ObservableObject
     public CategoryOption? BrandChoice { get => _brandChoice; set { if (value is not null && SetProperty(ref _brandChoice, value) && !Quiet) Edited?.Invoke(this, "brand"); } }
     bool _brandByHand;
     public bool BrandByHand { get => _brandByHand; set => SetProperty(ref _brandByHand, value); }
-    // Fiyat/kategori el değişikliği bayrakları
+    // Flags for price/category changed by hand
     bool _priceByHand, _categoryByHand;
     public bool PriceByHand { get => _priceByHand; set => SetProperty(ref _priceByHand, value); }
     public bool CategoryByHand { get => _categoryByHand; set => SetProperty(ref _categoryByHand, value); }
@@ -117,12 +117,12 @@ public sealed class FileRow : ObservableObject
     public string PhotosTip { get => _photosTip; set => SetProperty(ref _photosTip, value); }
 }
 
-/// <summary>Görsel ekle sayfasındaki bir satır</summary>
+/// <summary>A row on the Add images page</summary>
 public sealed class ImageRow(ImageFill f, string hint = "") : ObservableObject
 {
     string _hint = hint;
     public ImageFill Fill { get; } = f;
-    // Fotoğrafı hiç bulunmayanlar seçilemiyor — onlara bir şey yapılamıyor
+    // Rows with no photos found at all can't be selected — nothing can be done for them
     public bool HasPictures => Fill.Sources.Count > 0;
     public bool Selected { get => Fill.Selected; set { Fill.Selected = value && HasPictures; OnPropertyChanged(nameof(Selected)); } }
     public string Code => Fill.Code;
