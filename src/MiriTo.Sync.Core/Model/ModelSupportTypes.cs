@@ -12,7 +12,7 @@ public sealed class ColumnMapping
 public sealed class SourceSpec
 {
     public SourceMode Mode { get; set; }
-    public string Path { get; set; } = "";       // file, or folder when Mode == Folder
+    public string Path { get; set; } = "";       // file, or folder when Mode == NewestInFolder
     public string Pattern { get; set; } = "*.xlsx";
     public string? Sheet { get; set; }          // null: the first sheet with data
     public int? HeaderRow { get; set; }     // null: the sheet's header row, found
@@ -22,9 +22,9 @@ public sealed class SourceSpec
 public sealed class ScheduleSpec
 {
     public ScheduleMode Mode { get; set; }
-    public string? At { get; set; }             // HH:mm, for Daily / Weekly
+    public string? At { get; set; }             // HH:mm, for Daily / EveryHours
     public int EveryHours { get; set; }
-    public string? WindowEnd { get; set; }      // HH:mm, for Window
+    public string? WindowEnd { get; set; }      // HH:mm, for EveryHours
     public List<DayOfWeek> Days { get; set; } = [];
     public bool AutoPublishSafeChanges { get; set; } // false today
 }
