@@ -30,7 +30,7 @@ public partial class WizardView : UserControl
     public static readonly IValueConverter NotLast = new Fn(
         v => v is int i && i < 6 ? Visibility.Visible : Visibility.Collapsed);
 
-    /// <summary>A file's categories as one text, for the step-3 note under the file.</summary>
+    /// <summary>A file's categories as one text, for the note under a price rule's scope values.</summary>
     public static readonly IValueConverter JoinCats = new Fn(
         v => v is IEnumerable<string> cs && cs.Any()
             ? Loc.I["Wizard.CategoriesInFile"] + " " + string.Join(", ", cs.Take(60))
